@@ -1,0 +1,43 @@
+using midafen.ViewModels;
+using System;
+using System.IO;
+using Xamarin.Forms;
+
+namespace midafen.Controls
+{
+    public class AndroidVideoView : View
+    {
+        public event EventHandler DisposeRequested;
+
+        public static readonly BindableProperty ViewModelProperty = BindableProperty.Create(
+            "ViewModel", typeof(ViewModelBase), typeof(AndroidVideoView), null, BindingMode.TwoWay);
+
+        public ViewModelBase ViewModel
+        {
+            get => (ViewModelBase)GetValue(ViewModelProperty);
+            set => SetValue(ViewModelProperty, value);
+        }
+
+        /// <summary>
+        /// Two-way bound path of the video to show.
+        /// </summary>
+        public static readonly BindableProperty SourceProperty = BindableProperty.Create(
+            "Source", typeof(string), typeof(AndroidVideoView), null, BindingMode.TwoWay);
+
+        public string Source
+        {
+            get => (string)GetValue(SourceProperty);
+            set => SetValue(SourceProperty, value);
+        }
+
+        /// <summary>
+        /// Raises DisposeRequested so whatever handles it can release its resources, then forces a
+        /// garbage collection.
+        /// </summary>
+        public void Dispose()
+        {
+            DisposeRequested?.Invoke(this, EventArgs.Empty);
+            GC.Collect();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace midafen.LocalWebServer
+{
+    public class DataStoreDataModel
+    {
+        public string data { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Prism.Events;
+
+namespace midafen
+{
+    /// <summary>
+    /// Signal only, with no payload; each Publish() reaches every subscriber.
+    /// </summary>
+    public class ReloadDownloadToolkitEvent : PubSubEvent
+    {
+        public ReloadDownloadToolkitEvent() { }
+    }
+}

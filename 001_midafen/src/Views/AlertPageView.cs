@@ -1,0 +1,85 @@
+using Prism.Commands;
+using Xamarin.Forms;
+using Plugin.SimpleAudioPlayer;
+using midafen.Controls;
+using midafen.ViewModels;
+
+namespace midafen.Views
+{
+	/// <summary>
+	/// Shows an alert's HTML across the whole page. Call LoadView after BindingContext is set; the
+	/// constructor builds no content.
+	/// </summary>
+	public class AlertPageView : BasePage
+	{
+		RelativeLayout _pageLayout;
+		HybridWebView _webView;
+
+		bool isFirstLoad;
+
+		public AlertPageViewModel ViewModel => BindingContext as AlertPageViewModel;
+
+		public AlertPageView ()
+		{
+			Title = " ";
+			isFirstLoad = true;
+		}
+
+		protected override void OnAppearing ()
+		{
+			base.OnAppearing ();
+			if (ViewModel != null) {
+				if (isFirstLoad) {
+					isFirstLoad = false;
+				}
+			}
+		}
+
+		public void LoadView() {
+			// The layout is created once and reused by later LoadView calls.
+			if (_pageLayout == null) {
+				_pageLayout = new RelativeLayout {
+					HorizontalOptions = LayoutOptions.FillAndExpand,
+					VerticalOptions = LayoutOptions.FillAndExpand,
+				};
+			}
+			if (ViewModel != null) {
+				// Missing or empty HTML leaves Content unset and logs nothing.
+				if (!string.IsNullOrEmpty(ViewModel.HtmlString)) {
+					string sourceString = ViewModel.HtmlString;
+					sourceString = ViewModel.FileService.ReplaceHashTags(sourceString);
+					LoadWebView (sourceString);
+					Content = _pageLayout;
+					ViewModel.AnalyticsService.LogEvent (Device.RuntimePlatform.ToString() + " : AlertView",
+						"Title",ViewModel.Title
+					);
+				}
+			}
+		}
+
+		void LoadWebView(string html) {
+
+			if (!string.IsNullOrEmpty (html)) {
+
+				_webView = new HybridWebView {
+					ViewModel = ViewModel,
+					Html = html,
+					HorizontalOptions = LayoutOptions.FillAndExpand,
+					VerticalOptions = LayoutOptions.FillAndExpand
+				};
+
+				_pageLayout.BackgroundColor = Color.White;
+				// Pinned at the origin and sized to the parent's bounds, so the web view fills the
+				// page.
+				_pageLayout.Children.Add(_webView, 
+					Constraint.Constant (0),
+					Constraint.Constant (0),
+					Constraint.RelativeToParent ((parent) => parent.Bounds.Width),
+					Constraint.RelativeToParent ((parent) => parent.Bounds.Height));
+
+				ViewModel.FileService.ConsoleWrite("AlertPageView LoadWebView");
+			}
+		}
+
+	}
+}
