@@ -1261,7 +1261,7 @@ namespace midafen
                 // installed go through the lock check.
                 if (!IstalledToolkitIds.Contains(toolkitId.ToString()))
                 {
-                    Toolkit kit = await dataStore.GetToolkit(toolkitId);
+                    Models.Toolkit kit = await dataStore.GetToolkit(toolkitId);
                     bool IsLocked = false;
                     // A toolkit with an empty key is treated as unlocked without querying
                     // IsLockedAsync.

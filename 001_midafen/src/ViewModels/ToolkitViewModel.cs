@@ -111,8 +111,8 @@ namespace midafen.ViewModels
                     IsRefreshing = true;
                     // Content and alerts are fetched first, then the tiles are rebuilt from the
                     // local store, so the rebuilt tiles show what was just downloaded.
-                    await Helpers.Webservice.GetData();
-                    await Helpers.Webservice.GetAlerts(0);
+                    await Webservice.GetData();
+                    await Webservice.GetAlerts(0);
                     await LoadDataAsync();
                     IsRefreshing = false;
 
@@ -297,7 +297,7 @@ namespace midafen.ViewModels
             }
         }
 
-        public void handleRotatedEvent(Helpers.Dimension obj)
+        public void handleRotatedEvent(Dimension obj)
         {
             // Portrait uses two columns less 1 and landscape three columns less 2. For example, a
             // landscape width of 600 gives 198.

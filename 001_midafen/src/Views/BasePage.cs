@@ -19,12 +19,19 @@ namespace midafen.Views
 
         private SearchView _sv;
 
-        public Boolean ShowAlertButton { get; set; }
-        public Boolean ShowSearchButton { get; set; }
-        public Boolean ShowHomeButton { get; set;  }
-        public Boolean ShowHamburgerButton { get; set; }
+        private bool _showalertbutton;
+        private bool _showsearchbutton;
+        private bool _showhomebutton;
+        private bool _showhamburgerbutton;
+        private bool _showclosebutton;
 
-        public Boolean ShowCloseButton { get; set; }
+        // Each flag rebuilds the toolbar, so pages that are not (yet) shown already carry their items.
+        public Boolean ShowAlertButton { get => _showalertbutton; set { _showalertbutton = value; UpdateToolbarItems(); } }
+        public Boolean ShowSearchButton { get => _showsearchbutton; set { _showsearchbutton = value; UpdateToolbarItems(); } }
+        public Boolean ShowHomeButton { get => _showhomebutton; set { _showhomebutton = value; UpdateToolbarItems(); } }
+        public Boolean ShowHamburgerButton { get => _showhamburgerbutton; set { _showhamburgerbutton = value; UpdateToolbarItems(); } }
+
+        public Boolean ShowCloseButton { get => _showclosebutton; set { _showclosebutton = value; UpdateToolbarItems(); } }
 
         public Boolean IsNotificationView { get; set; }
 
@@ -42,6 +49,8 @@ namespace midafen.Views
         protected override void OnAppearing ()
         {
             base.OnAppearing ();
+
+            UpdateToolbarItems();
 
             // Runs on every appearance so toolbar listeners can update for the page now shown.
             App.eventAggregator.GetEvent<UpdateToolbarEvent>().Publish();
@@ -161,6 +170,7 @@ namespace midafen.Views
 				_popupLayout.DismissPopup ();
 
 			}
+            UpdateToolbarItems();
             BaseViewModel.EventAggregator.GetEvent<UpdateToolbarEvent>().Publish();
 		}
 
@@ -173,6 +183,88 @@ namespace midafen.Views
 
         public void ToggleMenuAction() {
             BaseViewModel.EventAggregator.GetEvent<ToggleMenuEvent>().Publish();
+        }
+
+        /// <summary>
+        /// Closes the modal or pop-up this page is shown in.
+        /// </summary>
+        public void CloseAction() {
+            BaseViewModel.EventAggregator.GetEvent<CloseModalEvent>().Publish();
+            BaseViewModel.EventAggregator.GetEvent<ClosePopupEvent>().Publish();
+        }
+
+        /// <summary>
+        /// Rebuilds ToolbarItems from the Show* flags: home, alerts (with the unread count), search,
+        /// menu and close. The actions need a ViewModelBase binding context.
+        /// </summary>
+        public void UpdateToolbarItems()
+        {
+            ToolbarItems.Clear();
+            if (ShowHomeButton)
+            {
+                ToolbarItems.Add(CreateToolbarItem("Home", "toolbar.home", Common.BACK_ICON, GoHomeAction));
+            }
+            if (ShowAlertButton)
+            {
+                var alertitem = CreateToolbarItem("Alerts", "toolbar.alerts", Common.BELL_ICON, ShowAlertListAction);
+                ToolbarItems.Add(alertitem);
+                UpdateAlertCountAsync(alertitem);
+            }
+            if (ShowSearchButton)
+            {
+                ToolbarItems.Add(CreateToolbarItem("Search", "toolbar.search", Common.SEARCH_ICON, ShowSearchAction));
+            }
+            if (ShowHamburgerButton)
+            {
+                ToolbarItems.Add(CreateToolbarItem("Menu", "toolbar.menu", Common.HAMBURGER_ICON, ToggleMenuAction));
+            }
+            if (ShowCloseButton)
+            {
+                ToolbarItems.Add(CreateToolbarItem("Close", "toolbar.close", Common.CLOSE_ICON, CloseAction));
+            }
+        }
+
+        private ToolbarItem CreateToolbarItem(string text, string automationid, string icon, Action action)
+        {
+            return new ToolbarItem
+            {
+                Text = text,
+                AutomationId = automationid,
+                IconImageSource = icon,
+                Order = ToolbarItemOrder.Primary,
+                Command = new Command(() =>
+                {
+                    if (BaseViewModel != null)
+                    {
+                        action();
+                    }
+                })
+            };
+        }
+
+        private async void UpdateAlertCountAsync(ToolbarItem item)
+        {
+            try
+            {
+                var repository = DependencyService.Get<IDataRepositoryService>();
+                if (repository == null || App.Connection == null)
+                {
+                    return;
+                }
+                int count = await repository.getUnreadCount(App.ToolkitId);
+                Device.BeginInvokeOnMainThread(() =>
+                {
+                    item.Text = count > 0 ? $"Alerts ({count})" : "Alerts";
+                    if (BaseViewModel != null)
+                    {
+                        BaseViewModel.AlertCount = count;
+                        BaseViewModel.UnreadAlertCount = count > 0 ? count.ToString() : "";
+                    }
+                });
+            }
+            catch (Exception)
+            {
+            }
         }
     }
 }

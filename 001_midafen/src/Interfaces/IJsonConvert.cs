@@ -1,0 +1,7 @@
+namespace midafen
+{
+    public interface IJsonConvert
+    {
+        string ToJson(object obj);
+    }
+}
