@@ -214,13 +214,12 @@ namespace Midafen.Device
 		{
 			if (IsMainThread) return false;
 			var sw = Stopwatch.StartNew();
-			// Work on the thread pool (downloads, unzip, database) counts as activity too.
-			long pool = ThreadPool.CompletedWorkItemCount;
+			// Work queued on the thread pool (downloads, unzip, database) counts as activity too; completions
+			// alone do not, since a test host's own timers complete pool items all the time.
 			var lastPool = TimeSpan.Zero;
 			while (sw.Elapsed < timeout)
 			{
-				long p = ThreadPool.CompletedWorkItemCount;
-				if (p != pool || ThreadPool.PendingWorkItemCount > 0) { pool = p; lastPool = sw.Elapsed; }
+				if (ThreadPool.PendingWorkItemCount > 0) lastPool = sw.Elapsed;
 				if (!IsBusy && SinceLastActivity >= quiet && sw.Elapsed - lastPool >= quiet) return true;
 				Thread.Sleep(15);
 			}
