@@ -572,21 +572,22 @@ namespace midafen
 
                 ViewModel.EventAggregator.GetEvent<CloseFeedbackFormEvent>().Subscribe(handleCloseFeedbackFormEvent);
 
-                // Relays OpenExternalUrlEvent from DataStoreApiController messages onto the Prism
-                // event aggregator.
-                MessagingCenter.Subscribe<DataStoreApiController, string>(this, "OpenExternalUrlEvent", (sender, arg) =>
-                {
-                    ViewModel.EventAggregator.GetEvent<OpenExternalUrlEvent>().Publish(arg);
-                });
-                
                 isFirstLoad = false;
 
             }
+            // Relays OpenExternalUrlEvent from DataStoreApiController messages onto the Prism
+            // event aggregator, only while this page is shown (OnDisappearing unsubscribes), so
+            // one request opens the URL once.
+            MessagingCenter.Subscribe<DataStoreApiController, string>(this, "OpenExternalUrlEvent", (sender, arg) =>
+            {
+                ViewModel.EventAggregator.GetEvent<OpenExternalUrlEvent>().Publish(arg);
+            });
         }
 
 
         protected override void OnDisappearing()
         {
+            MessagingCenter.Unsubscribe<DataStoreApiController, string>(this, "OpenExternalUrlEvent");
             ViewModel.EventAggregator.GetEvent<PopModalEvent>().Unsubscribe(handlePopModalEvent);
             ViewModel.EventAggregator.GetEvent<CloseFeedbackFormEvent>().Unsubscribe(handleCloseFeedbackFormEvent);
             ViewModel.EventAggregator.GetEvent<UpdateMultiButtonEvent>().Unsubscribe(async () =>
