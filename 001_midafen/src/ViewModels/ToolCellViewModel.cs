@@ -283,10 +283,11 @@ namespace midafen.ViewModels
                 // main thread.
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    if (Installing)
+                    // A progress of exactly 1 ends the install and marks the tile up to date,
+                    // also on a tile made after the install's earlier messages. Progress itself
+                    // is not set to 1.
+                    if (Installing || obj.Progress == 1)
                     {
-                        // A progress of exactly 1 ends the install and marks the tile up to date.
-                        // Progress itself is not set to 1.
                         if (obj.Progress == 1)
                         {
                             Installing = false;

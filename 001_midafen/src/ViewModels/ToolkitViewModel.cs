@@ -168,9 +168,11 @@ namespace midafen.ViewModels
 
                 try
                 {
-                    var installedtools = await DataRepositoryService.getAllToolsAsync();
-
                     var toolkit = await DataRepositoryService.GetToolkit(App.ToolkitId);
+
+                    // Read last, with no await after it: a tool installed after this read sends
+                    // its final progress to the tiles made below.
+                    var installedtools = await DataRepositoryService.getAllToolsAsync();
 
                     if (toolkit != null)
                     {
