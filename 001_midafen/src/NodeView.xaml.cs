@@ -422,7 +422,7 @@ namespace midafen
                         await CheckAndShowProtectedContent(newData.Data.href, newData.Data.title, -1);
                     }
                 }
-                else if (newData.Data.nodeid == -1 && newData.Data.href.StartsWith("#", StringComparison.CurrentCultureIgnoreCase))
+                else if (newData.Data.nodeid == -1 && newData.Data.href.StartsWith("#", StringComparison.CurrentCultureIgnoreCase) && newData.Data.href != "#BACK" && newData.Data.href != "#POPTOROOT")
                 {
                     // scroll to anchor
                     string anchor = newData.Data.href.Split('#')[1];
@@ -434,7 +434,7 @@ namespace midafen
                 {
                     await ViewModel.NavigateUrl("#" + newData.Data.href.Split('#')[1], newData.Data.title, newData.Data.nodeid);
                 }
-                else if (newData.Data.nodeid > 0 || !string.IsNullOrEmpty(newData.Data.href))
+                else if (newData.Data.nodeid > 0 || (!string.IsNullOrEmpty(newData.Data.href) && !newData.Data.href.StartsWith("#", StringComparison.CurrentCultureIgnoreCase)))
                 {
                     // Here navigation happens before the modal closes, which is the reverse order
                     // of the local-file branch above.
@@ -1178,7 +1178,7 @@ namespace midafen
                     await ViewModel.NavigateUrl(newData.Data.href, newData.Data.title, -1);
 
                 }
-                else if (newData.Data.nodeid == -1 && newData.Data.href.StartsWith("#", StringComparison.CurrentCultureIgnoreCase))
+                else if (newData.Data.nodeid == -1 && newData.Data.href.StartsWith("#", StringComparison.CurrentCultureIgnoreCase) && newData.Data.href != "#BACK" && newData.Data.href != "#POPTOROOT")
                 {
                     // scroll to anchor
                     string anchor = newData.Data.href.Split('#')[1];
@@ -1190,7 +1190,7 @@ namespace midafen
                 {
                     await ViewModel.NavigateUrl("#" + newData.Data.href.Split('#')[1], newData.Data.title, newData.Data.nodeid);
                 }
-                else if (newData.Data.nodeid > 0 || !string.IsNullOrEmpty(newData.Data.href))
+                else if (newData.Data.nodeid > 0 || (!string.IsNullOrEmpty(newData.Data.href) && !newData.Data.href.StartsWith("#", StringComparison.CurrentCultureIgnoreCase)))
                 {
                     if (IsNotificationView)
                     {
