@@ -895,7 +895,6 @@ namespace midafen.Views
                 }
                 else
                 {
-                    nv.HtmlString = "";
                     n.BindingContext = nv;
                     await n.loadview();
                     ShowModalPin(n);
