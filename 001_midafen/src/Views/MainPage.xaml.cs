@@ -205,7 +205,7 @@ namespace midafen.Views
             eventAggregator.GetEvent<BackClickedEvent>().Subscribe(handleBackClickedEvent);
             eventAggregator.GetEvent<RotatedEvent>().Subscribe(handleRotatedEvent);
             eventAggregator.GetEvent<PopToRootEvent>().Subscribe(handlePopToRootEvent);
-            eventAggregator.GetEvent<DisplayNodeModalEvent>().Subscribe(async obj => await handleDisplayNodeModalEvent(obj));
+            eventAggregator.GetEvent<DisplayNodeModalEvent>().Subscribe(onDisplayNodeModalEvent);
 
             eventAggregator.GetEvent<DestroyEvent>().Subscribe(handleDestroyEvent);
             eventAggregator.GetEvent<GoHomeEvent>().Subscribe(handleGoHomeEvent);
@@ -237,7 +237,7 @@ namespace midafen.Views
             eventAggregator.GetEvent<BackClickedEvent>().Unsubscribe(handleBackClickedEvent);
             eventAggregator.GetEvent<RotatedEvent>().Unsubscribe(handleRotatedEvent);
             eventAggregator.GetEvent<PopToRootEvent>().Unsubscribe(handlePopToRootEvent);
-            eventAggregator.GetEvent<DisplayNodeModalEvent>().Unsubscribe(async obj => await handleDisplayNodeModalEvent(obj));
+            eventAggregator.GetEvent<DisplayNodeModalEvent>().Unsubscribe(onDisplayNodeModalEvent);
             // On Android this removes the subscription from App.eventAggregator, where it was
             // added. On other platforms it removes it from the page's aggregator instead.
             if (Device.RuntimePlatform == "Android")
@@ -870,6 +870,8 @@ namespace midafen.Views
                 AsyncHelpers.RunSync(() => showtoolkitview(null));
             }
         }
+
+        private async void onDisplayNodeModalEvent(NodePageViewModel nv) => await handleDisplayNodeModalEvent(nv);
 
         /// <summary>
         /// Opens a node note view. A node id pushes a page. Only a url opens the modal host.
