@@ -355,8 +355,15 @@ namespace midafen.Views
                         // waits for AutoInstallCompletedEvent; otherwise it navigates right away.
                         bool istkinstalled = await IsToolkitInstalled(itempbranchtoolkitid);
 
-                        //download the toolkit if it hasn't been downloaded
-                        if (!istkinstalled)
+                        //download the toolkit if it hasn't been downloaded; a locked one asks for its passcode first
+                        var tk = ViewModel.Toolkits.FirstOrDefault(t => t.Id == itempbranchtoolkitid);
+                        if (!istkinstalled && tk != null && tk.IsLocked)
+                        {
+                            // showAccessKeyPopup closes a popup that is up, so it is not called again on a later appearance
+                            if (!PopupContainer.IsVisible)
+                                showAccessKeyPopup(tk);
+                        }
+                        else if (!istkinstalled)
                         {
                             ViewModel.EventAggregator.GetEvent<StartDownloadToolkitEvent>().Publish(itempbranchtoolkitid);
                         }
