@@ -109,7 +109,8 @@ namespace midafen.Views
 
 			} while (_hasexpired);
 
-			if (!_hasexpired)
+			// only a completed sign-in goes on; a cancelled one leaves the renew/skip choice to the user
+			if (!_hasexpired && AuthenticationResultCode.Unknown == _sc)
 				await continueAsync();
 		}
 
