@@ -36,11 +36,6 @@ namespace midafen.Droid.Services
 
         static readonly HttpClient _httpclient = new HttpClient();
 
-        /// <summary>
-        /// The WebView cookie store of this device.
-        /// </summary>
-        public static CookieContainer Cookies { get; private set; } = new CookieContainer();
-
         public void ConsoleWrite(string msg)
         {
             Android.Util.Log.Debug(TAG, msg);
@@ -164,16 +159,27 @@ namespace midafen.Droid.Services
 
         public void ClearAllCookies()
         {
-            Cookies = new CookieContainer();
+            Android.Webkit.CookieManager.Instance.RemoveAllCookie();
         }
 
         public CookieCollection GetCookies(string url)
         {
-            if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
+            // The WebView cookie store answers "name=value; name2=value2".
+            var header = Android.Webkit.CookieManager.Instance.GetCookie(url);
+            if (header == null)
             {
                 return null;
             }
-            return Cookies.GetCookies(uri);
+            var cookies = new CookieCollection();
+            foreach (var pair in header.Split(';'))
+            {
+                var eq = pair.IndexOf('=');
+                if (eq > 0)
+                {
+                    cookies.Add(new Cookie(pair.Substring(0, eq).Trim(), pair.Substring(eq + 1).Trim()));
+                }
+            }
+            return cookies;
         }
 
         /// <summary>

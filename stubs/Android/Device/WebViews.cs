@@ -33,7 +33,8 @@ namespace Midafen.Device
 	static class WebViews
 	{
 		static readonly ConditionalWeakTable<WebView, WebState> s_states = new ConditionalWeakTable<WebView, WebState>();
-		static readonly HttpClient s_http = new HttpClient();
+		// Redirects and cookies are handled below, as the browser does (Android.Webkit.CookieManager holds the cookies).
+		static readonly HttpClient s_http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 		static readonly List<WebScript> s_scripts = new List<WebScript>();
 		internal static readonly List<string> Navigations = new List<string>();
 
@@ -70,7 +71,11 @@ namespace Midafen.Device
 
 		internal static void Record(WebScript s) { lock (s_scripts) s_scripts.Add(s); }
 
-		internal static async Task<string> Fetch(string url)
+		/// <summary>
+		/// GET (or POST of a form) with the browser's cookies; a server redirect is followed after redirecting(url)
+		/// agrees (Android reports each hop to the app; false = cancelled: null is returned). finalUrl = the page shown.
+		/// </summary>
+		internal static async Task<string> Fetch(string url, Func<string, bool> redirecting = null, HttpContent form = null, Action<string> finalUrl = null)
 		{
 			var uri = new Uri(url);
 			if (uri.IsFile)
@@ -80,7 +85,28 @@ namespace Midafen.Device
 				if (Directory.Exists(path) && File.Exists(Path.Combine(path, "index.html"))) return File.ReadAllText(Path.Combine(path, "index.html"));
 				throw new FileNotFoundException("net::ERR_FILE_NOT_FOUND " + url);
 			}
-			return await s_http.GetStringAsync(uri);
+			var cookies = Android.Webkit.CookieManager.Instance;
+			for (int hop = 0; ; hop++)
+			{
+				var req = new HttpRequestMessage(form != null ? HttpMethod.Post : HttpMethod.Get, uri) { Content = form };
+				var cookie = cookies.GetCookie(uri.AbsoluteUri);
+				if (cookie != null) req.Headers.TryAddWithoutValidation("Cookie", cookie);
+				using (var resp = await s_http.SendAsync(req))
+				{
+					if (resp.Headers.TryGetValues("Set-Cookie", out var set)) foreach (var c in set) cookies.SetCookie(uri.AbsoluteUri, c);
+					int code = (int)resp.StatusCode;
+					if (code >= 300 && code < 400 && resp.Headers.Location != null && hop < 20)
+					{
+						uri = new Uri(uri, resp.Headers.Location);
+						form = null;
+						if (redirecting != null && !redirecting(uri.AbsoluteUri)) return null;
+						continue;
+					}
+					resp.EnsureSuccessStatusCode();
+					finalUrl?.Invoke(uri.AbsoluteUri);
+					return await resp.Content.ReadAsStringAsync();
+				}
+			}
 		}
 
 		// ---------- the screen ----------
@@ -255,13 +281,17 @@ function __click(i){
 			}
 		}
 
-		async Task LoadUrl(string url, int gen, bool ask)
+		async Task LoadUrl(string url, int gen, bool ask, HttpContent form = null)
 		{
 			if (string.IsNullOrEmpty(url)) { Loading = false; return; }
 			if (ask && !SendNavigating(url, new UrlWebViewSource { Url = url })) { Loading = false; return; }
 			string html;
 			var result = WebNavigationResult.Success;
-			try { html = await WebViews.Fetch(url); }
+			try
+			{
+				html = await WebViews.Fetch(url, u => gen == _generation && SendNavigating(u, new UrlWebViewSource { Url = u }), form, u => url = u);
+				if (html == null) { Loading = false; return; }
+			}
 			catch (Exception e)
 			{
 				html = "<html><head><title>Webpage not available</title></head><body><h2>Webpage not available</h2><p>" + System.Net.WebUtility.HtmlEncode(url) + "</p><p>" + System.Net.WebUtility.HtmlEncode(e.Message) + "</p></body></html>";
@@ -313,7 +343,8 @@ function __click(i){
 			SendNavigated(url, WebNavigationResult.Success);
 		}
 
-		internal List<IElement> Links() => Doc?.QuerySelectorAll("a[href]").ToList() ?? new List<IElement>();
+		/// <summary>Links and a form's submit buttons (what a finger can follow).</summary>
+		internal List<IElement> Links() => Doc?.QuerySelectorAll("a[href], form button:not([type=button]):not([type=reset]), form input[type=submit]").ToList() ?? new List<IElement>();
 
 		int IndexOf(IElement e)
 		{
@@ -419,6 +450,12 @@ function __click(i){
 			try { outcome = Js.Invoke("__click", IndexOf(e)).ToString(); }
 			catch (Exception ex) { Android.Util.Log.Warn("chromium", "Uncaught " + ex.Message); }
 			if (outcome == "prevented") return;
+			var form = e.Closest("form");
+			if (form != null && (e is IHtmlButtonElement b && b.Type == "submit" || e is IHtmlInputElement i && i.Type == "submit"))
+			{
+				Submit(form);
+				return;
+			}
 			var a = e.Closest("a[href]");
 			if (a == null) return;
 			var href = a.GetAttribute("href");
@@ -431,8 +468,24 @@ function __click(i){
 			NavigateFromPage(Resolve(href));
 		}
 
+		/// <summary>A form is sent with its named fields' values (urlencoded): POST, or GET with them as the query.</summary>
+		void Submit(IElement form)
+		{
+			var fields = form.QuerySelectorAll("input[name], textarea[name], select[name]")
+				.Where(f => !(f is IHtmlInputElement i && (i.Type == "submit" || (i.Type == "checkbox" || i.Type == "radio") && !i.IsChecked)))
+				.Select(f => new KeyValuePair<string, string>(f.GetAttribute("name"), (f as IHtmlInputElement)?.Value ?? (f as IHtmlTextAreaElement)?.Value ?? (f as IHtmlSelectElement)?.Value ?? ""))
+				.ToList();
+			var action = Resolve(form.GetAttribute("action"));
+			if (!string.Equals(form.GetAttribute("method"), "post", StringComparison.OrdinalIgnoreCase))
+			{
+				NavigateFromPage(action.Split('?')[0] + "?" + new FormUrlEncodedContent(fields).ReadAsStringAsync().Result);
+				return;
+			}
+			NavigateFromPage(action, new FormUrlEncodedContent(fields));
+		}
+
 		/// <summary>The page asks to go to a URL (link or location): Navigating first; a cancelled one goes nowhere.</summary>
-		internal void NavigateFromPage(string url)
+		internal void NavigateFromPage(string url, HttpContent form = null)
 		{
 			if (!SendNavigating(url, new UrlWebViewSource { Url = url })) return;
 			if (Uri.TryCreate(url, UriKind.Absolute, out var u) && !(u.IsFile || u.Scheme == "http" || u.Scheme == "https"))
@@ -445,7 +498,7 @@ function __click(i){
 			int gen = ++_generation;
 			MainLoop.Current.Post(async () =>
 			{
-				try { await LoadUrl(url, gen, false); } catch (Exception e) { MainLoop.Current.Report(e); }
+				try { await LoadUrl(url, gen, false, form); } catch (Exception e) { MainLoop.Current.Report(e); }
 			});
 		}
 	}
