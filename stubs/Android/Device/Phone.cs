@@ -10,7 +10,7 @@
 //   Tap(nameOrText)                        button, tap gesture, list item, toolbar item, tab, switch, link, dialog button
 //   TapItem(text)  ContextAction(item, action)  Type(nameOrPlaceholder, text)  Pull(name?)  Back()  Swipe(left|right)
 //   Alert() / Dialogs                      the newest pending dialog (text) / all of them;  Answer(bool) / Answer(buttonText)
-//   TapLink(textOrHref)                    a link in a visible web view, clicked as a finger would (the page's handlers first)
+//   TapLink(textOrHref)                    a link (or a form's submit button) in a visible web view, clicked as a finger would (the page's handlers first)
 //   Sleep() / Resume()                     home button / back to the app (OnPause+OnStop / OnRestart+OnStart+OnResume)
 //   DeliverFirebase(data) RefreshToken(t) DeliverGcm(data)  push as FCM / GCM would deliver it (on a worker thread)
 //   TapNotification(index?)                the user taps a posted notification (its PendingIntent is sent)

@@ -2,6 +2,8 @@
 // WebViewRenderer + android.webkit.WebView do), without drawing. A page's HTML is parsed with
 // AngleSharp; scripts the app injects (Eval / EvaluateJavaScriptAsync) run in Jint against a small
 // DOM (document, elements, location, console, setTimeout). The page's own <script> tags are not run.
+// Server redirects are followed hop by hop (each reported through Navigating), cookies are kept in
+// Android.Webkit.CookieManager, and a form's submit button sends the form.
 using System;
 using System.Collections.Generic;
 using System.IO;
