@@ -144,6 +144,10 @@ namespace midafen.Droid
 
                     builder.SetContentIntent(pending);
                     var notification = builder.Build();
+                    if (isApplicationInTheBackground() == false)
+                    {
+                        manager.Notify(100, notification);
+                    }
                 }
                 // An empty id skips the alert; a non-numeric one throws in Convert.ToInt32.
                 if (!String.IsNullOrEmpty(id))
@@ -183,7 +187,7 @@ namespace midafen.Droid
             eventAggregator = App.eventAggregator;
             Settings.SetString("DROID_REGISTRATION_ID", registrationId);
 
-            Hub = new NotificationHub("antimicrobial", "Endpoint=sb://notificationhub.example/;SharedAccessKeyName=DefaultFullSharedAccessSignature;SharedAccessKey=<shared-access-key>", this);
+            Hub = new NotificationHub(ConstantsService.GetConstant("NOTIFICATIONHUB_PATH"), ConstantsService.GetConstant("NOTIFICATIONHUB_CONNECTIONSTRING"), this);
             List<string> installedTags = await DependencyService.Get<IDataRepositoryService>().GetInstalledToolkitIds();
             List<string> deviceInstallationTags = new List<string>();
             // The placeholder empty tag is used only when no toolkits are installed; otherwise the
