@@ -44,6 +44,7 @@ namespace midafen.Views
         protected override void OnDisappearing ()
         {
             base.OnDisappearing ();
+            App.eventAggregator.GetEvent<AlertsChangedEvent>().Unsubscribe(handleAlertsChangedEvent);
         }
 
         protected override void OnAppearing ()
@@ -51,6 +52,8 @@ namespace midafen.Views
             base.OnAppearing ();
 
             UpdateToolbarItems();
+            // Alerts fetched, read or deleted while the page is shown change the bell's count.
+            App.eventAggregator.GetEvent<AlertsChangedEvent>().Subscribe(handleAlertsChangedEvent);
 
             // Runs on every appearance so toolbar listeners can update for the page now shown.
             App.eventAggregator.GetEvent<UpdateToolbarEvent>().Publish();
@@ -240,6 +243,17 @@ namespace midafen.Views
                     }
                 })
             };
+        }
+
+        private void handleAlertsChangedEvent()
+        {
+            foreach (var item in ToolbarItems)
+            {
+                if (item.AutomationId == "toolbar.alerts")
+                {
+                    UpdateAlertCountAsync(item);
+                }
+            }
         }
 
         private async void UpdateAlertCountAsync(ToolbarItem item)
