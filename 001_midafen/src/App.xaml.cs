@@ -664,7 +664,7 @@ namespace midafen
                 var mp = new MainPage();
                 MainPageIsVisible = true;
                 mp.handleDisplayDisclaimer(d);
-                await Navigation.PushAsync(mp, false);
+                await Navigation.PushModalAsync(mp, false);
             }
         }
 

@@ -105,6 +105,10 @@ namespace midafen.Views
         {
             base.OnAppearing();
             App.mainPage = this;
+            // The pop-up hosts are the shown main page's: a main page made later (the disclaimer's)
+            // has taken them over.
+            App.ModalContainer = ModalContainer;
+            App.PopupContainer = PopupContainer;
             App.MainPageIsVisible = true;
             App.DownloadPageIsVisible = false;
             // PageContainer.Content is set to null by ShowToolkitDownloadListView,
@@ -1272,8 +1276,8 @@ namespace midafen.Views
         }
 
         /// <summary>
-        /// Shows Settings.Disclaimer as html. Accept records the acceptance and pops the app
-        /// navigation.
+        /// Shows Settings.Disclaimer as html. Accept records the acceptance and pops this page, which
+        /// App.ShowDisclaimer pushed as a modal page.
         /// </summary>
         public void handleDisplayDisclaimer(Disclaimer d)
         {
@@ -1324,7 +1328,7 @@ namespace midafen.Views
                 _disclaimeraccept.Clicked += async (sender, e) =>
                 {
                     Settings.DisclaimerAccepted = true;
-                    await App.Navigation.PopAsync();
+                    await App.Navigation.PopModalAsync();
                 };
 
                 StackLayout disclaimerfooter = new StackLayout()
