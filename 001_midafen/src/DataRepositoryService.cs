@@ -128,6 +128,8 @@ namespace midafen
 			{
 				_nodeid = -1;
 			}
+			// A page opened from the menu can belong to another toolkit than the open one.
+			Node _node = await getNodeAsync("", _nodeid);
 			Note _n = new Note
 			{
 				nodeid = _nodeid,
@@ -135,7 +137,7 @@ namespace midafen
 				title = _title,
 				key = _key,
 				value = _value,
-				toolkitid = App.ToolkitId,
+				toolkitid = _node != null ? _node.toolkitid : App.ToolkitId,
 				date = _date
 			};
 			await App.Connection.InsertAsync(_n);
@@ -600,13 +602,14 @@ namespace midafen
 			// Dates are stored as yyyyMMddHHmmss so that text order equals time order and they
 			// parse as long.
 			var _date = DateTime.Now.ToString("yyyyMMddHHmmss");
+			Node _node = await getNodeAsync("", nodeid);
 			Pin _pin = new Pin
 			{
 				nodeid = nodeid,
 				url = url,
 				title = title,
 				date = _date,
-				toolkitid = App.ToolkitId
+				toolkitid = _node != null ? _node.toolkitid : App.ToolkitId
 			};
 			await App.Connection.InsertAsync(_pin);
 		}
