@@ -269,7 +269,9 @@ namespace midafen.ViewModels
                     {
 
                         UpdateCompleteUpdateCell(obj.Id);
-
+                        // The list is reloaded so the cell leaves the installing state and counts
+                        // its tools again.
+                        await LoadDataAsync();
                     }
                 }
                 else if (obj.Progress == -1)

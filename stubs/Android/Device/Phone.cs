@@ -300,11 +300,7 @@ namespace Midafen.Device
 			var node = Find(nodes, itemText, n => n.Kind == "item" || n.Kind == "cell") ?? throw NotFound("list item '" + itemText + "'", nodes);
 			var cell = node.Cell;
 			if (cell == null || !cell.HasContextActions) throw new InvalidOperationException("The item has no context actions: " + node);
-			if (node.List != null)
-			{
-				if (node.List.IsGroupingEnabled) node.List.NotifyRowTapped(node.Group, node.Index, cell, true);
-				else node.List.NotifyRowTapped(node.Index, cell, true);
-			}
+			// Android's long-press (CellAdapter.HandleContextMode) opens the action bar without selecting the row.
 			var item = cell.ContextActions.FirstOrDefault(m => EqI(m.Text, actionText))
 				?? throw new InvalidOperationException($"No context action '{actionText}' (has: {string.Join(", ", cell.ContextActions.Select(m => m.Text))})");
 			if (!item.IsEnabled) throw new InvalidOperationException("The context action is disabled: " + actionText);
