@@ -14,8 +14,7 @@ namespace midafen.Tests
     /// </summary>
     public class ContentJobsTests : IDisposable
     {
-        // In the test host the thread pool is never quiet, so Settle would wait its whole timeout after
-        // every touch; these tests wait for what they expect instead.
+        // Settle waits a short while at most after a touch; these tests wait for the screens they expect.
         readonly TimeSpan _settle = Phone.SettleTimeout;
 
         public ContentJobsTests()

@@ -12,8 +12,7 @@ namespace midafen.Tests
     /// </summary>
     public class SearchPinNoteTests : IDisposable
     {
-        // In the test host the thread pool never goes quiet, so every touch would wait the whole
-        // settle timeout; these jobs only do local work after start-up.
+        // Settle waits a short while at most after a touch; these tests wait for the screens they expect.
         readonly TimeSpan _settle = Phone.SettleTimeout;
         public SearchPinNoteTests() { Phone.SettleTimeout = TimeSpan.FromSeconds(4); }
         public void Dispose() { Phone.SettleTimeout = _settle; }

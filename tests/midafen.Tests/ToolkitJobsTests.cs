@@ -16,8 +16,7 @@ namespace midafen.Tests
     /// </summary>
     public class ToolkitJobsTests : IDisposable
     {
-        // The test host polls its parent process on the thread pool every 100 ms, so Settle never sees
-        // the pool quiet here and waits for its timeout: keep that short and wait for screens instead.
+        // Settle waits a short while at most after a touch; these tests wait for the screens they expect.
         readonly TimeSpan _settleTimeout = Phone.SettleTimeout;
 
         public ToolkitJobsTests()
