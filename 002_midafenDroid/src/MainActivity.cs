@@ -14,7 +14,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using WindowsAzure.Messaging;
 using Xamarin.Forms;
 
 namespace midafen.Droid
@@ -155,33 +154,12 @@ namespace midafen.Droid
         }
 
         /// <summary>
-        /// Registers again with the notification hub under the installed toolkits' ids, reusing the
-        /// registration id that PushHandlerService stored; without one GCM registers first, and
-        /// PushHandlerService.OnRegistered does the hub registration.
+        /// Registers again with GCM; PushHandlerService.OnRegistered then registers with the
+        /// notification hub under the installed toolkits' ids.
         /// </summary>
-        async void handleRegisterNotification(List<string> tags)
+        void handleRegisterNotification(List<string> tags)
         {
-            try
-            {
-                var registrationId = Settings.GetString("DROID_REGISTRATION_ID");
-                if (string.IsNullOrEmpty(registrationId))
-                {
-                    GcmClient.Register(this, ToDoBroadcastReceiver.senderIDs);
-                    return;
-                }
-                List<string> installedTags = await DependencyService.Get<IDataRepositoryService>().GetInstalledToolkitIds();
-                List<string> deviceInstallationTags = new List<string> { "" };
-                if (installedTags.Count > 0)
-                {
-                    deviceInstallationTags = installedTags;
-                }
-                var hub = new NotificationHub(ConstantsService.GetConstant("NOTIFICATIONHUB_PATH"), ConstantsService.GetConstant("NOTIFICATIONHUB_CONNECTIONSTRING"), this);
-                hub.Register(registrationId, deviceInstallationTags.ToArray());
-            }
-            catch (Exception ex)
-            {
-                DependencyService.Get<IFileService>().ConsoleWrite($"MainActivity : notification registration failed: {ex.Message}");
-            }
+            GcmClient.Register(this, ToDoBroadcastReceiver.senderIDs);
         }
 
         async void handleOpenExternalUrl(string url)

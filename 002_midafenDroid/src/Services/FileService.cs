@@ -301,7 +301,7 @@ namespace midafen.Droid.Services
             var url = $"https://{account}.blob.core.windows.net/{container}/{string.Join("/", name.Split('/').Select(Uri.EscapeDataString))}";
 
             var request = new HttpRequestMessage(HttpMethod.Get, url);
-            var date = DateTime.UtcNow.ToString("ddd, dd MMM yyyy HH:mm:ss \\G\\M\\T", CultureInfo.InvariantCulture);
+            var date = DependencyService.Get<IDownloadService>().GetAmzDate();
             var version = "2015-02-21";
             request.Headers.TryAddWithoutValidation("x-ms-date", date);
             request.Headers.TryAddWithoutValidation("x-ms-version", version);
