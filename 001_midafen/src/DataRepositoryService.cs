@@ -857,7 +857,7 @@ namespace midafen
 					var search = new SearchResultItem();
 					int rank = 0;
 					//add 8 points for keyword match
-					if (!string.IsNullOrEmpty(p.keywords) && p.keywords.Contains(searchterm.ToLower()))
+					if (!string.IsNullOrEmpty(p.keywords) && p.keywords.ToLower().Contains(searchterm.ToLower()))
 					{
 						rank = rank + 8;
 					}
