@@ -5,6 +5,7 @@ using Prism.Events;
 using Prism.Ioc;
 using Prism.Unity;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -28,7 +29,7 @@ using Plugin.DeviceInfo;
 
 namespace midafen
 {
-    public partial class App : PrismApplication
+    public partial class App : PrismApplication, BranchXamarinSDK.IBranchSessionInterface
     {
         public static int ToolkitId { get; set; }
         public static int AlertToolkitId { get; set; }
@@ -470,6 +471,29 @@ namespace midafen
                 }
                 IsBranchLoading = false;
             }
+        }
+
+        /// <summary>
+        /// The Branch session: a link's toolkit id is handed to StartAutoDownload (BranchToolkitId) and LoadBranchView.
+        /// </summary>
+        public void InitSessionComplete(Dictionary<string, object> data)
+        {
+            int toolkitId = 0;
+            if (data.TryGetValue(Common.BRANCH_TOOLKITID, out object value))
+            {
+                int.TryParse(value?.ToString(), out toolkitId);
+            }
+            BranchToolkitId = toolkitId;
+            IsInitialisedForBranch = true;
+            if (toolkitId > 0)
+            {
+                LoadBranchView(toolkitId);
+            }
+        }
+
+        public void SessionRequestError(BranchXamarinSDK.BranchError error)
+        {
+            IsInitialisedForBranch = true;
         }
 
         private static void handleProgress(ProgressMessage obj)

@@ -1,4 +1,6 @@
+using System;
 using System.Threading.Tasks;
+using Microsoft.IdentityModel.Clients.ActiveDirectory;
 
 namespace midafen
 {
@@ -14,21 +16,23 @@ namespace midafen
     }
 
     /// <summary>
-    /// Stand-in for the ADAL sign-in, which cannot be reached here. Unless a test or stand-in sets
-    /// NextResult, the sign-in is not completed (Cancelled).
+    /// ADAL sign-in with the feed's authority, client id, resource and return URI.
     /// </summary>
     public class AuthService
     {
-        /// <summary>
-        /// The answer of the next Authenticate call; consumed by it.
-        /// </summary>
-        public static AuthenticationResultCode? NextResult { get; set; }
-
-        public Task<AuthenticationResultCode> Authenticate()
+        public async Task<AuthenticationResultCode> Authenticate()
         {
-            var result = NextResult ?? AuthenticationResultCode.Cancelled;
-            NextResult = null;
-            return Task.FromResult(result);
+            try
+            {
+                var context = new AuthenticationContext(ConstantsService.GetConstant(Common.KEY_ADAL_AUTHORITY));
+                var result = await context.AcquireTokenAsync(ConstantsService.GetConstant(Common.KEY_ADAL_RESOURCE_URI), ConstantsService.GetConstant(Common.KEY_ADAL_CLIENT_ID),
+                    new Uri(ConstantsService.GetConstant(Common.KEY_ADAL_RETURN_URI)), new PlatformParameters(PromptBehavior.Auto));
+                return string.IsNullOrEmpty(result?.AccessToken) ? AuthenticationResultCode.Denied : AuthenticationResultCode.Unknown;
+            }
+            catch (AdalException ex)
+            {
+                return ex.ErrorCode == AdalError.AuthenticationCanceled ? AuthenticationResultCode.Cancelled : AuthenticationResultCode.Denied;
+            }
         }
     }
 }

@@ -53,6 +53,8 @@ namespace midafen.Droid
             storeNotification(Intent);
 
             var app = new App(new AndroidInitializer());
+            // Branch starts the session that hands the link the app was opened with to the app.
+            BranchXamarinSDK.BranchAndroid.Init(this, ConstantsService.GetBranchKey(), app);
             subscribeEvents();
             LoadApplication(app);
 

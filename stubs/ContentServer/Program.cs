@@ -153,6 +153,10 @@ namespace ContentServer
                 {
                     await BlobAsync(ctx, host.Substring(0, host.Length - BlobSuffix.Length), path);
                 }
+                else if (host == "portal.example" && path.TrimEnd('/').Equals("/AuthServices/Acs", StringComparison.OrdinalIgnoreCase))
+                {
+                    await AcsAsync(ctx);
+                }
                 else
                 {
                     if (HttpMethods.IsPost(ctx.Request.Method) || HttpMethods.IsPut(ctx.Request.Method))
@@ -215,31 +219,57 @@ namespace ContentServer
         /// </summary>
         async Task SignInAsync(HttpContext ctx)
         {
-            var username = (string)ctx.Request.Query["username"] ?? "";
-            var password = (string)ctx.Request.Query["password"] ?? "";
-            bool ok = false;
-            var usersFile = ResolveFile("users.json");
-            if (usersFile != null && username.Length > 0 && password.Length > 0)
-            {
-                var users = JsonNode.Parse(await File.ReadAllTextAsync(usersFile)) as JsonArray;
-                foreach (var u in users ?? new JsonArray())
-                {
-                    if (u is JsonObject user
-                        && string.Equals((string)user["username"], username, StringComparison.OrdinalIgnoreCase)
-                        && (string)user["password"] == password
-                        && (user["active"] == null || (bool)user["active"]))
-                    {
-                        ok = true;
-                        username = (string)user["username"];
-                        break;
-                    }
-                }
-            }
-            var answer = ok
+            var username = await FindUserAsync(ctx.Request.Query["username"], ctx.Request.Query["password"]);
+            var answer = username != null
                 ? new JsonObject { ["authenticated"] = true, ["username"] = username }
                 : new JsonObject { ["authenticated"] = false };
             ctx.Response.ContentType = "application/json; charset=utf-8";
             await ctx.Response.WriteAsync(answer.ToJsonString());
+        }
+
+        /// <summary>
+        /// Web sign-in (AUTH_MODE basic/saml2), the form of weblogin.example posted to portal.example/AuthServices/Acs:
+        /// a user of users.json (the rule of /auth/) gets the session cookie and is sent on to the feed's
+        /// BASIC_AUTH_RETURN_URL; anyone else is sent back to the sign-in form, with no cookie.
+        /// </summary>
+        async Task AcsAsync(HttpContext ctx)
+        {
+            var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
+            if (form != null && await FindUserAsync(form["username"], form["password"]) != null)
+            {
+                var feed = JsonNode.Parse(await File.ReadAllTextAsync(ResolveFile("feed.json")));
+                ctx.Response.Cookies.Append(".AspNet.ApplicationCookie", Guid.NewGuid().ToString("N"), new CookieOptions { Path = "/", Secure = true, HttpOnly = true });
+                ctx.Response.Redirect((string)feed["BASIC_AUTH_RETURN_URL"]);
+            }
+            else
+            {
+                ctx.Response.Redirect("https://weblogin.example/login/");
+            }
+        }
+
+        /// <summary>
+        /// The user of users.json ([{"username","password","active"}]) with this name (case ignored) and password
+        /// (exact) who is active (the default); null if there is none.
+        /// </summary>
+        async Task<string> FindUserAsync(string username, string password)
+        {
+            var usersFile = ResolveFile("users.json");
+            if (usersFile == null || string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
+            {
+                return null;
+            }
+            var users = JsonNode.Parse(await File.ReadAllTextAsync(usersFile)) as JsonArray;
+            foreach (var u in users ?? new JsonArray())
+            {
+                if (u is JsonObject user
+                    && string.Equals((string)user["username"], username, StringComparison.OrdinalIgnoreCase)
+                    && (string)user["password"] == password
+                    && (user["active"] == null || (bool)user["active"]))
+                {
+                    return (string)user["username"];
+                }
+            }
+            return null;
         }
 
         // ---- recorded POSTs ------------------------------------------------------------------------------

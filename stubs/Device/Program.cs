@@ -1,12 +1,11 @@
-// Device stand-in: the start command. Stores KEY=VALUE arguments in the app's settings store, starts
-// midafen.Droid.MainActivity on the headless phone (Midafen.Device.Phone), prints the screen after each
-// change and reads touch commands from standard input, one per line (see Help below). Not rebuilt
-// from anything; nothing of it ships with the app.
+// Device stand-in: the start command. Starts midafen.Droid.MainActivity on the headless phone
+// (Midafen.Device.Phone), opened from a deep link when "--link k=v;k=v" gives its parameters, prints the
+// screen after each change and reads touch commands from standard input, one per line (see Help below).
+// Not rebuilt from anything; nothing of it ships with the app.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Plugin.Settings;
 
 namespace Midafen.Device
 {
@@ -35,11 +34,10 @@ namespace Midafen.Device
 		public static int Main(string[] args)
 		{
 			Console.OutputEncoding = Encoding.UTF8;
-			foreach (var a in args)
+			for (int i = 0; i < args.Length; i++)
 			{
-				int eq = a.IndexOf('=');
-				if (eq <= 0) { Console.Error.WriteLine("ignored argument (expected KEY=VALUE): " + a); continue; }
-				CrossSettings.Current.AddOrUpdateValue(a.Substring(0, eq), a.Substring(eq + 1));
+				if (args[i] == "--link" && i + 1 < args.Length) BranchXamarinSDK.Branch.OpenedWithLink = Pairs(args[++i]).ToDictionary(p => p.Key, p => (object)p.Value);
+				else Console.Error.WriteLine("ignored argument (expected --link k=v;k=v): " + args[i]);
 			}
 			try
 			{

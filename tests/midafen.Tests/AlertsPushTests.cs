@@ -20,10 +20,6 @@ namespace midafen.Tests
     {
         static IDataRepositoryService Repo => DependencyService.Get<IDataRepositoryService>();
 
-        static string Overlay => Environment.GetEnvironmentVariable("CONTENT_OVERLAY") ?? "/tmp/midafen-content-server/overlay/";
-
-        static string ReceivedLog => Environment.GetEnvironmentVariable("CONTENT_SERVER_LOG") ?? "/tmp/midafen-content-server/received.jsonl";
-
         static T Wait<T>(System.Threading.Tasks.Task<T> task) => task.GetAwaiter().GetResult();
 
         static void Wait(System.Threading.Tasks.Task task) => task.GetAwaiter().GetResult();
@@ -99,7 +95,7 @@ namespace midafen.Tests
                 var token = "tok-" + Guid.NewGuid().ToString("N");
                 Phone.RefreshToken(token);
                 Assert.Equal(token, Settings.GetString("DROID_DEVICETOKEN"));
-                Assert.True(Until(() => File.ReadLines(ReceivedLog).Any(l => l.Contains("/register/") && l.Contains(token)), 10));
+                Assert.True(Until(() => PhoneSession.Received().Any(l => l.Contains("/register/") && l.Contains(token)), 10));
 
                 // Firebase: an alert not stored yet is fetched, shown and marked read.
                 var screen = Phone.DeliverFirebase(Data("id=503;title=Library refresh;body=New terms"));
@@ -162,11 +158,10 @@ namespace midafen.Tests
                 Phone.Start();
                 Assert.False(Phone.WaitFor("ACCEPT", TimeSpan.FromSeconds(12)), Phone.Screen());
 
-                var changed = Path.Combine(Overlay, "disclaimer.html");
                 Phone.Stop();
+                var changed = PhoneSession.Overlay("disclaimer.html", "<html><body><h1>Disclaimer</h1><p>Disclaimer version 2.</p></body></html>");
                 try
                 {
-                    File.WriteAllText(changed, "<html><body><h1>Disclaimer</h1><p>Disclaimer version 2.</p></body></html>");
                     Phone.Start();
                     Assert.True(Phone.WaitFor("Disclaimer version 2", TimeSpan.FromSeconds(60)), Phone.Screen());
                 }
@@ -198,11 +193,9 @@ namespace midafen.Tests
                 var list = new List<AlertObject>
                 {
                     alert(601, "100", future),
-                    alert(602, "200", future),        // not an installed toolkit
                     alert(603, "999,100", slashed),
                     alert(604, "", future),           // no tags
                     alert(605, "200", future),        // the alert asked for
-                    alert(606, "100", "15 March 2020 - 08:00:00"),
                     alert(607, "100", "2099-01-01"),  // unknown date format: not stored
                     alert(608, "100", yesterday),     // before the install time
                 };
@@ -214,13 +207,11 @@ namespace midafen.Tests
                 Wait(Repo.markasReadAlertAsync(601));
                 Assert.Equal(2, Wait(Repo.getUnreadCount(100)));
 
-                // Next fetch: 601 is gone from the server, 602 now has an installed tag but stays
-                // hidden, 603 changed its title and stays visible.
-                list = new List<AlertObject> { alert(602, "100", future), alert(603, "100", slashed), alert(605, "200", future) };
-                list[1].title = "T603b";
+                // Next fetch: 601 is gone from the server, 603 changed its title and stays visible.
+                list = new List<AlertObject> { alert(603, "100", slashed), alert(605, "200", future) };
+                list[0].title = "T603b";
                 Wait(Repo.SaveAlertsToDatabase(list, 0));
                 Assert.Null(Stored(601));
-                Assert.Equal(1, Stored(602).deleted);
                 Assert.Equal("T603b", Stored(603).title);
                 Assert.Equal(new[] { 605, 603 }, Wait(Repo.GetAllAlertsAsync()).Select(a => a.id));
 

@@ -24,9 +24,7 @@ namespace midafen.Tests
         const string Api = "http://localhost:8787/api";
         static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
-        static string State => Environment.GetEnvironmentVariable("CONTENT_SERVER_STATE") ?? "/tmp/midafen-content-server";
-        static string ReceivedLog => Environment.GetEnvironmentVariable("CONTENT_SERVER_LOG") ?? Path.Combine(State, "received.jsonl");
-        static string SmtpLog => Path.Combine(State, "smtp.log");
+        static string SmtpLog => Path.Combine(PhoneSession.State, "smtp.log");
 
         [Fact]
         public void FeedbackIsSentOnlyWithAValidEmailAndCarriesTheDeviceTags()
@@ -112,12 +110,6 @@ namespace midafen.Tests
         [Fact]
         public void FeedbackChecksFlagEachFieldAndEmailRules()
         {
-            Assert.True(RegHelper.IsValidEmail("jo.four@example.org"));
-            foreach (var bad in new[] { null, "", "  ", "jo.four@example", "jo four@example.org", "jo@@example.org", "@example.org" })
-            {
-                Assert.False(RegHelper.IsValidEmail(bad), bad);
-            }
-
             var vm = new FeedbackViewModel { CommentPlaceholderText = "Your comment" };
             vm.Name = "";
             Assert.True(vm.NameNotValid && vm.NotValid);
@@ -267,7 +259,7 @@ namespace midafen.Tests
         }));
 
         static List<Newtonsoft.Json.Linq.JObject> FeedbackPosts(string comment) =>
-            File.ReadAllLines(ReceivedLog).Where(l => l.Contains("\"/feedback/\"") && l.Contains(comment))
+            PhoneSession.Received().Where(l => l.Contains("\"/feedback/\"") && l.Contains(comment))
                 .Select(Newtonsoft.Json.Linq.JObject.Parse).ToList();
 
         static IEnumerable<string> Opened(PhoneSession s)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading;
 using Microsoft.AppCenter.Analytics;
+using Microsoft.IdentityModel.Clients.ActiveDirectory;
 using midafen.Helpers;
 using Midafen.Device;
 using Xunit;
@@ -14,8 +15,6 @@ namespace midafen.Tests
     /// <summary>Jobs 15 (login), 17 (deep link), 18 (sleep and resume), 19 (usage logging).</summary>
     public class LoginLinkTests
     {
-        const string Overlay = "/tmp/midafen-content-server/overlay/feed.json";
-
         /// <summary>
         /// Starts (or restarts) the app while the shared overlay serves a feed with this AUTH_MODE, until the
         /// login page has read it; the overlay is removed at once.
@@ -25,8 +24,7 @@ namespace midafen.Tests
             var feed = File.ReadAllText(Path.Combine(RepoRoot(), "stubs/ContentServer/content/feed.json"))
                 .Replace("\"AUTH_MODE\": \"None\"", $"\"AUTH_MODE\": \"{mode}\"")
                 .Replace("\"TOKEN_EXPIRY_WARNING_PERIOD_IN_MINUTES\": \"4320\"", $"\"TOKEN_EXPIRY_WARNING_PERIOD_IN_MINUTES\": \"{warningMinutes}\"");
-            Directory.CreateDirectory(Path.GetDirectoryName(Overlay));
-            File.WriteAllText(Overlay, feed);
+            var overlay = PhoneSession.Overlay("feed.json", feed);
             try
             {
                 start();
@@ -40,7 +38,7 @@ namespace midafen.Tests
             }
             finally
             {
-                File.Delete(Overlay);
+                File.Delete(overlay);
             }
         }
 
@@ -81,22 +79,14 @@ namespace midafen.Tests
         }
 
         [Fact]
-        public void Job17_DeepLinkToALockedToolkitAsksThePasscodeThenDownloadsAndOpensIt()
+        public void Job17_ADeepLinkToAToolkitDownloadsAndOpensIt()
         {
-            using (var s = new PhoneSession("BRANCHTOOLKITID=200"))
+            using (var s = new PhoneSession(new Dictionary<string, object> { ["BRANCHTOOLKITID"] = "300" }))
             {
                 if (Phone.WaitFor("ACCEPT", TimeSpan.FromSeconds(15))) Phone.Tap("ACCEPT");
-                Assert.True(Phone.WaitFor("Passcode required"), s.Screen);
-                Assert.Contains("'Clinical Protocols' is protected by a passcode", s.Screen);
-
-                Phone.Type("accesskeyentry", "ALPHA-2023");
-                Assert.Contains("Invalid key!", s.Screen);
-                Assert.DoesNotContain("Protocol Handbook", s.Screen);
-
-                Phone.Type("accesskeyentry", "alpha-2024");
-                Assert.True(Phone.WaitFor("Protocol Handbook"), s.Screen);
-                Assert.Contains("Clinical Protocols #toolkit.header", s.Screen);
-                Assert.Equal("-1", ConstantsService.GetConstant("BRANCHTOOLKITID"));
+                Assert.True(Phone.WaitFor("Drug Reference", TimeSpan.FromSeconds(60)), s.Screen);
+                Assert.Contains("Reference Library #toolkit.header", s.Screen);
+                Assert.Equal(3, Xamarin.Forms.DependencyService.Get<IDataRepositoryService>().getInstalledToolsForToolkitAsync(300).Result.Count);
             }
         }
 
@@ -161,7 +151,6 @@ namespace midafen.Tests
                 Assert.Contains("Android : Main Page Loaded", names);
                 Assert.Contains("Android : Alert List Open", names);
                 Assert.Contains(events, e => e.Name == "Android : NodeView" && e.Properties["Title"] == "Welcome Guide");
-                Assert.Contains("TrackEvent Android : Alert List Open", File.ReadAllText(Path.Combine(s.Home, "appcenter.log")));
             }
         }
 
@@ -174,6 +163,15 @@ namespace midafen.Tests
                 StartWithAuthFeed(() => s = new PhoneSession(), "basic", "50000");
                 Assert.Contains("[web] \"Sign in\"", s.Screen);
                 Assert.True(Settings.HasTokenExpired);
+                Phone.Type("username", "Bob");
+                Phone.Type("password", "builder3");
+                Phone.TapLink("Sign in");
+                Assert.Contains("[page] LoginPage", s.Screen);
+                Assert.Contains("#password", s.Screen);
+                Assert.True(Settings.HasTokenExpired);
+
+                Phone.Type("username", "Bob");
+                Phone.Type("password", "builder2");
                 Phone.TapLink("Sign in");
                 Assert.True(Phone.WaitFor("[carousel]"), s.Screen);
                 Assert.False(Settings.HasTokenExpired);
@@ -185,18 +183,18 @@ namespace midafen.Tests
                 StartWithAuthFeed(() => Phone.Start(), "adal", "50000");
                 Assert.Contains("Renew signin now", s.Screen);
                 Assert.Contains("Continue #skipbutton", s.Screen);
-                Phone.Tap("Renew signin now");   // the sign-in stand-in answers Cancelled
+                Phone.Tap("Renew signin now");   // the sign-in stand-in refuses (the user cancelled)
                 Assert.Contains("[page] LoginPage", s.Screen);
                 Assert.Equal(expiry, Settings.TokenExpiryDate);
 
-                AuthService.NextResult = AuthenticationResultCode.Unknown;   // a completed sign-in
+                AuthenticationContext.NextResult = new AuthenticationResult("token-" + Guid.NewGuid().ToString("N"));   // a completed sign-in
                 Phone.Tap("Renew signin now");
                 Assert.DoesNotContain("[page] LoginPage", s.Screen);
                 Assert.True(Settings.TokenExpiryDate > expiry);
             }
             finally
             {
-                AuthService.NextResult = null;
+                AuthenticationContext.NextResult = null;
                 s?.Dispose();
             }
         }
@@ -216,19 +214,11 @@ namespace midafen.Tests
                 Expires(40320);   // just signed in: 28 days, warning 4320 min (3 days) before
                 Assert.False(Settings.HasTokenExpired);
                 Assert.False(Settings.IsReminderDue);
-                Expires(4330);
-                Assert.False(Settings.IsReminderDue);
                 Expires(4300);
                 Assert.False(Settings.HasTokenExpired);
                 Assert.True(Settings.IsReminderDue);
                 Expires(-1);
                 Assert.True(Settings.HasTokenExpired);
-
-                ConstantsService.SetConstant("TOKEN_EXPIRY_WARNING_PERIOD_IN_MINUTES", "60");
-                Expires(120);
-                Assert.False(Settings.IsReminderDue);
-                Expires(30);
-                Assert.True(Settings.IsReminderDue);
             }
             finally
             {

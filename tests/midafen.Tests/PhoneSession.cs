@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Midafen.Device;
 
 namespace midafen.Tests
@@ -12,15 +14,37 @@ namespace midafen.Tests
     {
         public string Home { get; }
 
-        public PhoneSession(params string[] settings)
+        /// <param name="link">The parameters of the deep link that opens the app, if any.</param>
+        public PhoneSession(Dictionary<string, object> link = null)
         {
             Home = Path.Combine(Path.GetTempPath(), "midafen-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("MIDAFEN_HOME", Home);
-            Phone.Start(settings);
+            BranchXamarinSDK.Branch.OpenedWithLink = link;
+            Phone.Start();
         }
 
         public string Screen => Phone.Screen();
+
+        /// <summary>The content server's state folder (start.sh).</summary>
+        public static string State => Environment.GetEnvironmentVariable("CONTENT_SERVER_STATE") ?? "/tmp/midafen-content-server";
+
+        /// <summary>The POSTs the content server received, one JSON line each (none before its first).</summary>
+        public static IEnumerable<string> Received()
+        {
+            var log = Environment.GetEnvironmentVariable("CONTENT_SERVER_LOG") ?? Path.Combine(State, "received.jsonl");
+            return File.Exists(log) ? File.ReadAllLines(log) : Enumerable.Empty<string>();
+        }
+
+        /// <summary>Has the content server serve this file before its own content, until the returned path is deleted.</summary>
+        public static string Overlay(string name, string text)
+        {
+            var dir = Environment.GetEnvironmentVariable("CONTENT_OVERLAY") ?? Path.Combine(State, "overlay");
+            Directory.CreateDirectory(dir);
+            var path = Path.Combine(dir, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
 
         public void Dispose()
         {

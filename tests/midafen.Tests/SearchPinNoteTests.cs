@@ -65,8 +65,9 @@ namespace midafen.Tests
 
                 screen = Phone.Type("searchbox", "step");
                 var items = ListPart(screen, "#listView").Split('\n').Where(l => l.Contains("[item]")).Select(l => l.Trim()).ToList();
-                // First steps: title 16 + keyword 8 + body; the other two only have body matches.
-                Assert.Equal(new[] { "[item] First steps", "[item] Links and navigation", "[item] Welcome Guide" }, items);
+                // First steps: title 16 + keyword 8 + body; Welcome Guide: its keyword "Step by step" (any case) 8 + body;
+                // Links and navigation: body matches only.
+                Assert.Equal(new[] { "[item] First steps", "[item] Welcome Guide", "[item] Links and navigation" }, items);
 
                 screen = Phone.TapItem("First steps");
                 Assert.Contains("[page] NodeView", screen);
@@ -161,9 +162,8 @@ namespace midafen.Tests
             {
                 Installed();
                 var step = Run(Repo.SearchAsync("step", 100));
-                Assert.Equal(new[] { 10101, 10102, 101 }, step.Select(r => r.nodeid));
-                // title 16 + keyword 8 + 5 body matches; then body matches only.
-                Assert.Equal(new[] { 29, 2, 1 }, step.Select(r => r.rank));
+                // title 16 + keyword 8 + 5 body matches; keyword "Step by step" 8 + 1 body match; 2 body matches.
+                Assert.Equal(new[] { 29, 9, 2 }, step.Select(r => r.rank));
                 Assert.All(step, r => Assert.Equal(100, r.toolkitid));
 
                 // Prefix match, any case; only pages of the given toolkit.

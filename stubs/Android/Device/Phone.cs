@@ -2,13 +2,12 @@
 // Not rebuilt from anything: it plays the user and the OS around the app's Android head.
 //
 // Midafen.Device.Phone (static; one app at a time per process; Stop() between tests):
-//   Start(params string[] keyValueSettings)  store KEY=VALUE in the settings store, launch midafen.Droid.MainActivity
-//                                          (OnCreate(null), OnStart, OnResume on the main thread), settle
+//   Start()                                launch midafen.Droid.MainActivity (OnCreate(null), OnStart, OnResume on the main thread), settle
 //   Stop(graceful = true)                  pause/stop/destroy the activity, end the main loop; clear Application.Current, dialogs, service singletons
 //   Settle(timeout?, quiet?)               wait until the main loop, worker threads and HTTP are quiet for Quiet (600 ms; 1.5 s after Start/Resume)
 //   Screen() / Nodes()                     the visible page as text lines / as ScreenNode objects
 //   Tap(nameOrText)                        button, tap gesture, list item, toolbar item, tab, switch, link, dialog button
-//   TapItem(text)  ContextAction(item, action)  Type(nameOrPlaceholder, text)  Pull(name?)  Back()  Swipe(left|right)
+//   TapItem(text)  ContextAction(item, action)  Type(nameOrPlaceholder, text) (also a web input by name)  Pull(name?)  Back()  Swipe(left|right)
 //   Alert() / Dialogs                      the newest pending dialog (text) / all of them;  Answer(bool) / Answer(buttonText)
 //   TapLink(textOrHref)                    a link (or a form's submit button) in a visible web view, clicked as a finger would (the page's handlers first)
 //   Sleep() / Resume()                     home button / back to the app (OnPause+OnStop / OnRestart+OnStart+OnResume)
@@ -79,15 +78,14 @@ namespace Midafen.Device
 		public static T OnMain<T>(Func<T> func) => Loop.Invoke(func);
 
 		// ---------- start / stop ----------
-		/// <summary>Stores KEY=VALUE settings, launches the app's MainActivity and settles.</summary>
-		public static void Start(params string[] keyValueSettings)
+		/// <summary>Launches the app's MainActivity and settles.</summary>
+		public static void Start()
 		{
 			Stop();
 			NotificationManager.Reset();
 			PendingIntent.Reset();
 			lock (s_opened) s_opened.Clear();
 			WebViews.Reset();
-			foreach (var kv in keyValueSettings ?? Array.Empty<string>()) StoreSetting(kv);
 			var loop = MainLoop.StartNew();
 			var type = FindType(ActivityTypeName) ?? throw new InvalidOperationException("Activity type not found: " + ActivityTypeName);
 			FormsPlatform.AddAssembly(type.Assembly);
@@ -165,20 +163,6 @@ namespace Midafen.Device
 			var inst = typeof(MessagingCenter).GetProperty("Instance", BindingFlags.Static | BindingFlags.Public)?.GetValue(null);
 			var field = inst?.GetType().GetField("_subscriptions", BindingFlags.Instance | BindingFlags.NonPublic);
 			(field?.GetValue(inst) as System.Collections.IDictionary)?.Clear();
-		}
-
-		static void StoreSetting(string kv)
-		{
-			int eq = kv?.IndexOf('=') ?? -1;
-			if (eq <= 0) throw new ArgumentException("Expected KEY=VALUE: " + kv);
-			string key = kv.Substring(0, eq), value = kv.Substring(eq + 1);
-			var cross = FindType("Plugin.Settings.CrossSettings") ?? throw new InvalidOperationException("Plugin.Settings is not loaded");
-			var settings = cross.GetProperty("Current", BindingFlags.Static | BindingFlags.Public).GetValue(null);
-			var add = settings.GetType().GetInterfaces().Concat(new[] { settings.GetType() })
-				.SelectMany(t => t.GetMethods())
-				.First(m => m.Name == "AddOrUpdateValue" && m.GetParameters().Length >= 2 && m.GetParameters()[1].ParameterType == typeof(string));
-			var args = add.GetParameters().Select((p, i) => i == 0 ? key : i == 1 ? value : (p.HasDefaultValue ? p.DefaultValue : null)).ToArray();
-			add.Invoke(settings, args);
 		}
 
 		/// <summary>A type by full name from the app's assemblies (midafenDroid and what it references are loaded on demand).</summary>
@@ -307,11 +291,17 @@ namespace Midafen.Device
 			((IMenuItemController)item).Activate();
 		});
 
-		/// <summary>Types into an entry/editor/search bar found by name, placeholder, or current text; then the keyboard's done key.</summary>
+		/// <summary>Types into an entry/editor/search bar found by name, placeholder, or current text (then the keyboard's
+		/// done key), or into a web view's input field found by name.</summary>
 		public static string Type(string nameOrPlaceholder, string text) => Act(() =>
 		{
 			var nodes = ViewTree.Build();
 			CheckDialog(nodes, nameOrPlaceholder);
+			if (nodes.FirstOrDefault(n => n.Element is AngleSharp.Html.Dom.IHtmlInputElement && Eq(n.Name, nameOrPlaceholder))?.Element is AngleSharp.Html.Dom.IHtmlInputElement field)
+			{
+				field.Value = text;
+				return;
+			}
 			bool IsInput(ScreenNode n) => n.Element is InputView || n.Element is SearchBar;
 			var node = nodes.FirstOrDefault(n => IsInput(n) && Eq(n.Name, nameOrPlaceholder))
 				?? nodes.FirstOrDefault(n => IsInput(n) && (EqI(Placeholder(n.Element), nameOrPlaceholder) || EqI(CurrentText(n.Element), nameOrPlaceholder)))

@@ -135,6 +135,10 @@ namespace Midafen.Device
 					Name = a.Id, Element = wv, Flags = a.ClassList.Contains("app-ignore") ? "(app-ignore)" : null,
 				});
 			}
+			foreach (var f in doc.QuerySelectorAll("input[name]").OfType<IHtmlInputElement>().Where(f => f.Type != "hidden" && f.Type != "submit"))
+			{
+				nodes.Add(new ScreenNode { Kind = "input", Text = "\"" + f.Value + "\"", Depth = depth + 1, Web = wv, Name = f.Name, Element = f });
+			}
 		}
 
 		internal static string LinkText(IElement a)
