@@ -126,7 +126,7 @@ namespace ContentServer
         const string BlobSuffix = ".blob.core.windows.net";
         static readonly string[] IndexNames = { "index.html", "index.json", "index.txt", "index" };
 
-        // feeds.example paths named in CONTRACTS.md -> file of the content folder
+        // feeds.example paths named in the root README.md ("Choices the code leaves open", Servers) -> file of the content folder
         static readonly Dictionary<string, string> FeedFiles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
             ["/feed"] = "feed.json",
@@ -485,9 +485,9 @@ namespace ContentServer
         }
 
         /// <summary>
-        /// Azure Blob SharedKey check (CONTRACTS.md): "SharedKey &lt;account&gt;:&lt;sig&gt;" with
+        /// Azure Blob SharedKey check (root README.md, "Choices the code leaves open", Servers): "SharedKey &lt;account&gt;:&lt;sig&gt;" with
         /// sig = Base64(HMACSHA256(Base64Decode(key), UTF8(stringToSign))), key = AZURE_PRIMARY_ACCESSKEY (or the
-        /// secondary key) of the feed. Accepts the string to sign of the contract and Azure's full canonical form.
+        /// secondary key) of the feed. Accepts the string to sign that the app signs (FileService.downloadBlobAsync).
         /// </summary>
         bool CheckSharedKey(HttpContext ctx, string account, string authorization)
         {
@@ -514,7 +514,7 @@ namespace ContentServer
                 return false;
             }
 
-            var candidates = new[] { ContractStringToSign(ctx, account), CanonicalStringToSign(ctx, account) };
+            var candidates = new[] { ContractStringToSign(ctx, account) };
             foreach (var key in FeedKeys())
             {
                 using var hmac = new HMACSHA256(key);
@@ -536,33 +536,6 @@ namespace ContentServer
                 + "x-ms-date:" + ctx.Request.Headers["x-ms-date"] + "\n"
                 + "x-ms-version:" + ctx.Request.Headers["x-ms-version"] + "\n"
                 + "/" + account + ctx.Request.Path.Value;
-        }
-
-        static string CanonicalStringToSign(HttpContext ctx, string account)
-        {
-            var h = ctx.Request.Headers;
-            string H(string name) => ((string)h[name] ?? "").Trim();
-            var contentLength = H("Content-Length") == "0" ? "" : H("Content-Length");
-            var sb = new StringBuilder();
-            sb.Append(ctx.Request.Method.ToUpperInvariant()).Append('\n');
-            foreach (var value in new[] { H("Content-Encoding"), H("Content-Language"), contentLength, H("Content-MD5"), H("Content-Type"),
-                H("Date"), H("If-Modified-Since"), H("If-Match"), H("If-None-Match"), H("If-Unmodified-Since"), H("Range") })
-            {
-                sb.Append(value).Append('\n');
-            }
-            foreach (var name in h.Keys.Where(k => k.StartsWith("x-ms-", StringComparison.OrdinalIgnoreCase))
-                .Select(k => k.ToLowerInvariant()).Distinct().OrderBy(k => k, StringComparer.Ordinal))
-            {
-                sb.Append(name).Append(':').Append(string.Join(",", h[name].Select(v => (v ?? "").Trim()))).Append('\n');
-            }
-            var rawTarget = ctx.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget ?? ctx.Request.Path.Value;
-            var rawPath = rawTarget.Split('?')[0];
-            sb.Append('/').Append(account).Append(rawPath);
-            foreach (var q in ctx.Request.Query.OrderBy(q => q.Key.ToLowerInvariant(), StringComparer.Ordinal))
-            {
-                sb.Append('\n').Append(q.Key.ToLowerInvariant()).Append(':').Append(string.Join(",", q.Value.OrderBy(v => v, StringComparer.Ordinal)));
-            }
-            return sb.ToString();
         }
 
         IEnumerable<byte[]> FeedKeys()

@@ -73,12 +73,6 @@ namespace EmbedIO
         }
 
         public WebServerOptions WithMode(HttpListenerMode mode) => this;
-
-        public WebServerOptions WithUrlPrefixes(params string[] urlPrefixes)
-        {
-            foreach (var prefix in urlPrefixes) WithUrlPrefix(prefix);
-            return this;
-        }
     }
 
     /// <summary>A module answers the requests under its base route; TryHandleAsync gets the path relative to it.</summary>
@@ -104,8 +98,6 @@ namespace EmbedIO
             configure?.Invoke(options);
             foreach (var prefix in options.UrlPrefixes) listener.Prefixes.Add(prefix);
         }
-
-        public WebServer(params string[] urlPrefixes) : this(o => o.WithUrlPrefixes(urlPrefixes)) { }
 
         public WebServer WithWebApi(string baseRoute, Action<WebApiModule> configure)
         {

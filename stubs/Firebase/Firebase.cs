@@ -6,17 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Android.App;
-using Android.Content;
-
-namespace Firebase
-{
-	public sealed class FirebaseApp : Java.Lang.Object
-	{
-		static FirebaseApp s_instance;
-		public static FirebaseApp InitializeApp(Context context) => s_instance ??= new FirebaseApp();
-		public static FirebaseApp Instance => s_instance ??= new FirebaseApp();
-	}
-}
 
 namespace Firebase.Messaging
 {
@@ -26,22 +15,14 @@ namespace Firebase.Messaging
 		public RemoteMessage(IDictionary<string, string> data)
 		{
 			Data = new Dictionary<string, string>(data ?? new Dictionary<string, string>());
-			MessageId = "0:" + DateTime.UtcNow.Ticks.ToString("x");
-			SentTime = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 		}
 		public IDictionary<string, string> Data { get; }
-		public string From { get; set; } = "000000000000";
-		public string MessageId { get; }
-		public long SentTime { get; }
-		/// <summary>Data messages carry no notification part.</summary>
-		public object GetNotification() => null;
 	}
 
 	public class FirebaseMessagingService : Service
 	{
 		public virtual void OnMessageReceived(RemoteMessage message) { }
 		public virtual void OnNewToken(string token) { }
-		public virtual void OnDeletedMessages() { }
 
 		/// <summary>Device side: the app's messaging service (the one filtering MESSAGING_EVENT) gets the data message.</summary>
 		public static void DeliverToApp(IDictionary<string, string> data)
@@ -65,7 +46,6 @@ namespace Firebase.Iid
 		/// <summary>The current FCM token (null until the device issues one).</summary>
 		public string Token { get; set; }
 		public string Id { get; } = "headless-" + Environment.MachineName.ToLowerInvariant();
-		public void DeleteInstanceId() => Token = null;
 	}
 
 	[Obsolete("FirebaseInstanceIdService is deprecated; it is kept for the app's existing code.")]

@@ -12,17 +12,13 @@ namespace Gcm.Client
 {
 	public static class Constants
 	{
-		public const string INTENT_TO_GCM_REGISTRATION = "com.google.android.c2dm.intent.REGISTER";
-		public const string INTENT_TO_GCM_UNREGISTRATION = "com.google.android.c2dm.intent.UNREGISTER";
 		public const string INTENT_FROM_GCM_REGISTRATION_CALLBACK = "com.google.android.c2dm.intent.REGISTRATION";
 		public const string INTENT_FROM_GCM_LIBRARY_RETRY = "com.google.android.gcm.intent.RETRY";
 		public const string INTENT_FROM_GCM_MESSAGE = "com.google.android.c2dm.intent.RECEIVE";
-		public const string EXTRA_SENDER = "sender";
 		public const string EXTRA_REGISTRATION_ID = "registration_id";
 		public const string EXTRA_UNREGISTERED = "unregistered";
 		public const string EXTRA_ERROR = "error";
 		public const string PERMISSION_GCM_INTENTS = "com.google.android.c2dm.permission.SEND";
-		public const string ERROR_SERVICE_NOT_AVAILABLE = "SERVICE_NOT_AVAILABLE";
 	}
 
 	/// <summary>The app's GCM intent service: GCM calls these on a worker thread.</summary>
@@ -35,7 +31,6 @@ namespace Gcm.Client
 		protected abstract void OnError(Context context, string errorId);
 		protected abstract void OnRegistered(Context context, string registrationId);
 		protected abstract void OnUnRegistered(Context context, string registrationId);
-		protected virtual bool OnRecoverableError(Context context, string errorId) => true;
 
 		/// <summary>The broadcast from GCM, dispatched as GCMBaseIntentService does.</summary>
 		internal void Dispatch(Intent intent)
@@ -49,7 +44,7 @@ namespace Gcm.Client
 					var error = intent.GetStringExtra(Constants.EXTRA_ERROR);
 					var id = intent.GetStringExtra(Constants.EXTRA_REGISTRATION_ID);
 					var unregistered = intent.GetStringExtra(Constants.EXTRA_UNREGISTERED);
-					if (error != null) { if (OnRecoverableError(this, error)) OnError(this, error); }
+					if (error != null) OnError(this, error);
 					else if (unregistered != null) OnUnRegistered(this, unregistered);
 					else OnRegistered(this, id);
 					break;
@@ -71,7 +66,6 @@ namespace Gcm.Client
 	public static class GcmClient
 	{
 		static readonly object Gate = new object();
-		static string s_registrationId;
 
 		/// <summary>The id GCM gives at the next registration (settable by tests).</summary>
 		public static string NextRegistrationId { get; set; } = "APA91bHeadlessPhoneRegistrationId0001";
@@ -81,9 +75,6 @@ namespace Gcm.Client
 		public static void CheckDevice(Context context) { }
 		public static void CheckManifest(Context context) { }
 
-		public static bool IsRegistered(Context context) { lock (Gate) return s_registrationId != null; }
-		public static string GetRegistrationId(Context context) { lock (Gate) return s_registrationId ?? ""; }
-
 		/// <summary>Registers with GCM: the app's receiver service gets OnRegistered(id) on a worker thread.</summary>
 		public static void Register(Context context, params string[] senderIds)
 		{
@@ -91,21 +82,10 @@ namespace Gcm.Client
 			lock (Gate)
 			{
 				Registrations.Add(senderIds ?? new string[0]);
-				s_registrationId = NextRegistrationId;
-				id = s_registrationId;
+				id = NextRegistrationId;
 			}
 			var intent = new Intent(Constants.INTENT_FROM_GCM_REGISTRATION_CALLBACK);
 			intent.PutExtra(Constants.EXTRA_REGISTRATION_ID, id);
-			Midafen.Device.Phone.RunInBackground(() => Broadcast(intent));
-		}
-
-		public static void UnRegister(Context context)
-		{
-			string id;
-			lock (Gate) { id = s_registrationId; s_registrationId = null; }
-			if (id == null) return;
-			var intent = new Intent(Constants.INTENT_FROM_GCM_REGISTRATION_CALLBACK);
-			intent.PutExtra(Constants.EXTRA_UNREGISTERED, id);
 			Midafen.Device.Phone.RunInBackground(() => Broadcast(intent));
 		}
 

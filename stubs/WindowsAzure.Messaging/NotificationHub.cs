@@ -9,12 +9,9 @@ namespace WindowsAzure.Messaging
 {
 	public class Registration : Java.Lang.Object
 	{
-		public string RegistrationId { get; internal set; }
 		public string PNSHandle { get; internal set; }
 		public string NotificationHubPath { get; internal set; }
-		public string ConnectionString { get; internal set; }
 		public ICollection<string> Tags { get; internal set; } = new List<string>();
-		public DateTime Time { get; internal set; }
 		public override string ToString() => $"{NotificationHubPath} {PNSHandle} tags=[{string.Join(",", Tags)}]";
 	}
 
@@ -23,9 +20,8 @@ namespace WindowsAzure.Messaging
 		static readonly object Gate = new object();
 		static readonly List<Registration> s_registrations = new List<Registration>();
 
-		/// <summary>Every Register call that succeeded, oldest first (UnregisterAll removes the handle's ones).</summary>
+		/// <summary>Every Register call that succeeded, oldest first.</summary>
 		public static IReadOnlyList<Registration> Registrations { get { lock (Gate) return s_registrations.ToList(); } }
-		public static void ClearRegistrations() { lock (Gate) s_registrations.Clear(); }
 
 		readonly string _path, _connectionString;
 
@@ -44,17 +40,12 @@ namespace WindowsAzure.Messaging
 			if (string.IsNullOrEmpty(pnsHandle)) throw new ArgumentException("pnsHandle");
 			var r = new Registration
 			{
-				RegistrationId = Guid.NewGuid().ToString("N"), PNSHandle = pnsHandle, NotificationHubPath = _path, ConnectionString = _connectionString,
-				Tags = (tags ?? new string[0]).ToList(), Time = DateTime.Now,
+				PNSHandle = pnsHandle, NotificationHubPath = _path,
+				Tags = (tags ?? new string[0]).ToList(),
 			};
 			lock (Gate) s_registrations.Add(r);
 			Android.Util.Log.Info("NotificationHub", "registered " + r);
 			return r;
-		}
-
-		public void UnregisterAll(string pnsHandle)
-		{
-			lock (Gate) s_registrations.RemoveAll(x => x.PNSHandle == pnsHandle && x.NotificationHubPath == _path);
 		}
 	}
 }

@@ -11,8 +11,6 @@ namespace Xamarin.Essentials
 {
     public static class MainThread
     {
-        public static bool IsMainThread => !Xamarin.Forms.Device.IsInvokeRequired;
-
         public static void BeginInvokeOnMainThread(Action action) => Xamarin.Forms.Device.BeginInvokeOnMainThread(action);
     }
 

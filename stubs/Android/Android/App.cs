@@ -15,33 +15,21 @@ namespace Android.App
 	{
 		public string Label { get; set; }
 		public string Icon { get; set; }
-		public string RoundIcon { get; set; }
 		public string Theme { get; set; }
-		public string Name { get; set; }
 		public bool MainLauncher { get; set; }
-		public bool Exported { get; set; }
-		public bool NoHistory { get; set; }
 		public Android.Content.PM.ConfigChanges ConfigurationChanges { get; set; }
 		public Android.Content.PM.LaunchMode LaunchMode { get; set; }
-		public Android.Content.PM.ScreenOrientation ScreenOrientation { get; set; }
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
 	public sealed class ServiceAttribute : Attribute
 	{
-		public string Name { get; set; }
-		public string Permission { get; set; }
-		public bool Exported { get; set; }
-		public bool Enabled { get; set; } = true;
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
 	public sealed class BroadcastReceiverAttribute : Attribute
 	{
-		public string Name { get; set; }
 		public string Permission { get; set; }
-		public bool Exported { get; set; }
-		public bool Enabled { get; set; } = true;
 	}
 
 	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -50,13 +38,6 @@ namespace Android.App
 		public IntentFilterAttribute(string[] actions) { Actions = actions; }
 		public string[] Actions { get; }
 		public string[] Categories { get; set; }
-		public string DataScheme { get; set; }
-		public string DataHost { get; set; }
-		public string DataPath { get; set; }
-		public string DataPathPrefix { get; set; }
-		public string[] DataSchemes { get; set; }
-		public int Priority { get; set; }
-		public bool AutoVerify { get; set; }
 	}
 
 	[AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class, AllowMultiple = true)]
@@ -73,25 +54,6 @@ namespace Android.App
 		public UsesPermissionAttribute(string name) { Name = name; }
 		public string Name { get; set; }
 		public int MaxSdkVersion { get; set; }
-	}
-
-	[AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class, AllowMultiple = true)]
-	public sealed class MetaDataAttribute : Attribute
-	{
-		public MetaDataAttribute(string name) { Name = name; }
-		public string Name { get; }
-		public string Value { get; set; }
-		public string Resource { get; set; }
-	}
-
-	[AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class, AllowMultiple = false)]
-	public sealed class ApplicationAttribute : Attribute
-	{
-		public string Label { get; set; }
-		public string Icon { get; set; }
-		public string Theme { get; set; }
-		public bool AllowBackup { get; set; }
-		public bool Debuggable { get; set; }
 	}
 
 	// ---- application, activity, service ----
@@ -111,7 +73,6 @@ namespace Android.App
 		public Intent Intent { get => _intent ??= new Intent(); set => _intent = value; }
 		public bool IsFinishing { get; private set; }
 		public bool IsDestroyed { get; private set; }
-		public string Title { get; set; }
 		public Android.Content.PM.ScreenOrientation RequestedOrientation { get; set; }
 		public Activity Parent => null;
 		public override Context ApplicationContext => Application.Context;
@@ -127,7 +88,6 @@ namespace Android.App
 		protected virtual void OnNewIntent(Intent intent) { }
 		protected virtual void OnSaveInstanceState(Bundle outState) { }
 		public virtual void OnConfigurationChanged(Android.Content.Res.Configuration newConfig) { }
-		public virtual void OnLowMemory() { }
 		public virtual void OnTrimMemory(int level) { }
 
 		/// <summary>Hardware back with nothing left to handle: the activity finishes.</summary>
@@ -139,9 +99,6 @@ namespace Android.App
 			IsFinishing = true;
 			Midafen.Device.Phone.OnActivityFinishing(this);
 		}
-
-		public void RunOnUiThread(Action action) => Midafen.Device.MainLoop.Current.Post(action);
-		public void SetContentView(int layoutResId) { }
 
 		// The device calls the lifecycle through these (the overrides are protected).
 		internal void PerformCreate(Bundle b) => OnCreate(b);
@@ -164,11 +121,6 @@ namespace Android.App
 
 	// ---- notifications ----
 	public enum NotificationImportance { Unspecified = -1000, None = 0, Min = 1, Low = 2, Default = 3, High = 4, Max = 5 }
-
-	public enum NotificationPriority { Min = -2, Low = -1, Default = 0, High = 1, Max = 2 }
-
-	[Flags]
-	public enum NotificationDefaults { Sound = 1, Vibrate = 2, Lights = 4, All = -1 }
 
 	public class NotificationChannel : Java.Lang.Object
 	{
@@ -211,10 +163,7 @@ namespace Android.App
 			public Builder SetContentText(string text) { _n.Text = text; return this; }
 			public Builder SetSmallIcon(int icon) { _n.SmallIcon = icon; return this; }
 			public Builder SetContentIntent(PendingIntent intent) { _n.ContentIntent = intent; return this; }
-			public Builder SetChannelId(string channelId) { _n.ChannelId = channelId; return this; }
 			public Builder SetPriority(int priority) { _n.Priority = priority; return this; }
-			public Builder SetDefaults(NotificationDefaults defaults) => this;
-			public Builder SetVibrate(long[] pattern) => this;
 			public Notification Build() => new Notification
 			{
 				BuiltBy = _n.BuiltBy, ChannelId = _n.ChannelId, Title = _n.Title, Text = _n.Text, SmallIcon = _n.SmallIcon,
@@ -247,19 +196,14 @@ namespace Android.App
 		public static IReadOnlyList<PostedNotification> Posted { get { lock (Gate) return s_posted.ToList(); } }
 		/// <summary>The notifications currently shown.</summary>
 		public static IReadOnlyList<PostedNotification> Shown { get { lock (Gate) return s_posted.Where(p => p.Active).ToList(); } }
-		public static IReadOnlyList<NotificationChannel> Channels { get { lock (Gate) return s_channels.Values.ToList(); } }
 
 		public static void Reset() { lock (Gate) { s_posted.Clear(); s_channels.Clear(); } }
-
-		public static NotificationManager FromContext(Context context) => Instance;
 
 		public void CreateNotificationChannel(NotificationChannel channel)
 		{
 			lock (Gate) s_channels[channel.Id] = channel;
 			Android.Util.Log.Debug("NotificationManager", "channel " + channel);
 		}
-
-		public NotificationChannel GetNotificationChannel(string id) { lock (Gate) return s_channels.TryGetValue(id, out var c) ? c : null; }
 
 		public void Notify(int id, Notification notification) => Notify(null, id, notification);
 
@@ -283,7 +227,6 @@ namespace Android.App
 
 		public void Cancel(int id) => Cancel(null, id);
 		public void Cancel(string tag, int id) { lock (Gate) foreach (var p in s_posted.Where(p => p.Id == id && p.Tag == tag)) p.Active = false; }
-		public void CancelAll() { lock (Gate) foreach (var p in s_posted) p.Active = false; }
 	}
 
 	[Flags]
@@ -293,8 +236,8 @@ namespace Android.App
 		Immutable = 0x04000000, Mutable = 0x02000000,
 	}
 
-	/// <summary>An intent to send later. As on Android, a second request with the same request code and
-	/// the same target gives back the first one (with its first extras) unless UpdateCurrent or CancelCurrent.</summary>
+	/// <summary>An intent to send later. As on Android (with no flags), a second request with the same request code and
+	/// the same target gives back the first one (with its first extras).</summary>
 	public sealed class PendingIntent : Java.Lang.Object
 	{
 		static readonly object Gate = new object();
@@ -309,28 +252,14 @@ namespace Android.App
 		internal static void Reset() { lock (Gate) s_all.Clear(); }
 
 		public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => Get("activity", requestCode, intent, flags);
-		public static PendingIntent GetService(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => Get("service", requestCode, intent, flags);
-		public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => Get("broadcast", requestCode, intent, flags);
 
 		static PendingIntent Get(string kind, int requestCode, Intent intent, PendingIntentFlags flags)
 		{
-			if (Build.VERSION.SdkInt >= BuildVersionCodes.S && (flags & (PendingIntentFlags.Immutable | PendingIntentFlags.Mutable)) == 0)
-				throw new Java.Lang.IllegalArgumentException("Targeting S+ (version 31 and above) requires that one of FLAG_IMMUTABLE or FLAG_MUTABLE be specified when creating a PendingIntent.");
 			lock (Gate)
 			{
 				var same = s_all.FirstOrDefault(p => p.Kind == kind && p.RequestCode == requestCode
 					&& p.Intent.ComponentType == intent.ComponentType && p.Intent.Action == intent.Action);
-				if (same != null)
-				{
-					if ((flags & PendingIntentFlags.NoCreate) != 0) return same;
-					if ((flags & PendingIntentFlags.CancelCurrent) != 0) s_all.Remove(same);
-					else
-					{
-						if ((flags & PendingIntentFlags.UpdateCurrent) != 0) same.Intent.ReplaceExtras(intent.Extras);
-						return same;
-					}
-				}
-				else if ((flags & PendingIntentFlags.NoCreate) != 0) return null;
+				if (same != null) return same;
 				var p = new PendingIntent { Kind = kind, RequestCode = requestCode, Intent = new Intent(intent), Flags = flags };
 				s_all.Add(p);
 				return p;
@@ -369,24 +298,5 @@ namespace Android.App
 			public string ProcessName { get; set; }
 			public int Pid { get; set; }
 		}
-	}
-}
-
-namespace Java.Lang
-{
-	public class Exception : System.Exception
-	{
-		public Exception() { }
-		public Exception(string message) : base(message) { }
-	}
-
-	public class RuntimeException : Exception
-	{
-		public RuntimeException(string message) : base(message) { }
-	}
-
-	public class IllegalArgumentException : RuntimeException
-	{
-		public IllegalArgumentException(string message) : base(message) { }
 	}
 }

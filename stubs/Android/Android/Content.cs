@@ -43,20 +43,8 @@ namespace Android.Content
 			}
 		}
 
-		public virtual Java.IO.File CacheDir
-		{
-			get
-			{
-				var dir = System.IO.Path.Combine(FilesDir.AbsolutePath, "cache");
-				System.IO.Directory.CreateDirectory(dir);
-				return new Java.IO.File(dir);
-			}
-		}
-
 		/// <summary>Starts an activity: an intent for the running activity's type reaches it through OnNewIntent.</summary>
 		public virtual void StartActivity(Intent intent) => Midafen.Device.Phone.StartActivityFromIntent(intent);
-
-		public virtual void SendBroadcast(Intent intent) { }
 	}
 
 	public class ContextWrapper : Context
@@ -66,22 +54,7 @@ namespace Android.Content
 	[Flags]
 	public enum ActivityFlags
 	{
-		NoHistory = 0x40000000,
 		SingleTop = 0x20000000,
-		NewTask = 0x10000000,
-		MultipleTask = 0x08000000,
-		ClearTop = 0x04000000,
-		ForwardResult = 0x02000000,
-		PreviousIsTop = 0x01000000,
-		ExcludeFromRecents = 0x00800000,
-		BroughtToFront = 0x00400000,
-		ResetTaskIfNeeded = 0x00200000,
-		LaunchedFromHistory = 0x00100000,
-		ClearWhenTaskReset = 0x00080000,
-		NoUserAction = 0x00040000,
-		ReorderToFront = 0x00020000,
-		NoAnimation = 0x00010000,
-		ClearTask = 0x00008000,
 	}
 
 	public class Intent : Java.Lang.Object
@@ -110,19 +83,9 @@ namespace Android.Content
 		Bundle Ensure() => _extras ??= new Bundle();
 
 		public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
-		public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
-		public Intent SetAction(string action) { Action = action; return this; }
 		public Intent PutExtra(string name, string value) { Ensure().PutString(name, value); return this; }
-		public Intent PutExtra(string name, int value) { Ensure().PutInt(name, value); return this; }
-		public Intent PutExtra(string name, long value) { Ensure().PutLong(name, value); return this; }
-		public Intent PutExtra(string name, bool value) { Ensure().PutBoolean(name, value); return this; }
 		public Intent PutExtras(Bundle extras) { Ensure().PutAll(extras); return this; }
-		public Intent ReplaceExtras(Bundle extras) { _extras = extras == null ? null : new Bundle(extras); return this; }
-		public bool HasExtra(string name) => _extras != null && _extras.ContainsKey(name);
 		public string GetStringExtra(string name) => _extras?.GetString(name);
-		public int GetIntExtra(string name, int defaultValue) => _extras == null ? defaultValue : _extras.GetInt(name, defaultValue);
-		public bool GetBooleanExtra(string name, bool defaultValue) => _extras == null ? defaultValue : _extras.GetBoolean(name, defaultValue);
-		public void RemoveExtra(string name) => _extras?.Remove(name);
 
 		public override string ToString() => $"Intent {{ act={Action} cmp={ComponentType?.FullName} flg={Flags} extras={_extras} }}";
 	}
@@ -150,8 +113,6 @@ namespace Android.Content.PM
 
 namespace Android.Content.Res
 {
-	public enum Orientation { Undefined = 0, Portrait = 1, Landscape = 2, Square = 3 }
-
 	public class DisplayMetrics : Java.Lang.Object
 	{
 		public int WidthPixels { get; set; }
@@ -165,11 +126,6 @@ namespace Android.Content.Res
 
 	public class Configuration : Java.Lang.Object
 	{
-		public Orientation Orientation { get; set; } = Orientation.Portrait;
-		public int ScreenWidthDp { get; set; }
-		public int ScreenHeightDp { get; set; }
-		public int DensityDpi { get; set; }
-		public float FontScale { get; set; } = 1f;
 	}
 
 	/// <summary>The device's resources: its screen (the values of Midafen.Device.Phone.Screen*).</summary>
@@ -183,15 +139,5 @@ namespace Android.Content.Res
 			HeightPixels = Midafen.Device.Phone.ScreenHeightPixels,
 			Density = Midafen.Device.Phone.ScreenDensity,
 		};
-
-		public Configuration Configuration => new Configuration
-		{
-			Orientation = Midafen.Device.Phone.ScreenWidthPixels > Midafen.Device.Phone.ScreenHeightPixels ? Orientation.Landscape : Orientation.Portrait,
-			ScreenWidthDp = (int)(Midafen.Device.Phone.ScreenWidthPixels / Midafen.Device.Phone.ScreenDensity),
-			ScreenHeightDp = (int)(Midafen.Device.Phone.ScreenHeightPixels / Midafen.Device.Phone.ScreenDensity),
-			DensityDpi = (int)(Midafen.Device.Phone.ScreenDensity * 160),
-		};
-
-		public int GetIdentifier(string name, string defType, string defPackage) => 0;
 	}
 }

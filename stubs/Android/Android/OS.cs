@@ -13,11 +13,6 @@ namespace Android.OS
 
 	public static class Build
 	{
-		public static string Manufacturer { get; set; } = "Headless";
-		public static string Model { get; set; } = "Headless Phone";
-		public static string Brand { get; set; } = "headless";
-		public static string Device { get; set; } = "headless";
-
 		public static class VERSION
 		{
 			static BuildVersionCodes _sdk = BuildVersionCodes.P;
@@ -35,30 +30,15 @@ namespace Android.OS
 		public Bundle() { }
 		public Bundle(Bundle other) { if (other != null) foreach (var kv in other._map) _map[kv.Key] = kv.Value; }
 
-		public int Size() => _map.Count;
-		public bool IsEmpty => _map.Count == 0;
 		public bool ContainsKey(string key) => key != null && _map.ContainsKey(key);
 		public ICollection<string> KeySet() => _map.Keys.ToList();
 		public object Get(string key) => key != null && _map.TryGetValue(key, out var v) ? v : null;
-		public void Remove(string key) => _map.Remove(key);
-		public void Clear() => _map.Clear();
 		public void PutAll(Bundle other) { if (other != null) foreach (var kv in other._map) _map[kv.Key] = kv.Value; }
 
 		public void PutString(string key, string value) => _map[key] = value;
-		public void PutInt(string key, int value) => _map[key] = value;
-		public void PutLong(string key, long value) => _map[key] = value;
-		public void PutBoolean(string key, bool value) => _map[key] = value;
-		public void PutDouble(string key, double value) => _map[key] = value;
-		public void PutBundle(string key, Bundle value) => _map[key] = value;
 
 		/// <summary>The string value, or null when the key is missing or holds another type.</summary>
 		public string GetString(string key) => Get(key) as string;
-		public string GetString(string key, string defaultValue) => Get(key) as string ?? defaultValue;
-		public int GetInt(string key, int defaultValue = 0) => Get(key) is int i ? i : defaultValue;
-		public long GetLong(string key, long defaultValue = 0) => Get(key) is long l ? l : defaultValue;
-		public bool GetBoolean(string key, bool defaultValue = false) => Get(key) is bool b ? b : defaultValue;
-		public double GetDouble(string key, double defaultValue = 0) => Get(key) is double d ? d : defaultValue;
-		public Bundle GetBundle(string key) => Get(key) as Bundle;
 
 		public override string ToString() => "Bundle[{" + string.Join(", ", _map.Select(kv => kv.Key + "=" + kv.Value)) + "}]";
 	}

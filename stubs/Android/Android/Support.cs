@@ -25,7 +25,6 @@ namespace Android.Support.V4.App
 			public Builder SetContentText(string text) { _text = text; return this; }
 			public Builder SetSmallIcon(int icon) { _icon = icon; return this; }
 			public Builder SetContentIntent(PendingIntent intent) { _intent = intent; return this; }
-			public Builder SetChannelId(string channelId) { _channel = channelId; return this; }
 			public Builder SetPriority(int priority) { _priority = priority; return this; }
 
 			public Notification Build()

@@ -29,15 +29,9 @@ namespace Android.Util
 			return line.Length;
 		}
 
-		public static int Verbose(string tag, string msg) => Println(LogPriority.Verbose, tag, msg);
 		public static int Debug(string tag, string msg) => Println(LogPriority.Debug, tag, msg);
 		public static int Info(string tag, string msg) => Println(LogPriority.Info, tag, msg);
 		public static int Warn(string tag, string msg) => Println(LogPriority.Warn, tag, msg);
 		public static int Error(string tag, string msg) => Println(LogPriority.Error, tag, msg);
-		public static int Wtf(string tag, string msg) => Println(LogPriority.Assert, tag, msg);
-		public static int Debug(string tag, string format, params object[] args) => Debug(tag, string.Format(format, args));
-		public static int Info(string tag, string format, params object[] args) => Info(tag, string.Format(format, args));
-		public static int Warn(string tag, string format, params object[] args) => Warn(tag, string.Format(format, args));
-		public static int Error(string tag, string format, params object[] args) => Error(tag, string.Format(format, args));
 	}
 }

@@ -6,16 +6,16 @@
 //                                          (OnCreate(null), OnStart, OnResume on the main thread), settle
 //   Stop(graceful = true)                  pause/stop/destroy the activity, end the main loop; clear Application.Current, dialogs, service singletons
 //   Settle(timeout?, quiet?)               wait until the main loop, worker threads and HTTP are quiet for Quiet (600 ms; 1.5 s after Start/Resume)
-//   Screen() / Nodes()                     the visible page as text lines / as ScreenNode objects
+//   Screen()                               the visible page as text lines
 //   Tap(nameOrText)                        button, tap gesture, list item, toolbar item, tab, switch, link, dialog button
 //   TapItem(text)  ContextAction(item, action)  Type(nameOrPlaceholder, text)  Pull(name?)  Back()  Swipe(left|right)
-//   Alert() / Dialogs                      the newest pending dialog (text) / all of them;  Answer(bool) / Answer(buttonText)
+//   Dialogs                                the pending dialogs;  Answer(bool) / Answer(buttonText)
 //   TapLink(textOrHref)                    a link (or a form's submit button) in a visible web view, clicked as a finger would (the page's handlers first)
 //   Sleep() / Resume()                     home button / back to the app (OnPause+OnStop / OnRestart+OnStart+OnResume)
 //   DeliverFirebase(data) RefreshToken(t) DeliverGcm(data)  push as FCM / GCM would deliver it (on a worker thread)
 //   TapNotification(index?)                the user taps a posted notification (its PendingIntent is sent)
 //   WaitFor(text, timeout?)                wait until the screen contains the text
-//   Notifications / ShownNotifications / NotificationChannels / OpenedUris / WebScripts / WebNavigations / Errors
+//   Notifications / WebScripts / WebNavigations / Errors
 //   OnMain(action) / OnMain(func)          run code on the main thread
 // Every touch method settles and returns the new screen text.
 using System;
@@ -45,7 +45,6 @@ namespace Midafen.Device
 		public static TimeSpan SettleTimeout { get; set; } = TimeSpan.FromSeconds(20);
 
 		static readonly object Gate = new object();
-		static readonly List<string> s_opened = new List<string>();
 		static Activity s_activity;
 		static volatile bool s_resumed;
 		static bool s_stopped; // activity stopped (not visible)
@@ -56,9 +55,6 @@ namespace Midafen.Device
 		public static bool IsRunning => s_activity != null && MainLoop.CurrentOrNull != null && !MainLoop.CurrentOrNull.IsStopped;
 
 		public static IReadOnlyList<PostedNotification> Notifications => NotificationManager.Posted;
-		public static IReadOnlyList<PostedNotification> ShownNotifications => NotificationManager.Shown;
-		public static IReadOnlyList<NotificationChannel> NotificationChannels => NotificationManager.Channels;
-		public static IReadOnlyList<string> OpenedUris { get { lock (s_opened) return s_opened.ToList(); } }
 		public static IReadOnlyList<WebScript> WebScripts => WebViews.Scripts;
 		public static IReadOnlyList<string> WebNavigations { get { lock (WebViews.Navigations) return WebViews.Navigations.ToList(); } }
 		public static IReadOnlyList<PendingDialog> Dialogs => FormsPlatform.Dialogs;
@@ -67,7 +63,6 @@ namespace Midafen.Device
 
 		internal static void RecordOpenedUri(string uri)
 		{
-			lock (s_opened) s_opened.Add(uri);
 			Android.Util.Log.Info("ActivityManager", "START u0 {act=android.intent.action.VIEW dat=" + uri + "}");
 		}
 
@@ -85,7 +80,6 @@ namespace Midafen.Device
 			Stop();
 			NotificationManager.Reset();
 			PendingIntent.Reset();
-			lock (s_opened) s_opened.Clear();
 			WebViews.Reset();
 			foreach (var kv in keyValueSettings ?? Array.Empty<string>()) StoreSetting(kv);
 			var loop = MainLoop.StartNew();
@@ -218,8 +212,6 @@ namespace Midafen.Device
 			if (loop == null || loop.IsStopped) return true;
 			return loop.WaitIdle(quiet ?? Quiet, timeout ?? SettleTimeout);
 		}
-
-		public static IReadOnlyList<ScreenNode> Nodes() => Loop.Invoke(ViewTree.Build);
 
 		public static string Screen() => Loop.Invoke(() => ViewTree.Render(ViewTree.Build()));
 
@@ -375,9 +367,6 @@ namespace Midafen.Device
 			if (s_activity == null || !s_resumed) return;
 			s_activity.OnBackPressed();
 		});
-
-		/// <summary>The newest pending dialog as text ("alert: Title | Message  [OK] [Cancel]"), or null.</summary>
-		public static string Alert() => FormsPlatform.Dialogs.LastOrDefault()?.ToString();
 
 		/// <summary>Answers the newest dialog: accept (OK / first choice) or cancel.</summary>
 		public static string Answer(bool accept) => Act(() =>

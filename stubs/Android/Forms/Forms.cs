@@ -19,8 +19,6 @@ namespace Xamarin.Forms
 			FormsPlatform.Init(activity);
 			IsInitialized = true;
 		}
-
-		public static void SetFlags(params string[] flags) => Device.SetFlags(flags);
 	}
 }
 
@@ -32,9 +30,6 @@ namespace Xamarin.Forms.Platform.Android
 		enum State { None, Create, Start, Resume, Pause, Stop, Restart, Destroy }
 		State _previous = State.None, _current = State.None;
 		Application _application;
-
-		public static int TabLayoutResource { get; set; }
-		public static int ToolbarResource { get; set; }
 
 		protected void LoadApplication(Application application)
 		{

@@ -16,9 +16,6 @@ namespace Java.IO
 		public File(string path) { AbsolutePath = System.IO.Path.GetFullPath(path); }
 		public string AbsolutePath { get; }
 		public string Path => AbsolutePath;
-		public string Name => System.IO.Path.GetFileName(AbsolutePath);
-		public bool Exists() => System.IO.File.Exists(AbsolutePath) || System.IO.Directory.Exists(AbsolutePath);
-		public bool Mkdirs() { System.IO.Directory.CreateDirectory(AbsolutePath); return true; }
 		public override string ToString() => AbsolutePath;
 	}
 }
