@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Windows.Input;
 using Xamarin.Forms;
 
@@ -14,7 +13,7 @@ namespace midafen.Controls
     {
         public static readonly BindableProperty SourceProperty = BindableProperty.Create(
             "Source", typeof(ImageSource), typeof(FAB), null,
-            propertyChanged: (b, o, n) => ((FAB)b).UpdateSource());
+            propertyChanged: (b, o, n) => ((FAB)b)._image.Source = (ImageSource)n);
 
         public ImageSource Source
         {
@@ -64,35 +63,19 @@ namespace midafen.Controls
             set => SetValue(CommandProperty, value);
         }
 
-        /// <summary>
-        /// Text shown on the button; when empty, the icon's file name is shown.
-        /// </summary>
-        public static readonly BindableProperty TextProperty = BindableProperty.Create(
-            "Text", typeof(string), typeof(FAB), null,
-            propertyChanged: (b, o, n) => ((FAB)b).UpdateSource());
-
-        public string Text
-        {
-            get => (string)GetValue(TextProperty);
-            set => SetValue(TextProperty, value);
-        }
-
         readonly BoxView _circle;
         readonly Image _image;
         readonly BoxView _badge;
-        readonly Label _label;
 
         public FAB()
         {
             _circle = new BoxView { CornerRadius = 20, HorizontalOptions = LayoutOptions.Fill, VerticalOptions = LayoutOptions.Fill };
             _image = new Image { Aspect = Aspect.AspectFit, Margin = 8, InputTransparent = true };
             _badge = new BoxView { Color = Color.Red, CornerRadius = 5, WidthRequest = 10, HeightRequest = 10, HorizontalOptions = LayoutOptions.End, VerticalOptions = LayoutOptions.Start, IsVisible = false, InputTransparent = true };
-            _label = new Label { FontSize = 8, TextColor = Color.White, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.End, InputTransparent = true };
 
             var grid = new Grid { Padding = 0 };
             grid.Children.Add(_circle);
             grid.Children.Add(_image);
-            grid.Children.Add(_label);
             grid.Children.Add(_badge);
             Content = grid;
 
@@ -107,17 +90,6 @@ namespace midafen.Controls
             {
                 _circle.CornerRadius = Math.Min(width, height) / 2;
             }
-        }
-
-        void UpdateSource()
-        {
-            _image.Source = Source;
-            string text = Text;
-            if (string.IsNullOrEmpty(text) && Source is FileImageSource file && !string.IsNullOrEmpty(file.File))
-            {
-                text = Path.GetFileName(file.File);
-            }
-            _label.Text = text;
         }
 
         void UpdateColor()

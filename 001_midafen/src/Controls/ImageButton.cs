@@ -5,8 +5,8 @@ using Xamarin.Forms;
 namespace midafen.Controls
 {
     /// <summary>
-    /// Icon button: an image, with an optional text beside it, that raises ClickedEvent and runs
-    /// Command when tapped. Not Xamarin.Forms' ImageButton.
+    /// Icon button: an image that raises ClickedEvent and runs Command when tapped. Not
+    /// Xamarin.Forms' ImageButton.
     /// </summary>
     public class ImageButton : ContentView
     {
@@ -43,46 +43,12 @@ namespace midafen.Controls
             set => SetValue(CommandProperty, value);
         }
 
-        public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(
-            "CommandParameter", typeof(object), typeof(ImageButton), null);
-
-        public object CommandParameter
-        {
-            get => GetValue(CommandParameterProperty);
-            set => SetValue(CommandParameterProperty, value);
-        }
-
-        /// <summary>
-        /// Optional text shown beside the icon, so the button can be read and tapped by its text.
-        /// </summary>
-        public static readonly BindableProperty TextProperty = BindableProperty.Create(
-            "Text", typeof(string), typeof(ImageButton), null,
-            propertyChanged: (b, o, n) =>
-            {
-                var button = (ImageButton)b;
-                button._label.Text = (string)n;
-                button._label.IsVisible = !string.IsNullOrEmpty((string)n);
-            });
-
-        public string Text
-        {
-            get => (string)GetValue(TextProperty);
-            set => SetValue(TextProperty, value);
-        }
-
         readonly Image _image;
-        readonly Label _label;
 
         public ImageButton()
         {
             _image = new Image { Aspect = Aspect.AspectFit, HorizontalOptions = LayoutOptions.Center, VerticalOptions = LayoutOptions.Center };
-            _label = new Label { IsVisible = false, VerticalOptions = LayoutOptions.Center, TextColor = Color.White };
-            Content = new StackLayout
-            {
-                Orientation = StackOrientation.Horizontal,
-                Spacing = 2,
-                Children = { _image, _label }
-            };
+            Content = _image;
             GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command(OnTapped) });
         }
 
@@ -92,11 +58,11 @@ namespace midafen.Controls
             {
                 return;
             }
-            ClickedEvent?.Invoke(this, new EventArgs<object>(CommandParameter));
+            ClickedEvent?.Invoke(this, new EventArgs<object>(null));
             var command = Command;
-            if (command != null && command.CanExecute(CommandParameter))
+            if (command != null && command.CanExecute(null))
             {
-                command.Execute(CommandParameter);
+                command.Execute(null);
             }
         }
     }

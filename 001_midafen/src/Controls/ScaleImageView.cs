@@ -29,14 +29,12 @@ namespace midafen.Controls
         }
 
         readonly Image _image;
-        readonly Label _name;
 
         public ScaleImageView()
         {
             _image = new Image { Aspect = Aspect.AspectFit, HorizontalOptions = LayoutOptions.FillAndExpand, VerticalOptions = LayoutOptions.FillAndExpand };
-            _name = new Label { HorizontalTextAlignment = TextAlignment.Center, TextColor = Color.Gray, FontSize = 12 };
             BackgroundColor = Color.White;
-            Content = new StackLayout { Children = { _image, _name } };
+            Content = _image;
         }
 
         void UpdateSource()
@@ -45,13 +43,11 @@ namespace midafen.Controls
             if (string.IsNullOrEmpty(source))
             {
                 _image.Source = null;
-                _name.Text = "";
                 return;
             }
             string webroot = DependencyService.Get<IFileService>()?.GetWebRoot() ?? "";
             string path = Path.Combine(webroot, source.TrimStart('/'));
             _image.Source = ImageSource.FromFile(path);
-            _name.Text = Path.GetFileName(source);
         }
     }
 }

@@ -52,11 +52,10 @@ namespace midafen.Controls
                 path = Path.Combine(webroot, path.TrimStart('/'));
             }
             string src = "file://" + path;
-            string name = System.Net.WebUtility.HtmlEncode(Path.GetFileName(path));
             _webview.Source = new HtmlWebViewSource
             {
                 Html = "<html><body style=\"margin:0;background:#000\"><video id=\"player\" controls autoplay style=\"width:100%;height:100%\" src=\""
-                    + System.Net.WebUtility.HtmlEncode(src) + "\"></video><p style=\"color:#fff\">" + name + "</p></body></html>",
+                    + System.Net.WebUtility.HtmlEncode(src) + "\"></video></body></html>",
                 BaseUrl = "file://" + webroot + "/"
             };
         }
