@@ -137,7 +137,8 @@ namespace Midafen.Device
 			}
 			foreach (var f in doc.QuerySelectorAll("input[name]").OfType<IHtmlInputElement>().Where(f => f.Type != "hidden" && f.Type != "submit"))
 			{
-				nodes.Add(new ScreenNode { Kind = "input", Text = "\"" + f.Value + "\"", Depth = depth + 1, Web = wv, Name = f.Name, Element = f });
+				var password = f.Type == "password";
+				nodes.Add(new ScreenNode { Kind = password ? "password" : "input", Text = "\"" + (password ? new string('•', f.Value.Length) : f.Value) + "\"", Depth = depth + 1, Web = wv, Name = f.Name, Element = f });
 			}
 		}
 
