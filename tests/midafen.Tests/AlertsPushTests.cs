@@ -29,20 +29,6 @@ namespace midafen.Tests
         static Dictionary<string, string> Data(string pairs) =>
             pairs.Split(';').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
 
-        /// <summary>The first start as a user goes through it: disclaimer, welcome carousel, toolkit 100.</summary>
-        static void FirstStart()
-        {
-            Assert.True(Phone.WaitFor("ACCEPT", TimeSpan.FromSeconds(60)), Phone.Screen());
-            Phone.Tap("ACCEPT");
-            Phone.Tap("Explore");
-            for (int i = 0; i < 4; i++)
-            {
-                Phone.Swipe("left");
-            }
-            Phone.Tap("Get Started");
-            Assert.True(Phone.WaitFor("Welcome Guide"), Phone.Screen());
-        }
-
         static bool Until(Func<bool> condition, int seconds = 60)
         {
             for (int i = 0; i < seconds * 4 && !condition(); i++)
@@ -57,7 +43,7 @@ namespace midafen.Tests
         {
             using (var s = new PhoneSession())
             {
-                FirstStart();
+                PhoneSession.PassFirstStart();
                 Phone.Sleep();
                 var screen = Phone.Resume();
                 // 501 and 503 are tagged for toolkit 100; 502/504 are not, 505 is too old.
@@ -91,7 +77,7 @@ namespace midafen.Tests
             int before = NotificationHub.Registrations.Count;
             using (var s = new PhoneSession())
             {
-                FirstStart();
+                PhoneSession.PassFirstStart();
                 var token = "tok-" + Guid.NewGuid().ToString("N");
                 Phone.RefreshToken(token);
                 Assert.Equal(token, Settings.GetString("DROID_DEVICETOKEN"));
@@ -150,7 +136,7 @@ namespace midafen.Tests
                 // Not accepted: shown again on the next start.
                 Phone.Stop();
                 Phone.Start();
-                FirstStart();
+                PhoneSession.PassFirstStart();
                 Assert.DoesNotContain("ACCEPT", Phone.Screen());
                 Assert.True(Settings.DisclaimerAccepted);
                 // Accepted and unchanged: not shown.

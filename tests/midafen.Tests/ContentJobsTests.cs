@@ -34,22 +34,6 @@ namespace midafen.Tests
             return Phone.Screen();
         }
 
-        /// <summary>First start as a user goes through it: disclaimer, welcome carousel, Get Started.</summary>
-        static void PassFirstStart()
-        {
-            See("ACCEPT");
-            Phone.Tap("ACCEPT");
-            See("Explore");
-            Phone.Tap("Explore");
-            for (int i = 0; i < 4; i++)
-            {
-                Phone.Swipe("left");
-            }
-            See("Get Started");
-            Phone.Tap("Get Started");
-            Assert.True(SpinWaitFor(() => Phone.Screen().Contains("toolkit.tool") && !Phone.Screen().Contains("[carousel]")), Phone.Screen());
-        }
-
         static string InstalledVersion(int toolid) =>
             App.Connection.ExecuteScalarAsync<string>("SELECT version FROM Tool WHERE nodeid = ?", toolid).GetAwaiter().GetResult();
 
@@ -65,7 +49,8 @@ namespace midafen.Tests
         {
             using (var s = new PhoneSession())
             {
-                PassFirstStart();
+                PhoneSession.PassFirstStart();
+                Assert.True(SpinWaitFor(() => Phone.Screen().Contains("toolkit.tool") && !Phone.Screen().Contains("[carousel]")), Phone.Screen());
                 var grid = See("Media Library");
                 Assert.Contains("Welcome Guide", grid);
                 // Feed versions equal the installed ones right after the auto-install.
@@ -106,7 +91,8 @@ namespace midafen.Tests
         {
             using (var s = new PhoneSession())
             {
-                PassFirstStart();
+                PhoneSession.PassFirstStart();
+                Assert.True(SpinWaitFor(() => Phone.Screen().Contains("toolkit.tool") && !Phone.Screen().Contains("[carousel]")), Phone.Screen());
                 Phone.Tap("Welcome Guide");
                 Assert.DoesNotContain("###", See("Running on Android (midafen headless device)"));
 
@@ -158,7 +144,8 @@ namespace midafen.Tests
         {
             using (var s = new PhoneSession())
             {
-                PassFirstStart();
+                PhoneSession.PassFirstStart();
+                Assert.True(SpinWaitFor(() => Phone.Screen().Contains("toolkit.tool") && !Phone.Screen().Contains("[carousel]")), Phone.Screen());
                 Phone.Tap("Media Library");
                 See("[web] \"Media Library\"");
                 Phone.TapLink("Images");

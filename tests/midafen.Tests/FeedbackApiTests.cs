@@ -32,7 +32,7 @@ namespace midafen.Tests
             var comment = "job11 " + Guid.NewGuid().ToString("N");
             using (var s = new PhoneSession())
             {
-                OpenWelcomeGuide(s);
+                OpenWelcomeGuide();
                 Assert.Contains("#_feedbacknameentry", Phone.Tap("feedback.png"));
                 Phone.Type("_feedbacknameentry", "Jo Four");
                 Phone.Type("_feedbackemailentry", "jo.four@example");
@@ -98,7 +98,7 @@ namespace midafen.Tests
                 Assert.True(Phone.WaitFor("Review shared"), s.Screen);
                 Phone.Answer(true);
 
-                OpenWelcomeGuide(s);
+                OpenWelcomeGuide();
                 Phone.TapLink("Page scripts");
                 var url = "https://www.example.org/midafen/" + id;
                 Post("/nav/website", new { data = url });
@@ -171,22 +171,9 @@ namespace midafen.Tests
 
         // ---------- helpers ----------
 
-        static void OpenWelcomeGuide(PhoneSession s)
+        static void OpenWelcomeGuide()
         {
-            if (s.Screen.Contains("[button] ACCEPT"))
-            {
-                Phone.Tap("ACCEPT");
-            }
-            if (s.Screen.Contains("Explore"))
-            {
-                Phone.Tap("Explore");
-                for (int i = 0; i < 8 && !s.Screen.Contains("Get Started"); i++)
-                {
-                    Phone.Swipe("left");
-                }
-                Phone.Tap("Get Started");
-            }
-            Assert.True(Phone.WaitFor("Welcome Guide"), s.Screen);
+            PhoneSession.PassFirstStart();
             Assert.Contains("Start here.", Phone.Tap("Welcome Guide"));
         }
 

@@ -133,12 +133,7 @@ namespace midafen.Tests
             var since = DateTime.UtcNow;
             using (var s = new PhoneSession())
             {
-                Assert.True(Phone.WaitFor("ACCEPT"), s.Screen);
-                Phone.Tap("ACCEPT");
-                Phone.Tap("Explore");
-                for (int i = 0; i < 4; i++) Phone.Swipe("left");
-                Phone.Tap("Get Started");
-                Assert.True(Phone.WaitFor("Welcome Guide"), s.Screen);
+                PhoneSession.PassFirstStart();
                 Phone.Tap("Alerts");
                 Assert.True(Phone.WaitFor("[page] AlertList"), s.Screen);
                 Phone.Tap("Close");

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Midafen.Device;
+using Xunit;
 
 namespace midafen.Tests
 {
@@ -25,6 +26,24 @@ namespace midafen.Tests
         }
 
         public string Screen => Phone.Screen();
+
+        /// <summary>
+        /// The first start as a user goes through it: accept the disclaimer, page through the welcome carousel, Get
+        /// Started, until the auto-downloaded toolkit's grid shows.
+        /// </summary>
+        public static void PassFirstStart()
+        {
+            Assert.True(Phone.WaitFor("ACCEPT", TimeSpan.FromSeconds(60)), Phone.Screen());
+            Phone.Tap("ACCEPT");
+            Assert.True(Phone.WaitFor("Explore"), Phone.Screen());
+            Phone.Tap("Explore");
+            for (int i = 0; i < 8 && !Phone.Screen().Contains("Get Started"); i++)
+            {
+                Phone.Swipe("left");
+            }
+            Phone.Tap("Get Started");
+            Assert.True(Phone.WaitFor("Media Library"), Phone.Screen());
+        }
 
         /// <summary>The content server's state folder (start.sh).</summary>
         public static string State => Environment.GetEnvironmentVariable("CONTENT_SERVER_STATE") ?? "/tmp/midafen-content-server";

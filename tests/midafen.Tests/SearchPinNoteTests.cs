@@ -22,20 +22,6 @@ namespace midafen.Tests
         static T Run<T>(Task<T> task) => task.GetAwaiter().GetResult();
         static void Run(Task task) => task.GetAwaiter().GetResult();
 
-        /// <summary>First start: accept the disclaimer, pass the welcome carousel, reach the grid.</summary>
-        static void ToGrid()
-        {
-            Assert.True(Phone.WaitFor("ACCEPT"), Phone.Screen());
-            Phone.Tap("ACCEPT");
-            if (Phone.Screen().Contains("Explore"))
-            {
-                Phone.Tap("Explore");
-                for (int i = 0; i < 4; i++) Phone.Swipe("left");
-                Phone.Tap("Get Started");
-            }
-            Assert.True(Phone.WaitFor("Media Library"), Phone.Screen());
-        }
-
         /// <summary>Toolkit 100 downloaded and indexed (the disclaimer may still be open).</summary>
         static void Installed()
         {
@@ -56,7 +42,7 @@ namespace midafen.Tests
         {
             using (var s = new PhoneSession())
             {
-                ToGrid();
+                PhoneSession.PassFirstStart();
                 Phone.Tap("Search");
 
                 // Empty text: nothing is searched, the list stays empty.
@@ -81,7 +67,7 @@ namespace midafen.Tests
         {
             using (var s = new PhoneSession())
             {
-                ToGrid();
+                PhoneSession.PassFirstStart();
                 Phone.Tap("Welcome Guide");
                 Phone.TapLink("First steps");
                 Assert.Contains("Step 1: Install", Phone.Screen());
@@ -113,7 +99,7 @@ namespace midafen.Tests
         {
             using (var s = new PhoneSession())
             {
-                ToGrid();
+                PhoneSession.PassFirstStart();
                 Phone.Tap("Welcome Guide");
                 Phone.Tap("paperclip.png");
 
