@@ -12,6 +12,7 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
@@ -274,9 +275,9 @@ function __click(i){
 							Show(h.Html, "file:///android_asset/", "file:///android_asset/", false);
 							return;
 						}
-						if (!SendNavigating(baseUrl, src)) { SendNavigated(baseUrl, WebNavigationResult.Cancel); return; }
+						if (!SendNavigating(baseUrl, src)) { await SendNavigated(baseUrl, WebNavigationResult.Cancel); return; }
 						Show(h.Html, baseUrl, baseUrl, true);
-						SendNavigated(baseUrl, WebNavigationResult.Success);
+						await SendNavigated(baseUrl, WebNavigationResult.Success);
 						return;
 					}
 				case UrlWebViewSource u:
@@ -306,19 +307,42 @@ function __click(i){
 			}
 			if (gen != _generation) return;
 			Show(html, url, url, true);
-			SendNavigated(url, result);
+			await SendNavigated(url, result);
 		}
+
+		/// <summary>The app's async Navigating handlers of the load under way: an async void method reports its start
+		/// and end to the context current where it starts; its awaits go on on the main loop.</summary>
+		sealed class Handlers : SynchronizationContext
+		{
+			int _running;
+			public override void OperationStarted() => Interlocked.Increment(ref _running);
+			public override void OperationCompleted() => Interlocked.Decrement(ref _running);
+			public override void Post(SendOrPostCallback d, object state) => MainLoop.Current.Post(d, state);
+			public override void Send(SendOrPostCallback d, object state) => MainLoop.Current.Send(d, state);
+			public bool Running => Volatile.Read(ref _running) > 0;
+		}
+
+		Handlers _navigating;
 
 		bool SendNavigating(string url, WebViewSource src)
 		{
 			lock (WebViews.Navigations) WebViews.Navigations.Add(url);
 			var args = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, src, url);
-			_wv.SendNavigating(args);
+			var loop = SynchronizationContext.Current;
+			SynchronizationContext.SetSynchronizationContext(_navigating ??= new Handlers());
+			try { _wv.SendNavigating(args); }
+			finally { SynchronizationContext.SetSynchronizationContext(loop); }
 			return !args.Cancel;
 		}
 
-		void SendNavigated(string url, WebNavigationResult result)
+		async Task SendNavigated(string url, WebNavigationResult result)
 		{
+			// A phone reports a page loaded after network round trips and drawing, long after the app's Navigating
+			// handlers for it (each hop of a redirect) have ended: Navigated waits for them, the loop running, 5 s at most.
+			var handlers = _navigating;
+			_navigating = null;
+			var waited = System.Diagnostics.Stopwatch.StartNew();
+			while (handlers != null && handlers.Running && waited.Elapsed < TimeSpan.FromSeconds(5)) await Task.Delay(10);
 			// As Android's renderer does: Source becomes the page's URL (without a reload), then Navigated.
 			var src = new UrlWebViewSource { Url = url };
 			IgnoreSourceChanges = true;
@@ -340,14 +364,14 @@ function __click(i){
 			Loading = false;
 		}
 
-		internal void GoBack()
+		internal async void GoBack()
 		{
 			if (_history.Count == 0) return;
 			var (html, baseUrl, url) = _history.Pop();
 			_html = null;
 			if (!SendNavigating(url, new UrlWebViewSource { Url = url })) return;
 			Show(html, baseUrl, url, false);
-			SendNavigated(url, WebNavigationResult.Success);
+			await SendNavigated(url, WebNavigationResult.Success);
 		}
 
 		/// <summary>Links and a form's submit buttons (what a finger can follow).</summary>
