@@ -5,12 +5,13 @@ using Microsoft.IdentityModel.Clients.ActiveDirectory;
 namespace midafen
 {
     /// <summary>
-    /// LoginPage treats Unknown as a completed sign-in (it then stores the token expiry) and
-    /// Cancelled or Denied as "show the sign-in screen".
+    /// Unknown: no sign-in yet. LoginPage stores the token expiry on Success and shows the
+    /// sign-in screen on Cancelled or Denied.
     /// </summary>
     public enum AuthenticationResultCode
     {
         Unknown,
+        Success,
         Cancelled,
         Denied
     }
@@ -27,7 +28,7 @@ namespace midafen
                 var context = new AuthenticationContext(ConstantsService.GetConstant(Common.KEY_ADAL_AUTHORITY));
                 var result = await context.AcquireTokenAsync(ConstantsService.GetConstant(Common.KEY_ADAL_RESOURCE_URI), ConstantsService.GetConstant(Common.KEY_ADAL_CLIENT_ID),
                     new Uri(ConstantsService.GetConstant(Common.KEY_ADAL_RETURN_URI)), new PlatformParameters(PromptBehavior.Auto));
-                return string.IsNullOrEmpty(result?.AccessToken) ? AuthenticationResultCode.Denied : AuthenticationResultCode.Unknown;
+                return string.IsNullOrEmpty(result?.AccessToken) ? AuthenticationResultCode.Denied : AuthenticationResultCode.Success;
             }
             catch (AdalException ex)
             {

@@ -867,7 +867,7 @@ namespace midafen
 						rank = rank + 16;
 					}
 					//add points for body counting the search term
-					int _cnt = Regex.Matches(p.body.ToLower(), searchterm.ToLower()).Count;
+					int _cnt = Regex.Matches(p.body.ToLower(), Regex.Escape(searchterm.ToLower())).Count;
 					if (_cnt > 0)
 					{
 						rank = rank + _cnt;

@@ -113,7 +113,7 @@ namespace midafen
 
             var tool = await _repo.getToolOnlinesByIdAsync(toolid);
             // A single-tool download measures progress against that tool's own size only.
-            await _fs.downloadToolAsync(false, tool.toolkitid, toolid, filename, prog_min, prog_size, runningtotal, tool.size, token, null);
+            await _fs.downloadToolAsync(false, tool.toolkitid, toolid, filename, prog_min, prog_size, runningtotal, tool.size, token, handleDownloadProgress);
         }
         static object _lock = new object();
         /// <summary>

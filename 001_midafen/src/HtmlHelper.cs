@@ -358,7 +358,7 @@ namespace midafen
                                 // this twice does not add the value again.
                                 if (!href.Contains("link_title"))
                                 {
-                                    if ((!href.Contains("#BACK")) || (!href.Contains("#POPTOROOT")))
+                                    if ((!href.Contains("#BACK")) && (!href.Contains("#POPTOROOT")))
                                     {
                                         if (!string.IsNullOrEmpty(title))
                                         {
@@ -380,10 +380,9 @@ namespace midafen
                                                     Dictionary<string, string> query = HttpUtility.ParseQueryString(builder.Uri);
                                                     query["link_title"] = title;
                                                     string queryString = HttpUtility.ConvertToString(query);
-                                                    // The existing query is kept in href and another '?'
-                                                    // query is appended after it, so a link that already
-                                                    // had a query ends up holding two of them.
-                                                    node.Attributes["href"].Value = string.Format("{0}{1}{2}", href, queryString, anchor);
+                                                    // The rebuilt query holds the existing pairs, so it replaces
+                                                    // the href's own query.
+                                                    node.Attributes["href"].Value = string.Format("{0}{1}{2}", href.Split('?')[0], queryString, anchor);
                                                 }
                                                 catch (Exception)
                                                 {
@@ -435,9 +434,7 @@ namespace midafen
                     {
                         output.Append("&");
                     }
-                    // Keys and values are written without escaping, so a title containing '&', '='
-                    // or '#' changes how the resulting query parses.
-                    output.AppendFormat("{0}={1}", kvPair.Key, kvPair.Value.ToString());
+                    output.AppendFormat("{0}={1}", Uri.EscapeDataString(kvPair.Key), Uri.EscapeDataString(kvPair.Value.ToString()));
                 }
                 result = output.ToString();
             }

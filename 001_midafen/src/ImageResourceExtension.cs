@@ -6,7 +6,7 @@ using Xamarin.Forms.Xaml;
 namespace midafen
 {
     /// <summary>
-    /// Source is only tested for null; every non-null value yields the same star.png resource.
+    /// Source names an embedded resource of this assembly.
     /// </summary>
     [ContentProperty("Source")]
     public class ImageResourceExtension : IMarkupExtension
@@ -19,7 +19,7 @@ namespace midafen
             {
                 return null;
             }
-            return ImageSource.FromResource("star.png", (Assembly)null);
+            return ImageSource.FromResource(Source, typeof(ImageResourceExtension).GetTypeInfo().Assembly);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace midafen
             _database.CreateTableAsync<AccessKey>().Wait();
             // IF NOT EXISTS lets this run on every start against an existing file; all six columns
             // are full-text indexed.
-            _database.ExecuteAsync("CREATE VIRTUAL TABLE IF NOT EXISTS pages USING fts4 (nodeid, toolkitid, toolid, title, keywords, body);");
+            _database.ExecuteAsync("CREATE VIRTUAL TABLE IF NOT EXISTS pages USING fts4 (nodeid, toolkitid, toolid, title, keywords, body);").Wait();
         }
     }
 }

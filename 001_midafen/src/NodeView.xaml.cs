@@ -34,6 +34,7 @@ namespace midafen
         StackLayout _notelayout;
         StackLayout _feedbacklayout;
         bool isFirstLoad = true;
+        Action _updateMultiButtonHandler;
         string _notekey = "";
         public static DownloadToolkit _downloadPage;
         Entry _feedbacknameentry;
@@ -228,7 +229,10 @@ namespace midafen
                         _androidaudioplayer.VerticalOptions = LayoutOptions.FillAndExpand;
                         _pagelayout.Children.Add(_androidaudioplayer, Constraint.Constant(0), Constraint.Constant(0), Constraint.RelativeToParent(parent => { return parent.Bounds.Width; }), Constraint.RelativeToParent(parent => { return parent.Bounds.Height; }));
                     }
-                   
+                    else
+                    {
+                        loadwebview("", url);
+                    }
 
                     
                 }
@@ -559,13 +563,13 @@ namespace midafen
         {
             base.OnAppearing();
 
-            // isFirstLoad keeps the subscriptions from being added again each time the page
-            // reappears.
+            // isFirstLoad is set again when OnDisappearing removes the subscriptions, so each
+            // showing subscribes once.
             if (ViewModel != null && isFirstLoad)
             {
                 ViewModel.EventAggregator.GetEvent<PopModalEvent>().Subscribe(handlePopModalEvent);
 
-                ViewModel.EventAggregator.GetEvent<UpdateMultiButtonEvent>().Subscribe(async () =>
+                ViewModel.EventAggregator.GetEvent<UpdateMultiButtonEvent>().Subscribe(_updateMultiButtonHandler ??= async () =>
                 {
                     await handleUpdateMultiButtonEvent();
                 });
@@ -590,10 +594,8 @@ namespace midafen
             MessagingCenter.Unsubscribe<DataStoreApiController, string>(this, "OpenExternalUrlEvent");
             ViewModel.EventAggregator.GetEvent<PopModalEvent>().Unsubscribe(handlePopModalEvent);
             ViewModel.EventAggregator.GetEvent<CloseFeedbackFormEvent>().Unsubscribe(handleCloseFeedbackFormEvent);
-            ViewModel.EventAggregator.GetEvent<UpdateMultiButtonEvent>().Unsubscribe(async () =>
-            {
-                await handleUpdateMultiButtonEvent();
-            });
+            ViewModel.EventAggregator.GetEvent<UpdateMultiButtonEvent>().Unsubscribe(_updateMultiButtonHandler);
+            isFirstLoad = true;
 
             // Media views are released when the page disappears. Returning to the page does not
             // rebuild them, because loadview is not called from here.

@@ -108,9 +108,8 @@ namespace midafen.Droid
 
                 resultIntent.PutExtra("id", id);
 
-                // Request code 0 with no flags, so later messages reuse the same pending intent
-                // and the earlier "id" extra can remain.
-                var pending = PendingIntent.GetActivity(context, 0, resultIntent, 0);
+                // Request code 0: later messages reuse the same pending intent, with this message's "id" extra.
+                var pending = PendingIntent.GetActivity(context, 0, resultIntent, PendingIntentFlags.UpdateCurrent);
                 // Below API 26 the compat builder needs no channel; from API 26 a channel id is
                 // required, here "general".
                 if ((int)Android.OS.Build.VERSION.SdkInt < 26)

@@ -159,7 +159,8 @@ namespace ContentServer
                 }
                 else
                 {
-                    if (HttpMethods.IsPost(ctx.Request.Method) || HttpMethods.IsPut(ctx.Request.Method))
+                    // The sign-in's form (a password) is not recorded.
+                    if ((HttpMethods.IsPost(ctx.Request.Method) || HttpMethods.IsPut(ctx.Request.Method)) && !IsSignIn(path))
                     {
                         await RecordAsync(ctx, host, path);
                     }
@@ -195,7 +196,7 @@ namespace ContentServer
         async Task FeedHostAsync(HttpContext ctx, string host, string path)
         {
             var key = path.Length > 1 ? path.TrimEnd('/') : path;
-            if (string.Equals(key, "/auth", StringComparison.OrdinalIgnoreCase))
+            if (IsSignIn(path))
             {
                 await SignInAsync(ctx);
                 return;
@@ -212,14 +213,20 @@ namespace ContentServer
             await HostFileAsync(ctx, "feeds.example", path);
         }
 
+        static bool IsSignIn(string path)
+        {
+            return path.TrimEnd('/').Equals("/auth", StringComparison.OrdinalIgnoreCase);
+        }
+
         /// <summary>
-        /// Ad-hoc sign-in API: ?username=&amp;password= checked against users.json
+        /// Ad-hoc sign-in API: the posted form's username and password checked against users.json
         /// ([{"username","password","active"}]; username ignores case, password is exact, active defaults to true).
         /// LoginPage only looks for "true" in the answer, so a refusal must not contain that word.
         /// </summary>
         async Task SignInAsync(HttpContext ctx)
         {
-            var username = await FindUserAsync(ctx.Request.Query["username"], ctx.Request.Query["password"]);
+            var form = ctx.Request.HasFormContentType ? await ctx.Request.ReadFormAsync() : null;
+            var username = form == null ? null : await FindUserAsync(form["username"], form["password"]);
             var answer = username != null
                 ? new JsonObject { ["authenticated"] = true, ["username"] = username }
                 : new JsonObject { ["authenticated"] = false };

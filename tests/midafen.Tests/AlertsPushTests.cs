@@ -29,6 +29,8 @@ namespace midafen.Tests
         static Dictionary<string, string> Data(string pairs) =>
             pairs.Split(';').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
 
+        static IEnumerable<Element> All(Element e) => new[] { e }.Concat(((IElementController)e).LogicalChildren.SelectMany(All));
+
         static bool Until(Func<bool> condition, int seconds = 60)
         {
             for (int i = 0; i < seconds * 4 && !condition(); i++)
@@ -104,9 +106,13 @@ namespace midafen.Tests
                 screen = Phone.DeliverGcm(Data("id=502;toolkitid=200;title=Protocol;body=filtered"));
                 Assert.Single(Phone.Notifications);
                 Assert.DoesNotContain("[page] NodeView", screen);
-                // Tapping the notification opens its alert.
+                // Tapping the notification opens its alert, the newest message's.
                 screen = Phone.TapNotification();
                 Assert.Contains("Your Getting Started toolkit is ready.", screen);
+                Phone.Tap("Close");
+                Phone.DeliverGcm(Data("id=503;toolkitid=100;title=Refresh;body=New terms"));
+                Phone.Tap("Close");
+                Assert.Contains("New glossary terms and drug pages.", Phone.TapNotification());
                 Phone.Tap("Close");
 
                 // Hub registrations follow the installed toolkits, on the configured hub.
@@ -156,11 +162,16 @@ namespace midafen.Tests
                     File.Delete(changed);
                 }
                 Assert.False(Settings.DisclaimerAccepted);
+                // The disclaimer scrolls: its web view is inside a scroll view.
+                Assert.IsType<ScrollView>(Phone.OnMain(() => Application.Current.MainPage.Navigation.ModalStack.SelectMany(All).OfType<WebView>()
+                    .Single(w => (w.Source as HtmlWebViewSource)?.Html?.Contains("version 2") == true).Parent));
                 Phone.Tap("ACCEPT");
                 Assert.True(Settings.DisclaimerAccepted);
                 Assert.Contains("version 2", Settings.Disclaimer);
-                // The pop-ups belong to the main page left after accepting.
+                // The pop-ups belong to the main page left after accepting, and it handles each event once.
                 Assert.Contains("[page] AlertList", Phone.Tap("Alerts"));
+                Phone.Tap("Close");
+                Assert.Contains("#menu.closeIcon", Phone.Tap("Menu"));
             }
         }
 

@@ -164,6 +164,10 @@ namespace midafen.Tests
                 Phone.TapLink("Quick reference (PDF)");
                 See("[AndroidPdfView]");
                 Phone.Tap("close.png");
+                // A file of another type opens in a web view.
+                Phone.TapLink("Checklist (page)");
+                See("Wash your hands before each visit.");
+                Phone.Tap("close.png");
                 Phone.TapLink("Back");
 
                 See("Video and audio");

@@ -73,21 +73,24 @@ namespace midafen.Tests
                 Assert.Equal("\"note " + id + "\"", Get("/get/job16-" + id));
                 Assert.Equal("note " + id, DependencyService.Get<IDataRepositoryService>().getKeyValuePair("job16-" + id).GetAwaiter().GetResult());
 
-                Assert.Contains("\"beta\"", Get("/readfile/data/welcome-table.json"));
+                Assert.Contains("\"crème\"", Get("/readfile/data/welcome-table.json"));
                 File.WriteAllText(Path.Combine(s.Home, "secret.txt"), "outside " + id);
                 Assert.Equal("", Get("/readfile/data/..%2F..%2Fsecret.txt"));
                 Assert.Equal("", Get("/readfile/%2F" + Uri.EscapeDataString(s.Home.TrimStart('/')) + "/secret.txt"));
 
                 var csv = "item,value\nalpha,1\nbeta,2\n";
                 var answer = Post("/sendemail", new { data = Mail("job16 report " + id, new { filename = "report.csv", mimetype = "text/csv", base64data = B64(Uri.EscapeDataString(csv)) }) });
-                Assert.Contains("sent successfully", answer);
+                Assert.Equal("sent successfully", (string)Newtonsoft.Json.Linq.JObject.Parse(answer)["status"]);
                 Assert.Equal(csv, Encoding.UTF8.GetString(MailAttachment("job16 report " + id, "report.csv")));
 
                 var sheet = new { filename = "review.xlsx", sheets = new[] { new { sheetname = "Review", rows = new[] { new { cols = new[] { new { value = "Hand hygiene", color = "FF008000", type = "string" } } } } } } };
                 var html = "<html><body><h1>Sample review</h1><p>Hand hygiene: 5</p></body></html>";
+                // A note of another type first (not attached), then the workbook and two PDFs.
                 Post("/sharereview", new { data = Mail("job16 review " + id,
+                    new { filename = "note.csv", mimetype = "text/csv", base64data = B64("a,b") },
                     new { filename = "review.xlsx", mimetype = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", base64data = B64(Uri.EscapeDataString(JsonConvert.SerializeObject(sheet))) },
-                    new { filename = "review.pdf", mimetype = "application/pdf", base64data = B64(html) }) });
+                    new { filename = "review.pdf", mimetype = "application/pdf", base64data = B64(html) },
+                    new { filename = "summary.pdf", mimetype = "application/pdf", base64data = B64("<p>Summary</p>") }) });
                 var xlsx = MailAttachment("job16 review " + id, "review.xlsx");
                 using (var zip = new ZipArchive(new MemoryStream(xlsx)))
                 using (var reader = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()))
@@ -95,6 +98,7 @@ namespace midafen.Tests
                     Assert.Contains("Hand hygiene", reader.ReadToEnd());
                 }
                 Assert.StartsWith("%PDF", Encoding.ASCII.GetString(MailAttachment("job16 review " + id, "review.pdf"), 0, 4));
+                Assert.StartsWith("%PDF", Encoding.ASCII.GetString(MailAttachment("job16 review " + id, "summary.pdf"), 0, 4));
                 Assert.True(Phone.WaitFor("Review shared"), s.Screen);
                 Phone.Answer(true);
 
@@ -137,8 +141,13 @@ namespace midafen.Tests
                 var closed = Mail("job16 closed port", new { filename = "a.csv", mimetype = "text/csv", base64data = B64("a") });
                 var m = JsonConvert.DeserializeObject<MailDataModel>(Encoding.UTF8.GetString(Convert.FromBase64String(closed)));
                 m.port = 9;
-                Assert.StartsWith("{'status':\"error: Send - ", Post("/sendemail", new { data = B64(JsonConvert.SerializeObject(m)) }));
+                Assert.StartsWith("error: Send - ", (string)Newtonsoft.Json.Linq.JObject.Parse(Post("/sendemail", new { data = B64(JsonConvert.SerializeObject(m)) }))["status"]);
                 Assert.StartsWith("\"error: Save - ", Post("/save/job16-empty", null));
+                // A review that is not base64: the error is shown, the app goes on.
+                Post("/sharereview", new { data = "not base64" });
+                Assert.True(Phone.WaitFor("Error, Email not sent"), s.Screen);
+                Phone.Answer(true);
+                Assert.Empty(Phone.Errors);
 
                 var controller = new DataStoreApiController();
                 controller.ClearTempFolder();

@@ -55,8 +55,24 @@ namespace midafen.Tests
             PhoneSession s = null;
             try
             {
+                App.ToolkitId = 0;   // a new process: no toolkit open yet
                 StartWithAuthFeed(() => s = new PhoneSession(), "Api");
                 Assert.Contains("BasicLoginView", s.Screen);
+                // The disclaimer's main page, with no toolkit yet, sets up once and the app goes quiet.
+                Assert.True(Phone.Settle(TimeSpan.FromSeconds(15)), "the main loop stays busy");
+
+                // A sign-in server that does not answer: the network alert, no crash.
+                var target = ConstantsService.GetConstant("ADHOC_AUTH_API_URL");
+                ConstantsService.SetConstant("ADHOC_AUTH_API_URL", "https://feeds.example:9/auth/");
+                Phone.Type("username", "alice");
+                Phone.Type("password", "Wonderland-1");
+                Phone.Tap("Login");
+                Assert.True(Phone.WaitFor("Network is required"), s.Screen);
+                Phone.Answer(true);
+                ConstantsService.SetConstant("ADHOC_AUTH_API_URL", target);
+                Phone.Type("password", "");
+                Assert.Empty(Phone.Errors);
+                Assert.True(Settings.HasTokenExpired);
 
                 Phone.Type("username", "alice");
                 Phone.Tap("Login");
@@ -81,12 +97,14 @@ namespace midafen.Tests
         [Fact]
         public void Job17_ADeepLinkToAToolkitDownloadsAndOpensIt()
         {
+            App._welcomePage = null;   // a new process: no welcome page was made
             using (var s = new PhoneSession(new Dictionary<string, object> { ["BRANCHTOOLKITID"] = "300" }))
             {
                 if (Phone.WaitFor("ACCEPT", TimeSpan.FromSeconds(15))) Phone.Tap("ACCEPT");
                 Assert.True(Phone.WaitFor("Drug Reference", TimeSpan.FromSeconds(60)), s.Screen);
                 Assert.Contains("Reference Library #toolkit.header", s.Screen);
                 Assert.Equal(3, Xamarin.Forms.DependencyService.Get<IDataRepositoryService>().getInstalledToolsForToolkitAsync(300).Result.Count);
+                Assert.Empty(Phone.Errors);
             }
         }
 

@@ -155,6 +155,8 @@ namespace midafen.Tests
                 // Prefix match, any case; only pages of the given toolkit.
                 Assert.Equal(10101, Run(Repo.SearchAsync("Orient", 100)).First().nodeid);
                 Assert.Empty(Run(Repo.SearchAsync("step", 300)));
+                // Regex characters in the term are plain text.
+                Assert.NotEmpty(Run(Repo.SearchAsync("step[", 100)));
 
                 // HIDEFROMSEARCH page and ignoresearch node are not indexed.
                 Assert.Empty(Run(Repo.SearchAsync("zephyrine", 100)));

@@ -32,7 +32,7 @@ namespace midafen.Controls
         }
         private Stream GetStreamFromFile(string filename)
         {
-            var fileStream = new System.IO.FileStream(filename, FileMode.OpenOrCreate);
+            var fileStream = new System.IO.FileStream(filename, FileMode.Open, FileAccess.Read);
             return fileStream;
         }
 

@@ -24,12 +24,17 @@ namespace midafen.LocalWebServer
     {
         private static MailDataModel ReviewJsonData;
         private static Html2Pdf PDFToHtml;
+        private static List<string> PdfsToCome = new List<string>();
 
         public DataStoreApiController()
         {
             MessagingCenter.Subscribe<Html2Pdf, string>(this, "CreatePdfCompleted", (sender, arg) =>
             {
-                SendReview();
+                // The review is mailed once its last PDF is made.
+                if (PdfsToCome.Remove(sender.FileName) && PdfsToCome.Count == 0)
+                {
+                    SendReview();
+                }
             });
         }
 
@@ -99,9 +104,16 @@ namespace midafen.LocalWebServer
 
                 var data = requestData;
 
-                MainThread.BeginInvokeOnMainThread(() =>
+                MainThread.BeginInvokeOnMainThread(async () =>
                 {
-                    InitiateShareReview(data.data);
+                    try
+                    {
+                        InitiateShareReview(data.data);
+                    }
+                    catch (Exception error)
+                    {
+                        await Xamarin.Forms.Application.Current.MainPage.DisplayAlert("Error, Email not sent", "Error:" + error.Message, "OK");
+                    }
                 });
             }
             catch (Exception error)
@@ -117,6 +129,7 @@ namespace midafen.LocalWebServer
             ReviewJsonData = JsonConvert.DeserializeObject<MailDataModel>(Encoding.UTF8.GetString(mailBytes));
             //clear temp folder of files
             ClearTempFolder();
+            PdfsToCome = ReviewJsonData.attachments.Where(a => a.filename.EndsWith(".pdf")).Select(a => a.filename.Replace(".pdf", "")).ToList();
             //create documents           
             foreach (var attachment in ReviewJsonData.attachments)
             {
@@ -138,7 +151,7 @@ namespace midafen.LocalWebServer
 
                     PDFToHtml = new Html2Pdf();
                     PDFToHtml.HTMLString = HTMLData;
-                    PDFToHtml.FileName = ReviewJsonData.attachments.Find(a => a.filename.EndsWith(".pdf")).filename.Replace(".pdf", "");
+                    PDFToHtml.FileName = attachment.filename.Replace(".pdf", "");
                     PDFToHtml.GeneratePDF();
                 }
             }
@@ -147,6 +160,7 @@ namespace midafen.LocalWebServer
         public string GenerateExcel(ExcelModel excel)
         {
             var excelFileLocation = "";
+            SpreadsheetDocument spreadsheetDocument = null;
             try
             {
                 Environment.SetEnvironmentVariable("MONO_URI_DOTNETRELATIVEORABSOLUTE", "true");
@@ -156,7 +170,7 @@ namespace midafen.LocalWebServer
                 var memoryStream = new MemoryStream();
 
                 // Create a spreadsheet document by supplying the filepath. By default, AutoSave = true, Editable = true, and Type = xlsx.
-                SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Create(excelFileLocation, SpreadsheetDocumentType.Workbook);
+                spreadsheetDocument = SpreadsheetDocument.Create(excelFileLocation, SpreadsheetDocumentType.Workbook);
 
                 // Add a WorkbookPart to the document.
                 WorkbookPart workbookPart = spreadsheetDocument.AddWorkbookPart();
@@ -213,7 +227,7 @@ namespace midafen.LocalWebServer
             }
             catch (Exception error)
             {
-                
+                spreadsheetDocument?.Dispose();
             }
             
             return excelFileLocation;
@@ -299,7 +313,8 @@ namespace midafen.LocalWebServer
                 {
                     MailDataModel email = ReviewJsonData;
 
-                    List<Stream> sheets = new List<Stream>();
+                    // One entry per attachment, at its index: null where no file was found.
+                    Stream[] sheets = new Stream[email.attachments.Count];
 
                     foreach (var attachment in email.attachments)
                     { 
@@ -313,7 +328,7 @@ namespace midafen.LocalWebServer
                                     var sheetMemoryStream = new MemoryStream(File.ReadAllBytes(Path.Combine(folder, file.Name)));
                                     sheetMemoryStream.Position = 0;
 
-                                    sheets.Add(sheetMemoryStream);
+                                    sheets[email.attachments.IndexOf(attachment)] = sheetMemoryStream;
                                     break;
                                 }
 
@@ -329,7 +344,7 @@ namespace midafen.LocalWebServer
                                     var sheetMemoryStream = new MemoryStream(File.ReadAllBytes(Path.Combine(folder, file.Name)));
                                     sheetMemoryStream.Position = 0;
 
-                                    sheets.Add(sheetMemoryStream);
+                                    sheets[email.attachments.IndexOf(attachment)] = sheetMemoryStream;
                                     break;
                                 }
 
@@ -476,7 +491,7 @@ namespace midafen.LocalWebServer
                 response = "error: Send - " + error.Message;
             }
 
-            await HttpContext.SendStringAsync("{'status':\"" + response + "\"}", "application/json", Encoding.UTF8);
+            await HttpContext.SendStringAsync(JsonConvert.SerializeObject(new { status = response }), "application/json", Encoding.UTF8);
         }
 
         [Route(HttpVerbs.Post, "/nav/{key}")]
@@ -511,7 +526,7 @@ namespace midafen.LocalWebServer
                 }
                 var fileData = DependencyService.Get<IFileService>().ReadFile(filePath);
                 //convert to bytes
-                byte[] buffer = Encoding.ASCII.GetBytes(fileData);
+                byte[] buffer = Encoding.UTF8.GetBytes(fileData);
                 using (var stream = HttpContext.OpenResponseStream(false, true))
                 {
                     HttpContext.Response.ContentType = "application/json";

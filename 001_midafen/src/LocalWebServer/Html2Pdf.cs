@@ -42,8 +42,9 @@ namespace midafen.LocalWebServer
             {
                 DependencyService.Get<IFileService>()?.ConsoleWrite($"Html2Pdf: {ex.Message}");
             }
-            // Sent on failure too, so the mail step reports the missing file instead of waiting.
-            MessagingCenter.Send<Html2Pdf, string>(this, "CreatePdfCompleted", path);
+            // Sent on failure too, so the mail step reports the missing file instead of waiting; from the main
+            // loop, after the caller's current work, as a renderer's completion comes.
+            Device.BeginInvokeOnMainThread(() => MessagingCenter.Send<Html2Pdf, string>(this, "CreatePdfCompleted", path));
         }
 
         static void WritePdf(List<TextLine> lines, string path)

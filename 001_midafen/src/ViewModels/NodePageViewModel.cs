@@ -323,7 +323,6 @@ namespace midafen.ViewModels
 
         public override void OnNavigatedTo(NavigationParameters parameters)
         {
-            Title = "OnNavigatedTo";
             FileService.ConsoleWrite("NodePageViewModel OnNavigatedTo");
         }
 

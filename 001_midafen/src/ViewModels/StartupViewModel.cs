@@ -2,6 +2,7 @@ using System;
 using midafen.Models;
 using Prism.Navigation;
 using Prism.Events;
+using Xamarin.Forms;
 
 namespace midafen.ViewModels
 {
@@ -37,7 +38,7 @@ namespace midafen.ViewModels
             // ignored here.
             if (obj.Id == -1)
             {
-                Progress = obj.Progress;
+                Device.BeginInvokeOnMainThread(() => Progress = obj.Progress);
             }
         }
 

@@ -103,12 +103,13 @@ namespace midafen.ViewModels
             // overlapped.
             if (!IsRefreshing)
             {
+                // Set before the probe, so a second pull meanwhile does not start another run.
+                IsRefreshing = true;
                 // Probes the backend with a 2000 ms timeout and stores the result globally in
                 // App.IsConnected.
                 App.IsConnected = await CrossConnectivity.Current.IsRemoteReachable("toolkit-backend.example", 80, 2000);
                 if (App.IsConnected)
                 {
-                    IsRefreshing = true;
                     // Content and alerts are fetched first, then the tiles are rebuilt from the
                     // local store, so the rebuilt tiles show what was just downloaded.
                     await Webservice.GetData();
@@ -123,7 +124,6 @@ namespace midafen.ViewModels
                 {
                     // When offline, the spinner shows for one second so the pull gesture still
                     // gets feedback. Nothing is reloaded.
-                    IsRefreshing = true;
                     await Task.Delay(1000);
                     IsRefreshing = false;
                     FileService.ConsoleWrite("ExecuteRefreshCommand Completed 2");
@@ -257,16 +257,17 @@ namespace midafen.ViewModels
                                 new_items.Add(itm);
                             }
 
-                            // Old tiles stop listening to events before they are replaced.
-                            foreach (var ctr in Tools)
-                            {
-                                ctr.Unsubscribe();
-                            }
-
                             // ReplaceRange raises one reset notification instead of one per tile.
-                            // An empty list leaves the current tiles in the collection.
+                            // An empty list leaves the current tiles in the collection, still listening.
                             if (new_items.Count > 0)
+                            {
+                                // Old tiles stop listening to events before they are replaced.
+                                foreach (var ctr in Tools)
+                                {
+                                    ctr.Unsubscribe();
+                                }
                                 Tools.ReplaceRange(new_items);
+                            }
                         }
                     }
                 }

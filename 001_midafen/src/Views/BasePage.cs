@@ -164,7 +164,8 @@ namespace midafen.Views
 		/// With no active pop-up, this only publishes UpdateToolbarEvent.
 		/// </summary>
 		public void ClosePopup() {
-			
+            // The close subscription of ShowSearchAction or the alert list goes with the pop-up, whatever closes it.
+            BaseViewModel.EventAggregator.GetEvent<ClosePopupEvent>().Unsubscribe(handleClosePopupEvent);
             if (_popupLayout != null && _popupLayout.IsPopupActive) {
                 if (_sv != null)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
 using midafen.Controls;
@@ -93,7 +94,7 @@ namespace midafen.Views
 				{
 					_sc = await authservice.Authenticate();
 					_firsttimeload = true;
-					if (AuthenticationResultCode.Unknown != _sc)
+					if (AuthenticationResultCode.Success != _sc)
 						break;
 					
 					Content = null; // remove controls first to let exit 
@@ -110,7 +111,7 @@ namespace midafen.Views
 			} while (_hasexpired);
 
 			// only a completed sign-in goes on; a cancelled one leaves the renew/skip choice to the user
-			if (!_hasexpired && AuthenticationResultCode.Unknown == _sc)
+			if (!_hasexpired && AuthenticationResultCode.Success == _sc)
 				await continueAsync();
 		}
 
@@ -192,8 +193,18 @@ namespace midafen.Views
 						{
 							using (var client = new HttpClient(new NativeMessageHandler()))
 							{
-								var authorizationUrl = $"{target}?username={Uri.EscapeDataString(username)}&password={Uri.EscapeDataString(password)}";
-								var stream = await (await client.GetAsync(authorizationUrl)).Content.ReadAsStreamAsync();
+								var credentials = new FormUrlEncodedContent(new Dictionary<string, string> { { "username", username }, { "password", password } });
+								HttpResponseMessage answer;
+								try
+								{
+									answer = await client.PostAsync(target, credentials);
+								}
+								catch (Exception)
+								{
+									await DisplayAlert("Error", "Unable to find Network, Network is required ", "RETRY");
+									return;
+								}
+								var stream = await answer.Content.ReadAsStreamAsync();
 								using (var reader = new System.IO.StreamReader(stream))
 								{
 									var authreturn = await reader.ReadToEndAsync();

@@ -98,7 +98,7 @@ namespace midafen.Views
 
         /// <summary>
         /// The first showing, or a showing after PageContainer.Content was set to null, rebuilds
-        /// the toolkit page and reloads the menu. Later showings only subscribe again, because
+        /// the toolkit page and reloads the menu. Every later showing subscribes again, because
         /// OnDisappearing removed the subscriptions.
         /// </summary>
         protected override async void OnAppearing()
@@ -119,6 +119,11 @@ namespace midafen.Views
                 ViewModel.ScreenHeight = App.ScreenHeight;
                 // SetupUI sets App.ToolkitId. It is awaited before resetBranchId, which compares
                 // against that id.
+                // The constructor subscribed for the first showing; a rebuild after leaving subscribes again.
+                if (!isFirstLoad)
+                {
+                    subscribeEvent();
+                }
                 await SetupUI();
                 await ViewModel.LoadMenuDataAsync();
                 isFirstLoad = false;
@@ -197,15 +202,16 @@ namespace midafen.Views
         }
 
         /// <summary>
-        /// Handlers passed as method groups can be found again by Unsubscribe. Handlers passed as
-        /// lambdas are new delegates, so Unsubscribe cannot match them. Each extra call then adds
-        /// another copy of those handlers.
+        /// Unsubscribe finds a handler again only as the same delegate: method groups, or the
+        /// lambdas kept in the fields below.
         /// </summary>
+        Action<MenuListItem> _menuItemSelectedHandler;
+        Action<NodePageViewModel> _displayNoteHandler;
         public void subscribeEvent()
         {
             ViewModel.FileService.ConsoleWrite("MainPage.cs : subscribeEvent()");
-            eventAggregator.GetEvent<MenuItemSelectedEvent>().Subscribe(async obj => await handleMenuItemSelectedEvent(obj));
-            eventAggregator.GetEvent<ToggleMenuEvent>().Subscribe(() => dotoggleAsync());
+            eventAggregator.GetEvent<MenuItemSelectedEvent>().Subscribe(_menuItemSelectedHandler ??= async obj => await handleMenuItemSelectedEvent(obj));
+            eventAggregator.GetEvent<ToggleMenuEvent>().Subscribe(dotoggleAsync);
             eventAggregator.GetEvent<BackClickedEvent>().Subscribe(handleBackClickedEvent);
             eventAggregator.GetEvent<RotatedEvent>().Subscribe(handleRotatedEvent);
             eventAggregator.GetEvent<PopToRootEvent>().Subscribe(handlePopToRootEvent);
@@ -223,21 +229,21 @@ namespace midafen.Views
             {
                 App.eventAggregator.GetEvent<DisplayNotificationAlertEvent>().Subscribe(handleDisplayNotificationAlert);
             }
-            eventAggregator.GetEvent<DisplayNoteEvent>().Subscribe(async obj => await handleDisplayNoteEvent(obj));
-            eventAggregator.GetEvent<DisplayFeedbackEvent>().Subscribe(obj => handleDisplayFeedbackEvent(obj));
+            eventAggregator.GetEvent<DisplayNoteEvent>().Subscribe(_displayNoteHandler ??= async obj => await handleDisplayNoteEvent(obj));
+            eventAggregator.GetEvent<DisplayFeedbackEvent>().Subscribe(handleDisplayFeedbackEvent);
             eventAggregator.GetEvent<ClosePopupEvent>().Subscribe(handleClosePopupEvent);
             eventAggregator.GetEvent<CloseModalEvent>().Subscribe(handleCloseModalEvent);
 
         }
 
         /// <summary>
-        /// Must mirror subscribeEvent. Only method-group handlers are matched when removed.
+        /// Must mirror subscribeEvent, with the same delegates.
         /// </summary>
         private void unsubscribeEvent()
         {
             ViewModel.FileService.ConsoleWrite("MainPage.cs : unsubscribeEvent()");
-            eventAggregator.GetEvent<MenuItemSelectedEvent>().Unsubscribe(async obj => await handleMenuItemSelectedEvent(obj));
-            eventAggregator.GetEvent<ToggleMenuEvent>().Unsubscribe(() => dotoggleAsync());
+            eventAggregator.GetEvent<MenuItemSelectedEvent>().Unsubscribe(_menuItemSelectedHandler);
+            eventAggregator.GetEvent<ToggleMenuEvent>().Unsubscribe(dotoggleAsync);
             eventAggregator.GetEvent<BackClickedEvent>().Unsubscribe(handleBackClickedEvent);
             eventAggregator.GetEvent<RotatedEvent>().Unsubscribe(handleRotatedEvent);
             eventAggregator.GetEvent<PopToRootEvent>().Unsubscribe(handlePopToRootEvent);
@@ -254,8 +260,8 @@ namespace midafen.Views
             }
             eventAggregator.GetEvent<DestroyEvent>().Unsubscribe(handleDestroyEvent);
             eventAggregator.GetEvent<GoHomeEvent>().Unsubscribe(handleGoHomeEvent);
-            eventAggregator.GetEvent<DisplayNoteEvent>().Unsubscribe(async (obj) => await handleDisplayNoteEvent(obj));
-            eventAggregator.GetEvent<DisplayFeedbackEvent>().Unsubscribe(obj => handleDisplayFeedbackEvent(obj));
+            eventAggregator.GetEvent<DisplayNoteEvent>().Unsubscribe(_displayNoteHandler);
+            eventAggregator.GetEvent<DisplayFeedbackEvent>().Unsubscribe(handleDisplayFeedbackEvent);
             eventAggregator.GetEvent<ClosePopupEvent>().Unsubscribe(handleClosePopupEvent);
             eventAggregator.GetEvent<CloseModalEvent>().Unsubscribe(handleCloseModalEvent);
         }
@@ -520,8 +526,8 @@ namespace midafen.Views
         }
 
         /// <summary>
-        /// Builds the root toolkit page. This loops until the toolkit has at least one tool, so it
-        /// never returns while loading keeps yielding no tools.
+        /// Builds the root toolkit page. A toolkit with no tools yet loads once and is filled when
+        /// the feed updates (ToolkitViewModel.handleFeedupdated).
         /// </summary>
         public async Task SetupUI()
         {
@@ -531,9 +537,8 @@ namespace midafen.Views
             {
                 tvm.ItemWidth = this.ItemWidth;
             }
-            while (tvm.Tools.Count < 1)
+            if (tvm.Tools.Count < 1)
             {
-                // IsLoading is reset before each try so that LoadDataAsync runs again.
                 tvm.IsLoading = false;
                 await tvm.LoadDataAsync();
             }
@@ -1342,7 +1347,7 @@ namespace midafen.Views
 
                 disclaimerfooter.Children.Add(_disclaimeraccept);
 
-                disclaimerrc.Children.Add(_wvdisclaimer);
+                disclaimerrc.Children.Add(svdisclaimer);
                 disclaimerrc.Children.Add(disclaimerfooter);
 
 

@@ -61,7 +61,7 @@ namespace midafen.Views
                 ViewModel.AnalyticsService.LogEvent($"{Device.RuntimePlatform.ToString()} : Main Page Opened from Menu");
             };
 
-            listview.DeleteItem += (sender, e) =>
+            listview.DeleteItem += async (sender, e) =>
             {
 
                 try
@@ -71,11 +71,11 @@ namespace midafen.Views
                     // are left alone.
                     if (item.Section == Section.Pin.ToString())
                     {
-                        ViewModel.DataRepositoryService.DeletePinById(item.Id);
+                        await ViewModel.DataRepositoryService.DeletePinById(item.Id);
                     }
                     if (item.Section == Section.Toolkit.ToString())
                     {
-                        ViewModel.DataRepositoryService.DeleteToolkitAsync(item.Id);
+                        await ViewModel.DataRepositoryService.DeleteToolkitAsync(item.Id);
                     }
                 }
                 catch (Exception ex)

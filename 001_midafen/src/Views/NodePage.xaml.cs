@@ -30,12 +30,12 @@ namespace midafen.Views
             }
             
             
-            ViewModel.AnalyticsService.LogEvent($"{Device.RuntimePlatform.ToString()} : NodeView", "Title",ViewModel.Title);
+            ViewModel?.AnalyticsService.LogEvent($"{Device.RuntimePlatform.ToString()} : NodeView", "Title",ViewModel.Title);
         }
 
         protected override void OnBindingContextChanged()
         {
-            ViewModel.FileService.ConsoleWrite($"NodePage OnBindingContextChanged");
+            ViewModel?.FileService.ConsoleWrite($"NodePage OnBindingContextChanged");
             base.OnBindingContextChanged();
             
             if (Browser != null)

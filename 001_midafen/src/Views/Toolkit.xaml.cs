@@ -465,7 +465,7 @@ namespace midafen.Views
                         BindingContext = nv
                     };
 
-                    node.loadview();
+                    await node.loadview();
                     // Push only when no other push is awaited; isRunning is cleared once the push
                     // completes.
                     if (!isRunning)

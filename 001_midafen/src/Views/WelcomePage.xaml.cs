@@ -234,12 +234,9 @@ namespace midafen.Views
                                     // back to the intro pages.
                                     Device.StartTimer(TimeSpan.FromMilliseconds(500), () =>
                                     {                                       
-                                        while (this.Children.Count > 1)
+                                        while (this.Children.Count > 1 && this.Children[0] != waitingToFinishPage)
                                         {
-                                            if (this.Children[0] != waitingToFinishPage)
-                                            {
-                                                this.Children.RemoveAt(0);
-                                            }
+                                            this.Children.RemoveAt(0);
                                         }
                                         return false;
                                     });

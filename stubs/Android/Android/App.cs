@@ -259,7 +259,12 @@ namespace Android.App
 			{
 				var same = s_all.FirstOrDefault(p => p.Kind == kind && p.RequestCode == requestCode
 					&& p.Intent.ComponentType == intent.ComponentType && p.Intent.Action == intent.Action);
-				if (same != null) return same;
+				if (same != null)
+				{
+					// UpdateCurrent keeps the pending intent and replaces its extras with the new intent's.
+					if ((flags & PendingIntentFlags.UpdateCurrent) != 0) same.Intent = new Intent(intent);
+					return same;
+				}
 				var p = new PendingIntent { Kind = kind, RequestCode = requestCode, Intent = new Intent(intent), Flags = flags };
 				s_all.Add(p);
 				return p;
