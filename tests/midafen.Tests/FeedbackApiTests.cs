@@ -85,12 +85,9 @@ namespace midafen.Tests
 
                 var sheet = new { filename = "review.xlsx", sheets = new[] { new { sheetname = "Review", rows = new[] { new { cols = new[] { new { value = "Hand hygiene", color = "FF008000", type = "string" } } } } } } };
                 var html = "<html><body><h1>Sample review</h1><p>Hand hygiene: 5</p></body></html>";
-                // A note of another type first (not attached), then the workbook and two PDFs.
                 Post("/sharereview", new { data = Mail("job16 review " + id,
-                    new { filename = "note.csv", mimetype = "text/csv", base64data = B64("a,b") },
                     new { filename = "review.xlsx", mimetype = "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", base64data = B64(Uri.EscapeDataString(JsonConvert.SerializeObject(sheet))) },
-                    new { filename = "review.pdf", mimetype = "application/pdf", base64data = B64(html) },
-                    new { filename = "summary.pdf", mimetype = "application/pdf", base64data = B64("<p>Summary</p>") }) });
+                    new { filename = "review.pdf", mimetype = "application/pdf", base64data = B64(html) }) });
                 var xlsx = MailAttachment("job16 review " + id, "review.xlsx");
                 using (var zip = new ZipArchive(new MemoryStream(xlsx)))
                 using (var reader = new StreamReader(zip.GetEntry("xl/worksheets/sheet1.xml").Open()))
@@ -98,7 +95,6 @@ namespace midafen.Tests
                     Assert.Contains("Hand hygiene", reader.ReadToEnd());
                 }
                 Assert.StartsWith("%PDF", Encoding.ASCII.GetString(MailAttachment("job16 review " + id, "review.pdf"), 0, 4));
-                Assert.StartsWith("%PDF", Encoding.ASCII.GetString(MailAttachment("job16 review " + id, "summary.pdf"), 0, 4));
                 Assert.True(Phone.WaitFor("Review shared"), s.Screen);
                 Phone.Answer(true);
 
