@@ -183,8 +183,8 @@ namespace midafen
         {
             if (url.Contains("?"))
             {
-                // Duplicate keys in the query make ParseQueryString throw. Pairs that are not
-                // exactly key=value are dropped from the rebuilt query.
+                // A repeated key keeps its last value. Pairs that are not exactly key=value are
+                // dropped from the rebuilt query.
                 System.Collections.Generic.Dictionary<string, string> pairs = HttpUtility.ParseQueryString(new Uri(url));
                 pairs.Remove(key);
                 // Any '#' fragment after the query is dropped from the result.
@@ -411,13 +411,14 @@ namespace midafen
         public static Dictionary<string, string> ParseQueryString(Uri uri)
         {
             // Keys and values are unescaped, and any pair that is not exactly key=value is
-            // dropped. Duplicate keys make ToDictionary throw.
+            // dropped. A repeated key keeps its last value.
             return uri.Query.Substring(uri.Query.IndexOf('?') + 1)
             .Split('&')
             .Select(o => o.Split('='))
             .Where(items => items.Count() == 2)
-            .ToDictionary(pair => Uri.UnescapeDataString(pair[0]),
-                          pair => Uri.UnescapeDataString(pair[1]));
+            .GroupBy(pair => Uri.UnescapeDataString(pair[0]))
+            .ToDictionary(pair => pair.Key,
+                          pair => Uri.UnescapeDataString(pair.Last()[1]));
         }
 
         public static string ConvertToString(Dictionary<string, string> keypairs)

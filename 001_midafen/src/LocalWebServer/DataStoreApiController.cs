@@ -112,6 +112,7 @@ namespace midafen.LocalWebServer
                     }
                     catch (Exception error)
                     {
+                        ReviewJsonData = null;
                         await Xamarin.Forms.Application.Current.MainPage.DisplayAlert("Error, Email not sent", "Error:" + error.Message, "OK");
                     }
                 });
@@ -228,6 +229,7 @@ namespace midafen.LocalWebServer
             catch (Exception error)
             {
                 spreadsheetDocument?.Dispose();
+                throw;
             }
             
             return excelFileLocation;
@@ -535,7 +537,7 @@ namespace midafen.LocalWebServer
             }
             catch (Exception error)
             {
-
+                HttpContext.Response.StatusCode = (int)HttpStatusCode.InternalServerError;
             }
 
 

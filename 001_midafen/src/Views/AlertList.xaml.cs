@@ -97,7 +97,7 @@ namespace midafen.Views
             BackgroundColor = Color.White;
 
             if (ViewModel != null) {
-                AsyncHelpers.RunSync(()=>ViewModel.LoadDataAsync());
+                await ViewModel.LoadDataAsync();
                 ViewModel.AnalyticsService.LogEvent (Device.RuntimePlatform.ToString() + " : Alert List Open");
             }
         }

@@ -61,6 +61,8 @@ namespace midafen.Views
 
 			if (!string.IsNullOrEmpty (html)) {
 
+				// The layout is reused, so the web view of an earlier LoadView is replaced.
+				_pageLayout.Children.Remove (_webView);
 				_webView = new HybridWebView {
 					ViewModel = ViewModel,
 					Html = html,

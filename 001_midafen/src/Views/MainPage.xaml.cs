@@ -580,7 +580,7 @@ namespace midafen.Views
                 });
             };
 
-		    listview.DeletePinEvent += (sender, e) =>
+		    listview.DeletePinEvent += async (sender, e) =>
 			{
 				try
 				{
@@ -600,7 +600,7 @@ namespace midafen.Views
 						}
 						if (!String.IsNullOrEmpty(_notekey))
 						{
-							DependencyService.Get<IDataRepositoryService>().DeletePin((e.Value as MenuListItem).nodeid, (e.Value as MenuListItem).url);
+							await DependencyService.Get<IDataRepositoryService>().DeletePin((e.Value as MenuListItem).nodeid, (e.Value as MenuListItem).url);
                             App.eventAggregator.GetEvent<FeedUpdatedEvent>().Publish();
 							ViewModel.EventAggregator.GetEvent<UpdateMultiButtonEvent>().Publish();
 						}
@@ -611,7 +611,7 @@ namespace midafen.Views
 					ViewModel.FileService.ConsoleWrite($"Error in MainPage.cs listview.DeletePinEvent  : {ex.Message}");
 				}
 			};
-			listview.DeleteNoteEvent += (sender, e) =>
+			listview.DeleteNoteEvent += async (sender, e) =>
 			{
 				try
 				{
@@ -630,9 +630,7 @@ namespace midafen.Views
 						}
 						if (!String.IsNullOrEmpty(_notekey))
 						{
-							// This call is not awaited, so the update events are published before
-							// the deletion has finished.
-							DependencyService.Get<IDataRepositoryService>().deleteNoteAsync(_notekey);
+							await DependencyService.Get<IDataRepositoryService>().deleteNoteAsync(_notekey);
 							App.eventAggregator.GetEvent<FeedUpdatedEvent>().Publish();
 							ViewModel.EventAggregator.GetEvent<UpdateMultiButtonEvent>().Publish();
 						}

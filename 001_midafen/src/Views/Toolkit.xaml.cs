@@ -282,7 +282,7 @@ namespace midafen.Views
                     };
 
                     // These names must exist in ToolUpdateView; a missing one throws and the catch
-                    // below ends the method with no popup shown.
+                    // below logs it and ends the method with no popup shown.
                     var header = updateView.FindByName<StackLayout>("header");
                     header.BackgroundColor = App.MainColor;
                     var headertext = updateView.FindByName<Label>("headertext");
@@ -337,15 +337,10 @@ namespace midafen.Views
                             }
                             else
                             {
-                                // Check If user disable network connectivity
-                                if (!CrossConnectivity.Current.IsConnected)
-                                {
-                                    // Shown only when the device itself is offline; if the device
-                                    // is online but the server is unreachable, the popup stays
-                                    // open with no message.
-                                    await DisplayAlert("Error", "Cannot Connect To Server, Please Try Again Later.", "OK");
-                                    popupLayout.DismissPopup();
-                                }
+                                // Shown whether the device itself is offline or the server is
+                                // unreachable.
+                                await DisplayAlert("Error", "Cannot Connect To Server, Please Try Again Later.", "OK");
+                                popupLayout.DismissPopup();
                             }
 
 
@@ -384,7 +379,7 @@ namespace midafen.Views
                             }
                             else
                             {
-                                // Unlike the update button, install alerts and closes the popup on
+                                // As with the update button, install alerts and closes the popup on
                                 // any failed reachability check.
                                 await DisplayAlert("Error", "Cannot Connect To Server, Please Try Again Later. ", "OK");
                                 popupLayout.DismissPopup();
@@ -402,8 +397,9 @@ namespace midafen.Views
 
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ViewModel.FileService.ConsoleWrite($"Error in Toolkit.xaml.cs showupdatepopup : {ex.Message}");
             }
         }
 
