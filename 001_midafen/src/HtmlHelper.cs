@@ -417,8 +417,8 @@ namespace midafen
             .Select(o => o.Split('='))
             .Where(items => items.Count() == 2)
             .GroupBy(pair => Uri.UnescapeDataString(pair[0]))
-            .ToDictionary(pair => pair.Key,
-                          pair => Uri.UnescapeDataString(pair.Last()[1]));
+            .ToDictionary(group => group.Key,
+                          group => Uri.UnescapeDataString(group.Last()[1]));
         }
 
         public static string ConvertToString(Dictionary<string, string> keypairs)
