@@ -746,7 +746,7 @@ namespace midafen
 			return _result;
 		}
 
-		public async System.Threading.Tasks.Task<bool> hasAlertsForTooitIdAsync(int toolkitid)
+		public async System.Threading.Tasks.Task<bool> hasAlertsForToolkitIdAsync(int toolkitid)
 		{
 			string _queary = @"SELECT COUNT (id) FROM ALERT WHERE (deleted =0 OR deleted IS NULL);";
 			var _result = await App.Connection.ExecuteScalarAsync<int>(_queary);

@@ -52,7 +52,7 @@ namespace midafen
         Task markasReadAlertAsync(int id);
         Task markasDeleteAlertAsync(int id);
         Task<int> getUnreadCount(int toolkitid);
-        Task<bool> hasAlertsForTooitIdAsync(int toolkitid);
+        Task<bool> hasAlertsForToolkitIdAsync(int toolkitid);
         Task<bool> HasAlertsIncludingDeleted();
 
         Task<List<SearchResultItem>> SearchAsync(string searchterm, int toolkitid);
