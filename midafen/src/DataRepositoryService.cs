@@ -1290,7 +1290,7 @@ namespace midafen
 			GroupedMenuListItem settingsGroup = new GroupedMenuListItem() { Title = "Settings" };
 			GroupedMenuListItem pinsGroup = new GroupedMenuListItem() { Title = "Pins/Notes" };
 			//Toolkits - Get tools
-			var _tmp_tools = await GetTookitForMenu();
+			var _tmp_tools = await GetToolkitsForMenu();
 
 			if (_tmp_tools != null && _tmp_tools.Count > 0)
 			{
@@ -1390,7 +1390,7 @@ namespace midafen
 			return _tmp.OrderBy(a => a.Name).ToList();
 		}
 
-		public async System.Threading.Tasks.Task<List<MenuListItem>> GetTookitForMenu()
+		public async System.Threading.Tasks.Task<List<MenuListItem>> GetToolkitsForMenu()
 		{
 			var _tmp = new List<MenuListItem>();
 			var _query = new System.Text.StringBuilder();

@@ -72,6 +72,6 @@ namespace midafen
         Task<ImageSource> GetIconToolId(int toolid);
         Task<ObservableCollection<GroupedMenuListItem>> GetMenuDataAsync();
         Task<List<MenuListItem>> GetPinsAndNotesForMenu();
-        Task<List<MenuListItem>> GetTookitForMenu();
+        Task<List<MenuListItem>> GetToolkitsForMenu();
     }
 }
