@@ -704,16 +704,16 @@ namespace midafen
 		public async System.Threading.Tasks.Task<List<Alert>> getAllAlertsByToolkitIdAsync(int toolkitid)
 		{
 			var _tmp = new List<Alert>();
-			string _queary = String.Format(@"SELECT * FROM Alert WHERE toolkitid = {0} AND (deleted =0 OR deleted IS NULL) ORDER BY sortorder DESC;", toolkitid.ToString());
-			var _result = await App.Connection.QueryAsync<Alert>(_queary);
+			string _query = String.Format(@"SELECT * FROM Alert WHERE toolkitid = {0} AND (deleted =0 OR deleted IS NULL) ORDER BY sortorder DESC;", toolkitid.ToString());
+			var _result = await App.Connection.QueryAsync<Alert>(_query);
 			_tmp = _result.ToList();
 			return _tmp;
 		}
 		public async System.Threading.Tasks.Task<List<Alert>> GetAllAlertsAsync()
 		{
 			var _tmp = new List<Alert>();
-			string _queary = String.Format(@"SELECT * FROM Alert WHERE (deleted =0 OR deleted IS NULL) ORDER BY id DESC;", "-1");
-			var _result = await App.Connection.QueryAsync<Alert>(_queary);
+			string _query = String.Format(@"SELECT * FROM Alert WHERE (deleted =0 OR deleted IS NULL) ORDER BY id DESC;", "-1");
+			var _result = await App.Connection.QueryAsync<Alert>(_query);
 			_tmp = _result.ToList();
 			return _tmp;
 		}
@@ -741,22 +741,22 @@ namespace midafen
 		}
 		public async System.Threading.Tasks.Task<int> getUnreadCount(int toolkitid)
 		{
-			string _queary = @"SELECT COUNT (id) FROM ALERT WHERE (read = 0 OR read IS NULL) AND (deleted =0 OR deleted IS NULL);";
-			var _result = await App.Connection.ExecuteScalarAsync<int>(_queary);
+			string _query = @"SELECT COUNT (id) FROM ALERT WHERE (read = 0 OR read IS NULL) AND (deleted =0 OR deleted IS NULL);";
+			var _result = await App.Connection.ExecuteScalarAsync<int>(_query);
 			return _result;
 		}
 
 		public async System.Threading.Tasks.Task<bool> hasAlertsForToolkitIdAsync(int toolkitid)
 		{
-			string _queary = @"SELECT COUNT (id) FROM ALERT WHERE (deleted =0 OR deleted IS NULL);";
-			var _result = await App.Connection.ExecuteScalarAsync<int>(_queary);
+			string _query = @"SELECT COUNT (id) FROM ALERT WHERE (deleted =0 OR deleted IS NULL);";
+			var _result = await App.Connection.ExecuteScalarAsync<int>(_query);
 			return _result > 0 ? true : false;
 		}
 
 		public async System.Threading.Tasks.Task<bool> HasAlertsIncludingDeleted()
 		{
-			string _queary = @"SELECT COUNT (id) FROM ALERT;";
-			var _result = await App.Connection.ExecuteScalarAsync<int>(_queary);
+			string _query = @"SELECT COUNT (id) FROM ALERT;";
+			var _result = await App.Connection.ExecuteScalarAsync<int>(_query);
 			return _result > 0 ? true : false;
 		}
 		#endregion
