@@ -717,9 +717,9 @@ namespace midafen
 			_tmp = _result.ToList();
 			return _tmp;
 		}
-		public async System.Threading.Tasks.Task<Alert> getAlertByIdAsync(int nodeid)
+		public async System.Threading.Tasks.Task<Alert> getAlertByIdAsync(int id)
 		{
-			string _query = String.Format(@"SELECT * FROM Alert WHERE id = {0};", (nodeid).ToString());
+			string _query = String.Format(@"SELECT * FROM Alert WHERE id = {0};", (id).ToString());
 			Alert alert = null;
 			var _res = await App.Connection.QueryAsync<Alert>(_query);
 			if (_res != null)

@@ -48,7 +48,7 @@ namespace midafen
         Task updateAlerts(RootObject ro);
         Task<List<Alert>> getAllAlertsByToolkitIdAsync(int toolkitid);
         Task<List<Alert>> GetAllAlertsAsync();
-        Task<Alert> getAlertByIdAsync(int nodeid);
+        Task<Alert> getAlertByIdAsync(int id);
         Task markasReadAlertAsync(int id);
         Task markasDeleteAlertAsync(int id);
         Task<int> getUnreadCount(int toolkitid);
