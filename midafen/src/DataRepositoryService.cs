@@ -1290,14 +1290,14 @@ namespace midafen
 			GroupedMenuListItem settingsGroup = new GroupedMenuListItem() { Title = "Settings" };
 			GroupedMenuListItem pinsGroup = new GroupedMenuListItem() { Title = "Pins/Notes" };
 			//Toolkits - Get tools
-			var _tmp_tools = await GetToolkitsForMenu();
+			var _tmp_toolkits = await GetToolkitsForMenu();
 
-			if (_tmp_tools != null && _tmp_tools.Count > 0)
+			if (_tmp_toolkits != null && _tmp_toolkits.Count > 0)
 			{
-				foreach (MenuListItem _tmp_tool in _tmp_tools)
+				foreach (MenuListItem _tmp_toolkit in _tmp_toolkits)
 				{
-					_tmp_tool.CellAutomationId = "menu.toolkit";
-					toolkitGroup.Add(_tmp_tool);
+					_tmp_toolkit.CellAutomationId = "menu.toolkit";
+					toolkitGroup.Add(_tmp_toolkit);
 				}
 				_menuitems.Add(toolkitGroup);
 			}
