@@ -110,9 +110,7 @@ namespace midafen
 
 		public async System.Threading.Tasks.Task<List<Note>> getAllNotesAsync()
 		{
-			var _tmp = new List<Note>();
-			_tmp = await App.Connection.Table<Note>().ToListAsync();
-			return _tmp;
+			return await App.Connection.Table<Note>().ToListAsync();
 		}
 
 		public async System.Threading.Tasks.Task addNoteAsync(string _key, string _value, string _title, string _url)
@@ -172,16 +170,12 @@ namespace midafen
 		#region Tool
 		public async System.Threading.Tasks.Task<List<Tool>> getAllToolsAsync()
 		{
-			var _tmp = new List<Tool>();
-			_tmp = await App.Connection.Table<Tool>().OrderBy(x => x.sortorder).ToListAsync();
-			return _tmp;
+			return await App.Connection.Table<Tool>().OrderBy(x => x.sortorder).ToListAsync();
 		}
 
 		public async System.Threading.Tasks.Task<List<Tool>> getInstalledToolsForToolkitAsync(int toolkitid)
 		{
-			var _tmp = new List<Tool>();
-			_tmp = await App.Connection.Table<Tool>().Where(x => x.toolkitid == toolkitid).OrderBy(x => x.sortorder).ToListAsync();
-			return _tmp;
+			return await App.Connection.Table<Tool>().Where(x => x.toolkitid == toolkitid).OrderBy(x => x.sortorder).ToListAsync();
 		}
 		#endregion
 
@@ -647,11 +641,9 @@ namespace midafen
 
 		public async System.Threading.Tasks.Task<List<Pin>> getAllPinsAsync()
 		{
-			var _tmp = new List<Pin>();
 			string _query = "SELECT * FROM Pin ORDER BY date DESC;";
 			var _result = await App.Connection.QueryAsync<Pin>(_query);
-			_tmp = _result.ToList();
-			return _tmp;
+			return _result.ToList();
 		}
 		#endregion
 
@@ -703,19 +695,15 @@ namespace midafen
 
 		public async System.Threading.Tasks.Task<List<Alert>> getAllAlertsByToolkitIdAsync(int toolkitid)
 		{
-			var _tmp = new List<Alert>();
 			string _query = String.Format(@"SELECT * FROM Alert WHERE toolkitid = {0} AND (deleted =0 OR deleted IS NULL) ORDER BY sortorder DESC;", toolkitid.ToString());
 			var _result = await App.Connection.QueryAsync<Alert>(_query);
-			_tmp = _result.ToList();
-			return _tmp;
+			return _result.ToList();
 		}
 		public async System.Threading.Tasks.Task<List<Alert>> GetAllAlertsAsync()
 		{
-			var _tmp = new List<Alert>();
 			string _query = String.Format(@"SELECT * FROM Alert WHERE (deleted =0 OR deleted IS NULL) ORDER BY id DESC;", "-1");
 			var _result = await App.Connection.QueryAsync<Alert>(_query);
-			_tmp = _result.ToList();
-			return _tmp;
+			return _result.ToList();
 		}
 		public async System.Threading.Tasks.Task<Alert> getAlertByIdAsync(int id)
 		{
