@@ -241,8 +241,7 @@ namespace midafen
 		public async System.Threading.Tasks.Task<int> GetInstalledToolCount(int toolkitid)
 		{
 			string _query = String.Format(@"SELECT COUNT(nodeid) FROM Tool WHERE toolkitid = {0};", (toolkitid).ToString());
-			var _res = await App.Connection.ExecuteScalarAsync<int>(_query);
-			return _res;
+			return await App.Connection.ExecuteScalarAsync<int>(_query);
 		}
 
 		public async System.Threading.Tasks.Task<List<ToolOnline>> getToolOnlinesByToolkitIdAsync(int toolkitid)
@@ -280,8 +279,7 @@ namespace midafen
 			string _query1 = String.Format(@"SELECT COUNT(ToolOnline.nodeid) FROM ToolOnline INNER JOIN Tool ON ToolOnline.nodeid = Tool.nodeid WHERE ToolOnline.toolkitid = {0} AND ToolOnline.version = Tool.version;", (toolkitid).ToString());
 			var totaltoolcount = await App.Connection.ExecuteScalarAsync<int>(_query);
 			var installedcount = await App.Connection.ExecuteScalarAsync<int>(_query1);
-			var updatecount = totaltoolcount - installedcount;
-			return updatecount;
+			return totaltoolcount - installedcount;
 		}
 
 		public async System.Threading.Tasks.Task<string> getToolOnlinesFilenameAsync(int toolid)
@@ -730,8 +728,7 @@ namespace midafen
 		public async System.Threading.Tasks.Task<int> getUnreadCount(int toolkitid)
 		{
 			string _query = @"SELECT COUNT (id) FROM ALERT WHERE (read = 0 OR read IS NULL) AND (deleted =0 OR deleted IS NULL);";
-			var _result = await App.Connection.ExecuteScalarAsync<int>(_query);
-			return _result;
+			return await App.Connection.ExecuteScalarAsync<int>(_query);
 		}
 
 		public async System.Threading.Tasks.Task<bool> hasAlertsForToolkitIdAsync(int toolkitid)
@@ -1213,8 +1210,7 @@ namespace midafen
 		public async System.Threading.Tasks.Task<int> GetToolkitCount()
 		{
 			string _query = String.Format(@"SELECT COUNT(nodeid) FROM Toolkit;");
-			var _res = await App.Connection.ExecuteScalarAsync<int>(_query);
-			return _res;
+			return await App.Connection.ExecuteScalarAsync<int>(_query);
 		}
 
         public async System.Threading.Tasks.Task<Toolkit> GetToolkit(int toolkitid)
