@@ -470,8 +470,7 @@ namespace midafen
 			if (string.IsNullOrEmpty(html))
 			{
 				// get 404 error
-				var page404 = ConstantsService.GetConstant("KEY_ERROR404");
-				html = page404;
+				html = ConstantsService.GetConstant("KEY_ERROR404");
 			}
 			return html;
 		}
@@ -533,8 +532,7 @@ namespace midafen
 			{
 				midafen.Helpers.Settings.ToolkitId = 0;
 			}
-			int _rst = ConstantsService.GetLastSelectedToolkitId();
-			if (toolkitid == _rst)
+			if (toolkitid == ConstantsService.GetLastSelectedToolkitId())
 			{
 				ConstantsService.SetLastSelectedToolkitId(-1);
 			}
@@ -1012,9 +1010,7 @@ namespace midafen
 
 			// Installed ids must be read before the Toolkit table is cleared inside the
 			// transaction, because GetInstalledToolkitIds walks that table.
-			var installedtoolkits = new List<string>();
-			installedtoolkits = await GetInstalledToolkitIds();
-			var _tmpinstalledtoolkits = installedtoolkits;
+			var installedtoolkits = await GetInstalledToolkitIds();
 			await App.Connection.RunInTransactionAsync((SQLiteConnection conn) =>
 			{
 				//settings
@@ -1044,7 +1040,7 @@ namespace midafen
 				cmd.ExecuteNonQuery();
 
 				//Toolkits and online tools
-				if (midafen.Helpers.Settings.AutoDownloadNodeId == -1 && _tmpinstalledtoolkits.Count > 0)
+				if (midafen.Helpers.Settings.AutoDownloadNodeId == -1 && installedtoolkits.Count > 0)
 				{
 					midafen.Helpers.Settings.PassedFirstSession = true;
 				}
@@ -1395,8 +1391,7 @@ namespace midafen
 			// joins multiply.
 			_query.Append("INNER JOIN  Tool ON Tool.toolkitid = Toolkit.nodeid ");
 			_query.Append("INNER JOIN  ToolOnline ON ToolOnline.toolkitid = Toolkit.nodeid ");
-			var _ins = _query.ToString();
-			var _res = await App.Connection.QueryAsync<MenuListItem>(_ins);
+			var _res = await App.Connection.QueryAsync<MenuListItem>(_query.ToString());
 			if (_res != null)
 			{
 				_tmp = _res.ToList();
