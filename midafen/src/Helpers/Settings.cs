@@ -223,13 +223,13 @@ namespace midafen.Helpers
             get
             {
                 var json = GetString(Common.FEED);
-                RootObject filesStatus = null;
+                RootObject feed = null;
                 if (!string.IsNullOrEmpty(json))
                 {
-                    filesStatus = JsonConvert.DeserializeObject<RootObject>(json);
+                    feed = JsonConvert.DeserializeObject<RootObject>(json);
                 }
 
-                return filesStatus;
+                return feed;
             }
             set
             {
