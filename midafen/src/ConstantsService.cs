@@ -188,12 +188,12 @@ namespace midafen
         public static string GetAspectFitColor()
         {
             string _default = "FFFFFF";
-            var ratiofield = typeof(Constants).GetRuntimeFields().Where(i => i.Name == "ASPECT_FIT_COLOR").FirstOrDefault();
+            var colorfield = typeof(Constants).GetRuntimeFields().Where(i => i.Name == "ASPECT_FIT_COLOR").FirstOrDefault();
             // The field is used only when present and non-empty. The fallback "FFFFFF" has no
             // leading '#'.
-            if (ratiofield != null && !string.IsNullOrEmpty(ratiofield.GetValue(null).ToString()))
+            if (colorfield != null && !string.IsNullOrEmpty(colorfield.GetValue(null).ToString()))
             {
-                return ratiofield.GetValue(null).ToString();
+                return colorfield.GetValue(null).ToString();
             }
             return _default;
         }
@@ -205,11 +205,11 @@ namespace midafen
         /// <returns></returns>
         public static string GetBranchKey(out bool debug)
         {
-            var ratiofield = typeof(Constants).GetRuntimeFields().Where(i => i.Name == "BRANCH_LIVE_KEY").FirstOrDefault();
+            var keyfield = typeof(Constants).GetRuntimeFields().Where(i => i.Name == "BRANCH_LIVE_KEY").FirstOrDefault();
             // debug is always false whatever key is found.
             debug = false;
             // Returns null when Constants has no BRANCH_LIVE_KEY field.
-            return ratiofield?.GetValue(null).ToString();
+            return keyfield?.GetValue(null).ToString();
         }
         /// <summary>
         /// Get the Defined Branch Key
@@ -217,8 +217,8 @@ namespace midafen
         /// <returns></returns>
         public static string GetBranchKey()
         {
-            var ratiofield = typeof(Constants).GetRuntimeFields().Where(i => i.Name == "BRANCH_LIVE_KEY").FirstOrDefault();
-            return ratiofield?.GetValue(null).ToString();
+            var keyfield = typeof(Constants).GetRuntimeFields().Where(i => i.Name == "BRANCH_LIVE_KEY").FirstOrDefault();
+            return keyfield?.GetValue(null).ToString();
         }
 
 		/// <summary>
