@@ -40,7 +40,7 @@ namespace midafen
         public static int RetryLimit = 5;
         public static int Retry1 = 0;
         public static int Retry2 = 0;
-        int WaitTime = (int)500;
+        int WaitTime = 500;
         int WaitIteration = 10;
         public static int ScreenWidth;
         public static int ScreenHeight;
