@@ -160,11 +160,11 @@ namespace midafen
         {
             base.OnStart();
             // init database
-            var dms = Xamarin.Forms.DependencyService.Get<IFileService>();
-            var dbpath = dms.GetDatabaseFilePath("midafen.db3");
+            var fileService = Xamarin.Forms.DependencyService.Get<IFileService>();
+            var dbpath = fileService.GetDatabaseFilePath("midafen.db3");
             // This is checked before the database service is initialised below, so it reflects
             // whether the file existed at launch.
-            IsFirstInstall = !(dms.Exist(dbpath));
+            IsFirstInstall = !(fileService.Exist(dbpath));
             SetupLocalWebServer();
             // App Center starts only for the running platform and only with a non-empty secret.
             if (Xamarin.Forms.Device.RuntimePlatform == Xamarin.Forms.Device.iOS && !string.IsNullOrEmpty(AppCenterIosSecret))
