@@ -294,12 +294,12 @@ namespace midafen
             // values are ignored.
             branchToolkitId = BranchToolkitId;
             int temp = 0;
-            var itempBranchtoolkitid = ConstantsService.GetConstant("BRANCHTOOLKITID");
-            if (!string.IsNullOrEmpty(itempBranchtoolkitid))
+            var storedBranchToolkitId = ConstantsService.GetConstant("BRANCHTOOLKITID");
+            if (!string.IsNullOrEmpty(storedBranchToolkitId))
             {
                 try
                 {
-                    int.TryParse(itempBranchtoolkitid, out temp);
+                    int.TryParse(storedBranchToolkitId, out temp);
                     if (temp > 0)
                     {
                         branchToolkitId = temp;
