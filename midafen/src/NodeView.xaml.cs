@@ -644,14 +644,14 @@ namespace midafen
             {
                 // get notes
                 IDataRepositoryService dataStore = Xamarin.Forms.DependencyService.Get<IDataRepositoryService>();
-                Note _an = await dataStore.getNoteAsync(_notekey);
+                Note _note = await dataStore.getNoteAsync(_notekey);
 
                 // make sure 'pinned' is false when the page is not pinned
                 bool pinexist = await dataStore.PinExist(ViewModel.NodeId, ViewModel.Url);
                 // Unpinned must be refreshed from storage here, because pinning elsewhere raises
                 // UpdateMultiButtonEvent and the button state would otherwise go stale.
                 ViewModel.Unpinned = !pinexist;
-                ViewModel.NoteText = _an != null ? _an.value : "";
+                ViewModel.NoteText = _note != null ? _note.value : "";
 
                 // The note badge moves between buttons. It shows on the note button while the menu
                 // is open, and on the menu button while the menu is closed and a note exists.
@@ -696,8 +696,8 @@ namespace midafen
 
             // get notes
             IDataRepositoryService dataStore = Xamarin.Forms.DependencyService.Get<IDataRepositoryService>();
-            Note _an = await dataStore.getNoteAsync(_notekey);
-            ViewModel.NoteText = _an != null ? _an.value : "";
+            Note _note = await dataStore.getNoteAsync(_notekey);
+            ViewModel.NoteText = _note != null ? _note.value : "";
 
             // The HIDE_PINBUTTON marker in the page HTML, or HidePin, suppresses all four floating
             // buttons, not only the pin button, because note, feedback and menu are built inside
@@ -846,7 +846,7 @@ namespace midafen
             _notekey = ViewModel.NodeId > 0 ? ViewModel.NodeId.ToString() : ViewModel.Url;
 
             IDataRepositoryService dataStore = DependencyService.Get<IDataRepositoryService>();
-            Note _an = await dataStore.getNoteAsync(_notekey);
+            Note _note = await dataStore.getNoteAsync(_notekey);
 
             _popupLayout = new PopupLayout(App.PopupContainer);
             _popupLayout.BackgroundColor = Color.White;
@@ -1001,9 +1001,9 @@ namespace midafen
                 };
 
 
-                if (_an != null)
+                if (_note != null)
                 {
-                    ViewModel.NoteText = _an.value;
+                    ViewModel.NoteText = _note.value;
                 }
                 // Delete is shown only when a real note already exists for this key.
                 _deleteNotebtn.IsVisible = string.IsNullOrEmpty(ViewModel.NoteText) || ViewModel.NoteText == _noteentry.Placeholder ? false : true;
