@@ -866,7 +866,7 @@ namespace midafen
                     BackgroundColor = Color.Transparent,
                 };
 
-                StackLayout _adview = new StackLayout
+                StackLayout _notesview = new StackLayout
                 {
                     Padding = new Thickness(0, 0, 0, 0),
                     BackgroundColor = Color.LightGray
@@ -1034,12 +1034,12 @@ namespace midafen
                 _footerview.Children.Add(_deleteNotebtn);
                 _footerview.Children.Add(_saveNotebtn);
 
-                _adview.Children.Add(_notesheaderview);
-                _adview.Children.Add(_notemsgview);
-                _adview.Children.Add(_notescontentview);
-                _adview.Children.Add(_footerview);
+                _notesview.Children.Add(_notesheaderview);
+                _notesview.Children.Add(_notemsgview);
+                _notesview.Children.Add(_notescontentview);
+                _notesview.Children.Add(_footerview);
 
-                _popupcontainer.Children.Add(_adview);
+                _popupcontainer.Children.Add(_notesview);
                 _popupLayout.ShowPopup(_popupcontainer, true);
                 // The validation message is reset after the popup opens, so a previous failed save
                 // does not show on reopen.
