@@ -143,7 +143,7 @@ namespace midafen.ViewModels
         /// <param name="nodeid">Nodeid of the url, -1 if url is from external source</param>
         public async Task NavigateUrl(string url, string title = "", int nodeid = -1)
         {
-            bool unpinned = false;
+            bool pinExists = false;
             // There are three outcomes. A known node opens as a new page. An id above 0 with no
             // node shows the 404 page in a modal. Anything else opens the url in a modal with
             // empty html.
@@ -153,10 +153,10 @@ namespace midafen.ViewModels
             {
 
                 title = node.title;
-                unpinned = await DependencyService.Get<IDataRepositoryService>().PinExist(node.nodeid, node.url);
+                pinExists = await DependencyService.Get<IDataRepositoryService>().PinExist(node.nodeid, node.url);
                 NodePageViewModel nv = new NodePageViewModel(NavigationService, EventAggregator);
                 // PinExist returns true when a pin exists, so Unpinned is its inverse.
-                nv.Unpinned = !unpinned;
+                nv.Unpinned = !pinExists;
                 nv.Title = title;
                 nv.NodeId = node.nodeid;
                 // An empty url leaves nv.Url unset.
@@ -201,9 +201,9 @@ namespace midafen.ViewModels
                 else
                 {
 
-                    unpinned = await DependencyService.Get<IDataRepositoryService>().PinExist(-1, url);
+                    pinExists = await DependencyService.Get<IDataRepositoryService>().PinExist(-1, url);
                     NodePageViewModel nv2 = new NodePageViewModel(NavigationService, EventAggregator);
-                    nv2.Unpinned = !unpinned;
+                    nv2.Unpinned = !pinExists;
 
                     nv2.Url = url;
                     nv2.Title = title;
