@@ -154,31 +154,31 @@ namespace midafen.ViewModels
 
                 title = node.title;
                 pinExists = await DependencyService.Get<IDataRepositoryService>().PinExist(node.nodeid, node.url);
-                NodePageViewModel nv = new NodePageViewModel(NavigationService, EventAggregator);
+                NodePageViewModel nodeViewModel = new NodePageViewModel(NavigationService, EventAggregator);
                 // PinExist returns true when a pin exists, so Unpinned is its inverse.
-                nv.Unpinned = !pinExists;
-                nv.Title = title;
-                nv.NodeId = node.nodeid;
-                // An empty url leaves nv.Url unset.
+                nodeViewModel.Unpinned = !pinExists;
+                nodeViewModel.Title = title;
+                nodeViewModel.NodeId = node.nodeid;
+                // An empty url leaves nodeViewModel.Url unset.
                 if (!string.IsNullOrEmpty(url))
                 {
-                    nv.Url = url;
+                    nodeViewModel.Url = url;
                 }
                 // Stored node html is used first. Otherwise the html is fetched by node id.
                 if (!string.IsNullOrEmpty(node.html))
                 {
-                    nv.HtmlString = node.html;
+                    nodeViewModel.HtmlString = node.html;
                 }
                 else
                 {
-                    nv.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", node.nodeid, "Node");
+                    nodeViewModel.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", node.nodeid, "Node");
                 }
                 var view = new NodeView();
                 view.ShowHomeButton = true;
                 view.ShowAlertButton = true;
                 view.ShowSearchButton = true;
                 view.ShowHamburgerButton = true;
-                view.BindingContext = nv;
+                view.BindingContext = nodeViewModel;
 
                 view.loadview();
 
@@ -189,34 +189,34 @@ namespace midafen.ViewModels
                 // node is always null in this branch, so only nodeid > 0 decides.
                 if (nodeid > 0 && node == null)
                 {
-                    var nv2 = new NodePageViewModel(NavigationService, EventAggregator);
-                    nv2.Title = title;
+                    var modalViewModel = new NodePageViewModel(NavigationService, EventAggregator);
+                    modalViewModel.Title = title;
                     // -1 marks a page that is not a stored node.
-                    nv2.NodeId = -1;
-                    nv2.Url = "";
+                    modalViewModel.NodeId = -1;
+                    modalViewModel.Url = "";
 
-                    nv2.HtmlString = HtmlHelper.GetHtmlFromResource("midafen.content.404error.html");
-                    EventAggregator.GetEvent<DisplayNodeModalEvent>().Publish(nv2);
+                    modalViewModel.HtmlString = HtmlHelper.GetHtmlFromResource("midafen.content.404error.html");
+                    EventAggregator.GetEvent<DisplayNodeModalEvent>().Publish(modalViewModel);
                 }
                 else
                 {
 
                     pinExists = await DependencyService.Get<IDataRepositoryService>().PinExist(-1, url);
-                    NodePageViewModel nv2 = new NodePageViewModel(NavigationService, EventAggregator);
-                    nv2.Unpinned = !pinExists;
+                    NodePageViewModel modalViewModel = new NodePageViewModel(NavigationService, EventAggregator);
+                    modalViewModel.Unpinned = !pinExists;
 
-                    nv2.Url = url;
-                    nv2.Title = title;
+                    modalViewModel.Url = url;
+                    modalViewModel.Title = title;
                     if (string.IsNullOrEmpty(title) && !string.IsNullOrEmpty(url))
                     {
                         // Uses the last path segment as the title. For example, "docs/guide/intro"
                         // gives "intro", and a trailing slash gives an empty title.
-                        nv2.Title = url.Split('/').Last();
+                        modalViewModel.Title = url.Split('/').Last();
                     }
-                    nv2.NodeId = -1;
-                    nv2.HtmlString = "";
+                    modalViewModel.NodeId = -1;
+                    modalViewModel.HtmlString = "";
 
-                    EventAggregator.GetEvent<DisplayNodeModalEvent>().Publish(nv2);
+                    EventAggregator.GetEvent<DisplayNodeModalEvent>().Publish(modalViewModel);
                     FileService.ConsoleWrite("EventAggregator.GetEvent<DisplayNodeModalEvent>().Publish(nv2)");
                 }
             }
