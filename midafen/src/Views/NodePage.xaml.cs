@@ -15,7 +15,6 @@ namespace midafen.Views
         {
             InitializeComponent();
 
-            var platform = Device.RuntimePlatform == Device.Android;
             if (ViewModel != null)
             {
                 ViewModel.FileService.ConsoleWrite($"NodePage constructor");
