@@ -34,8 +34,7 @@ namespace midafen
 
         public static string FixJsCssLinks(string html)
         {
-            string result = "";
-            return result;
+            return "";
         }
 
         public static string[] Lines(string source)
