@@ -102,13 +102,11 @@ namespace midafen.LocalWebServer
             {
                 var requestData = await HttpContext.GetRequestDataAsync<DataStoreDataModel>();
 
-                var data = requestData;
-
                 MainThread.BeginInvokeOnMainThread(async () =>
                 {
                     try
                     {
-                        InitiateShareReview(data.data);
+                        InitiateShareReview(requestData.data);
                     }
                     catch (Exception error)
                     {
@@ -167,8 +165,6 @@ namespace midafen.LocalWebServer
                 Environment.SetEnvironmentVariable("MONO_URI_DOTNETRELATIVEORABSOLUTE", "true");
 
                 excelFileLocation = CreateTempPath(excel.filename);
-
-                var memoryStream = new MemoryStream();
 
                 // Create a spreadsheet document by supplying the filepath. By default, AutoSave = true, Editable = true, and Type = xlsx.
                 spreadsheetDocument = SpreadsheetDocument.Create(excelFileLocation, SpreadsheetDocumentType.Workbook);
@@ -501,8 +497,7 @@ namespace midafen.LocalWebServer
         {
             try
             {
-                var reqData = await HttpContext.GetRequestDataAsync<DataStoreDataModel>();
-                var requestData = reqData;
+                var requestData = await HttpContext.GetRequestDataAsync<DataStoreDataModel>();
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
                     MessagingCenter.Send<DataStoreApiController, string>(this, "OpenExternalUrlEvent", requestData.data);
