@@ -312,7 +312,7 @@ namespace midafen.LocalWebServer
                     MailDataModel email = ReviewJsonData;
 
                     // One entry per attachment, at its index: null where no file was found.
-                    Stream[] sheets = new Stream[email.attachments.Count];
+                    Stream[] attachmentStreams = new Stream[email.attachments.Count];
 
                     foreach (var attachment in email.attachments)
                     { 
@@ -323,10 +323,10 @@ namespace midafen.LocalWebServer
                             {
                                 if (file.Name.Contains(attachment.filename))
                                 {
-                                    var sheetMemoryStream = new MemoryStream(File.ReadAllBytes(Path.Combine(folder, file.Name)));
-                                    sheetMemoryStream.Position = 0;
+                                    var attachmentStream = new MemoryStream(File.ReadAllBytes(Path.Combine(folder, file.Name)));
+                                    attachmentStream.Position = 0;
 
-                                    sheets[email.attachments.IndexOf(attachment)] = sheetMemoryStream;
+                                    attachmentStreams[email.attachments.IndexOf(attachment)] = attachmentStream;
                                     break;
                                 }
 
@@ -339,10 +339,10 @@ namespace midafen.LocalWebServer
                             {
                                 if (file.Name.Contains(attachment.filename))
                                 {
-                                    var sheetMemoryStream = new MemoryStream(File.ReadAllBytes(Path.Combine(folder, file.Name)));
-                                    sheetMemoryStream.Position = 0;
+                                    var attachmentStream = new MemoryStream(File.ReadAllBytes(Path.Combine(folder, file.Name)));
+                                    attachmentStream.Position = 0;
 
-                                    sheets[email.attachments.IndexOf(attachment)] = sheetMemoryStream;
+                                    attachmentStreams[email.attachments.IndexOf(attachment)] = attachmentStream;
                                     break;
                                 }
 
@@ -375,13 +375,13 @@ namespace midafen.LocalWebServer
                                 //excel attachment
                                 if (email.attachments[i].mimetype == "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet")
                                 {
-                                    mail.Attachments.Add(new Attachment(sheets[i], email.attachments[i].filename, email.attachments[i].mimetype));
+                                    mail.Attachments.Add(new Attachment(attachmentStreams[i], email.attachments[i].filename, email.attachments[i].mimetype));
                                 }
 
                                 //pdf attachment
                                 if (email.attachments[i].mimetype == "application/pdf")
                                 {
-                                    mail.Attachments.Add(new Attachment(sheets[i], email.attachments[i].filename, email.attachments[i].mimetype));
+                                    mail.Attachments.Add(new Attachment(attachmentStreams[i], email.attachments[i].filename, email.attachments[i].mimetype));
                                 }
                             }
 
@@ -425,31 +425,31 @@ namespace midafen.LocalWebServer
                 var mailBytes = Convert.FromBase64String(requestData.data);
                 MailDataModel email = JsonConvert.DeserializeObject<MailDataModel>(Encoding.UTF8.GetString(mailBytes));
 
-                List<Stream> sheets = new List<Stream>();
+                List<Stream> attachmentStreams = new List<Stream>();
                 foreach (var attachment in email.attachments)
                 {
-                    byte[] sheet = Convert.FromBase64String(attachment.base64data);
+                    byte[] attachmentBytes = Convert.FromBase64String(attachment.base64data);
 
                     if (attachment.mimetype == "text/csv")
                     {
-                        MemoryStream sheetMemoryStream = new MemoryStream();
+                        MemoryStream attachmentStream = new MemoryStream();
 
                         //url decode csv contents
-                        string sheetContents = WebUtility.UrlDecode(Encoding.UTF8.GetString(sheet));
+                        string sheetContents = WebUtility.UrlDecode(Encoding.UTF8.GetString(attachmentBytes));
 
-                        StreamWriter writer = new StreamWriter(sheetMemoryStream);
+                        StreamWriter writer = new StreamWriter(attachmentStream);
                         writer.Write(sheetContents);
                         writer.Flush();
-                        sheetMemoryStream.Position = 0;
+                        attachmentStream.Position = 0;
 
-                        sheets.Add(sheetMemoryStream);
+                        attachmentStreams.Add(attachmentStream);
                     }
                     else
                     {
-                        MemoryStream sheetMemoryStream = new MemoryStream(sheet);
-                        sheetMemoryStream.Position = 0;
+                        MemoryStream attachmentStream = new MemoryStream(attachmentBytes);
+                        attachmentStream.Position = 0;
 
-                        sheets.Add(sheetMemoryStream);
+                        attachmentStreams.Add(attachmentStream);
                     }
                 }
 
@@ -470,7 +470,7 @@ namespace midafen.LocalWebServer
 
                         for (int i = 0; i < email.attachments.Count; i++)
                         {
-                            mail.Attachments.Add(new Attachment(sheets[i], email.attachments[i].filename, email.attachments[i].mimetype));
+                            mail.Attachments.Add(new Attachment(attachmentStreams[i], email.attachments[i].filename, email.attachments[i].mimetype));
                         }
 
                         NetworkCredential nc = new NetworkCredential(email.sendgrid_username, email.sendgrid_password);
