@@ -26,7 +26,7 @@ namespace midafen.Controls
             stream = GetStreamFromFile(url);
             player.Load(stream);
 
-            sliderPosition.ValueChanged += SliderPostionValueChanged;
+            sliderPosition.ValueChanged += SliderPositionValueChanged;
 
             lblPosition.Text = string.Format("{0} / {1}", (int)player.CurrentPosition, (int)player.Duration);
         }
@@ -40,7 +40,7 @@ namespace midafen.Controls
         {
         }
 
-        private void SliderPostionValueChanged(object sender, ValueChangedEventArgs e)
+        private void SliderPositionValueChanged(object sender, ValueChangedEventArgs e)
         {
             // No seek is made when the slider is at Duration.
             if (sliderPosition.Value != player.Duration)
@@ -98,9 +98,9 @@ namespace midafen.Controls
             lblPosition.Text = string.Format("{0} / {1}s", (int)player.CurrentPosition, (int)player.Duration);
             // Detached while the slider is moved in code, so the tick does not trigger a Seek back
             // to the same position.
-            sliderPosition.ValueChanged -= SliderPostionValueChanged;
+            sliderPosition.ValueChanged -= SliderPositionValueChanged;
             sliderPosition.Value = player.CurrentPosition;
-            sliderPosition.ValueChanged += SliderPostionValueChanged;
+            sliderPosition.ValueChanged += SliderPositionValueChanged;
 
             // Returning false after pause or end stops the timer.
             return player.IsPlaying;
