@@ -32,8 +32,7 @@ namespace midafen.Controls
         }
         private Stream GetStreamFromFile(string filename)
         {
-            var fileStream = new System.IO.FileStream(filename, FileMode.Open, FileAccess.Read);
-            return fileStream;
+            return new System.IO.FileStream(filename, FileMode.Open, FileAccess.Read);
         }
 
         private void SliderBalanceValueChanged(object sender, ValueChangedEventArgs e)
