@@ -88,7 +88,7 @@ namespace midafen.ViewModels
         private void MenuToggle()
         {
 
-            App.mainPage.dotoggleAsync();
+            App.mainPage.dotoggle();
 
         }
 

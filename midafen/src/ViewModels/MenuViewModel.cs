@@ -90,7 +90,7 @@ namespace midafen.ViewModels
         {
 
 
-            App.mainPage.dotoggleAsync();
+            App.mainPage.dotoggle();
 
         }
 

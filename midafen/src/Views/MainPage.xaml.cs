@@ -211,7 +211,7 @@ namespace midafen.Views
         {
             ViewModel.FileService.ConsoleWrite("MainPage.cs : subscribeEvent()");
             eventAggregator.GetEvent<MenuItemSelectedEvent>().Subscribe(_menuItemSelectedHandler ??= async obj => await handleMenuItemSelectedEvent(obj));
-            eventAggregator.GetEvent<ToggleMenuEvent>().Subscribe(dotoggleAsync);
+            eventAggregator.GetEvent<ToggleMenuEvent>().Subscribe(dotoggle);
             eventAggregator.GetEvent<BackClickedEvent>().Subscribe(handleBackClickedEvent);
             eventAggregator.GetEvent<RotatedEvent>().Subscribe(handleRotatedEvent);
             eventAggregator.GetEvent<PopToRootEvent>().Subscribe(handlePopToRootEvent);
@@ -243,7 +243,7 @@ namespace midafen.Views
         {
             ViewModel.FileService.ConsoleWrite("MainPage.cs : unsubscribeEvent()");
             eventAggregator.GetEvent<MenuItemSelectedEvent>().Unsubscribe(_menuItemSelectedHandler);
-            eventAggregator.GetEvent<ToggleMenuEvent>().Unsubscribe(dotoggleAsync);
+            eventAggregator.GetEvent<ToggleMenuEvent>().Unsubscribe(dotoggle);
             eventAggregator.GetEvent<BackClickedEvent>().Unsubscribe(handleBackClickedEvent);
             eventAggregator.GetEvent<RotatedEvent>().Unsubscribe(handleRotatedEvent);
             eventAggregator.GetEvent<PopToRootEvent>().Unsubscribe(handlePopToRootEvent);
@@ -474,7 +474,7 @@ namespace midafen.Views
             TapGestureRecognizer OverlayTapGestureRecognizer = new TapGestureRecognizer();
             OverlayTapGestureRecognizer.Tapped += (s, e) =>
             {
-                dotoggleAsync();
+                dotoggle();
             };
             Overlay.GestureRecognizers.Add(OverlayTapGestureRecognizer);
             Overlay.IsVisible = false;
@@ -1386,7 +1386,7 @@ namespace midafen.Views
             }
         }
 
-        public void dotoggleAsync()
+        public void dotoggle()
         {
             if (IsOpen)
             {
