@@ -10,11 +10,9 @@ namespace midafen.Views
         /// </summary>
         public static Page GetParentPage(this VisualElement element)
         {
-            Element currentElement = element;
-
-            if (currentElement != null)
+            if (element != null)
             {
-                for (Element parent = currentElement.Parent; parent != null; parent = parent.Parent)
+                for (Element parent = element.Parent; parent != null; parent = parent.Parent)
                 {
                     if (parent is Page)
                     {
