@@ -573,7 +573,7 @@ namespace midafen.Views
             listview.ItemSelected += async (sender, e) =>
             {
                 // The menu closes only after the selected item has been shown.
-                await MenuItemSelectedEvent(e.Value as MenuListItem);
+                await onMenuItemSelected(e.Value as MenuListItem);
                 Device.BeginInvokeOnMainThread(() =>
                 {
                     AnimateMenu(true);
@@ -648,7 +648,7 @@ namespace midafen.Views
         /// selected. A pin opens its view. Anything else is shown as a node page. Errors are logged
         /// and not thrown.
         /// </summary>
-        private async Task MenuItemSelectedEvent(MenuListItem m)
+        private async Task onMenuItemSelected(MenuListItem m)
         {
             try
             {
