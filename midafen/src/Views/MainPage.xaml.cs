@@ -589,16 +589,16 @@ namespace midafen.Views
 					// non-MenuListItem value is logged instead of thrown.
 					if ((e.Value as MenuListItem).Section == Section.Pin.ToString())
 					{
-						string _notekey = "";
+						string _pinkey = "";
 						if ((e.Value as MenuListItem).nodeid > 0)
 						{
-							_notekey = (e.Value as MenuListItem).nodeid.ToString();
+							_pinkey = (e.Value as MenuListItem).nodeid.ToString();
 						}
 						else if (!String.IsNullOrEmpty((e.Value as MenuListItem).url))
 						{
-							_notekey = (e.Value as MenuListItem).url;
+							_pinkey = (e.Value as MenuListItem).url;
 						}
-						if (!String.IsNullOrEmpty(_notekey))
+						if (!String.IsNullOrEmpty(_pinkey))
 						{
 							await DependencyService.Get<IDataRepositoryService>().DeletePin((e.Value as MenuListItem).nodeid, (e.Value as MenuListItem).url);
                             App.eventAggregator.GetEvent<FeedUpdatedEvent>().Publish();
