@@ -726,14 +726,14 @@ namespace midafen.Views
                 _modalLayout.DismissPopup();
                 return;
             }
-            PageViewContainer _alertviewcontainer = new PageViewContainer
+            PageViewContainer _pinviewcontainer = new PageViewContainer
             {
                 HorizontalOptions = LayoutOptions.FillAndExpand,
                 VerticalOptions = LayoutOptions.FillAndExpand,
                 BackgroundColor = App.MainColor
             };
-            _alertviewcontainer.Content = n;
-            _modalLayout.ShowPopup(_alertviewcontainer, true);
+            _pinviewcontainer.Content = n;
+            _modalLayout.ShowPopup(_pinviewcontainer, true);
         }
 
         public void ClosePopup()
