@@ -272,8 +272,8 @@ namespace midafen.Views
         protected override void OnSizeAllocated(double width, double height)
         {
             base.OnSizeAllocated(width, height);
-            this.dummystatusbar.BackgroundColor = Color.FromHex("#282828");
-            this.toolbarcontainer.BackgroundColor = Color.FromHex("#282828");
+            this.dummystatusbar.BackgroundColor = Color.FromHex(Constants.DARKGRAY);
+            this.toolbarcontainer.BackgroundColor = Color.FromHex(Constants.DARKGRAY);
             if (Device.RuntimePlatform == "Android")
             {
                 ViewModel.ToolbarHeight = App.ToolbarHeight;

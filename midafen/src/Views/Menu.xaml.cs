@@ -23,7 +23,7 @@ namespace midafen.Views
         {
             InitializeComponent();
             ViewModel.FileService.ConsoleWrite("MenuViewModel : InitializeComponent");
-            listview.BackgroundColor = Color.FromHex("#232323");
+            listview.BackgroundColor = Color.FromHex(Constants.MENUCELL_BACKGROUND);
             // Blocks the constructor until the menu data has loaded, so the list is filled before
             // the page is first shown.
             AsyncHelpers.RunSync(() => ViewModel.LoadDataAsync());
