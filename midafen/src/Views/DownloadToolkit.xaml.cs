@@ -57,7 +57,7 @@ namespace midafen.Views
             }
         }
 
-        public async Task GotoToolkitASync(int toolkitid)
+        public async Task GotoToolkitAsync(int toolkitid)
         {
             App.ToolkitId = toolkitid;
             // The id is both stored in App and saved as the last selected toolkit before the page
@@ -101,7 +101,7 @@ namespace midafen.Views
 
                             Device.BeginInvokeOnMainThread(async () =>
                             {
-                                await GotoToolkitASync(vm.Id);
+                                await GotoToolkitAsync(vm.Id);
                             });
                         }
 
@@ -415,7 +415,7 @@ namespace midafen.Views
             App.IsInitialisedForBranch = false;
             Device.BeginInvokeOnMainThread(async () =>
             {
-                await GotoToolkitASync(tkid);
+                await GotoToolkitAsync(tkid);
             });
         }
 
@@ -430,13 +430,13 @@ namespace midafen.Views
                 {
                     Device.BeginInvokeOnMainThread(async () =>
                     {
-                        await GotoToolkitFromNotificationASync(nt, App.ToolkitId);
+                        await GotoToolkitFromNotificationAsync(nt, App.ToolkitId);
                     });
                 }
             }
         }
 
-        public async Task GotoToolkitFromNotificationASync(NotificationItem n, int toolkitid)
+        public async Task GotoToolkitFromNotificationAsync(NotificationItem n, int toolkitid)
         {
             App.ToolkitId = toolkitid;
             ConstantsService.SetLastSelectedToolkitId(toolkitid);
