@@ -102,7 +102,7 @@ namespace midafen.ViewModels
         }
 
 
-        public int BranchToolitId { get; set; }
+        public int BranchToolkitId { get; set; }
 
 
         public bool IsLoading { get; set; }
@@ -294,9 +294,9 @@ namespace midafen.ViewModels
                 // Publishes an empty list.
                 EventAggregator.GetEvent<RegisterNotificationEvent>().Publish(l);
 
-                // Only the toolkit whose id matches BranchToolitId also raises
+                // Only the toolkit whose id matches BranchToolkitId also raises
                 // AutoInstallCompletedEvent.
-                if (toolkitid == BranchToolitId)
+                if (toolkitid == BranchToolkitId)
                 {
                     EventAggregator.GetEvent<AutoInstallCompletedEvent>().Publish(toolkitid);
                 }

@@ -350,7 +350,7 @@ namespace midafen.Views
                     int.TryParse(tkid, out itempbranchtoolkitid);
                     if (itempbranchtoolkitid > 0)
                     {
-                        ViewModel.BranchToolitId = itempbranchtoolkitid;
+                        ViewModel.BranchToolkitId = itempbranchtoolkitid;
                         // If the toolkit is not fully installed, a download starts and navigation
                         // waits for AutoInstallCompletedEvent; otherwise it navigates right away.
                         bool istkinstalled = await IsToolkitInstalled(itempbranchtoolkitid);
@@ -411,7 +411,7 @@ namespace midafen.Views
         {
             //go to the newly install toolkit after the download completed
             ConstantsService.SetConstant("BRANCHTOOLKITID", "-1");
-            ViewModel.BranchToolitId = -1;
+            ViewModel.BranchToolkitId = -1;
             App.IsInitialisedForBranch = false;
             Device.BeginInvokeOnMainThread(async () =>
             {
