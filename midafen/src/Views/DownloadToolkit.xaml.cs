@@ -19,7 +19,7 @@ namespace midafen.Views
 
         ToolkitListView listView;
         int itempbranchtoolkitid;
-        bool subcribed = false;
+        bool subscribed = false;
 
         public DownloadToolkitViewModel ViewModel
         {
@@ -303,7 +303,7 @@ namespace midafen.Views
             base.OnDisappearing();
             // Clearing the flag lets OnAppearing subscribe the notification handler again after
             // the matching Unsubscribe below.
-            subcribed = false;
+            subscribed = false;
             App.DownloadPageIsVisible = false;
             App.eventAggregator.GetEvent<DisplayNotificationAlertEvent>().Unsubscribe(handleDisplayNotificationAlert);
             ViewModel.EventAggregator.GetEvent<AutoInstallCompletedEvent>().Unsubscribe(handleAutoInstallCompletedEvent);
@@ -323,9 +323,9 @@ namespace midafen.Views
 
                 // The flag stops the same handler being subscribed twice to the app-wide
                 // aggregator if OnAppearing runs again before OnDisappearing.
-                if (!subcribed)
+                if (!subscribed)
                 {
-                    subcribed = true;
+                    subscribed = true;
                     App.eventAggregator.GetEvent<DisplayNotificationAlertEvent>().Subscribe(handleDisplayNotificationAlert);
                 }
                 // The auto-install handler is subscribed on every appearance; OnDisappearing
