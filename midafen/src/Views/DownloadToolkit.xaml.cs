@@ -155,11 +155,11 @@ namespace midafen.Views
                     // The matching item comes from the view model's own list; if none matches,
                     // nothing is deleted and no reload happens. A null e.Value throws here and is
                     // only logged.
-                    var jmodel = ViewModel.Toolkits.Where(x => x.Id == vm.Id).FirstOrDefault();
-                    if (jmodel != null)
+                    var toolkit = ViewModel.Toolkits.Where(x => x.Id == vm.Id).FirstOrDefault();
+                    if (toolkit != null)
                     {
                         await ViewModel.DataRepositoryService.DeleteToolkitAsync(vm.Id);
-                        jmodel.Installed = false;
+                        toolkit.Installed = false;
                         // An empty list is published after a delete so notification registration
                         // is redone without the removed toolkit.
                         ViewModel.EventAggregator.GetEvent<RegisterNotificationEvent>().Publish(new List<string>());
