@@ -290,9 +290,8 @@ namespace midafen.ViewModels
             {
                 currentCell.Installed = true;
 
-                List<string> l = new List<string>();
                 // Publishes an empty list.
-                EventAggregator.GetEvent<RegisterNotificationEvent>().Publish(l);
+                EventAggregator.GetEvent<RegisterNotificationEvent>().Publish(new List<string>());
 
                 // Only the toolkit whose id matches BranchToolkitId also raises
                 // AutoInstallCompletedEvent.
