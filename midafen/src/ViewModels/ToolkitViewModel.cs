@@ -234,15 +234,13 @@ namespace midafen.ViewModels
                                     uptodate = Convert.ToInt32(installed.version) == node.version;
                                 }
 
-                                var tmpTitle = node.title;
-
                                 var iconResource = IconSources.Where(x => x.Id == node.nodeid).FirstOrDefault();
 
                                 var itm = new ToolCellViewModel
                                 {
                                     Id = node.nodeid,
                                     ToolDate = date,
-                                    Title = tmpTitle,
+                                    Title = node.title,
                                     ToolkitId = node.toolkitid,
                                     OnlineVersion = node.version.ToString(),
                                     InstalledVersion = installedversion,
