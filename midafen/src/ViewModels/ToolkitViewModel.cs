@@ -146,10 +146,10 @@ namespace midafen.ViewModels
                 App.ScreenDensity = 1.0f;
             }
 
-            var ret = App.ScreenWidth / App.ScreenDensity;
+            var screenWidth = App.ScreenWidth / App.ScreenDensity;
             // Two columns with a one-unit gap. For example, width 1080 at density 3 gives 360, and
             // each item is 179.
-            ItemWidth = ((ret / 2.0) - 1.0);
+            ItemWidth = ((screenWidth / 2.0) - 1.0);
         }
 
         public override async Task LoadDataAsync()
