@@ -260,9 +260,9 @@ namespace midafen.ViewModels
                             if (new_items.Count > 0)
                             {
                                 // Old tiles stop listening to events before they are replaced.
-                                foreach (var ctr in Tools)
+                                foreach (var tile in Tools)
                                 {
-                                    ctr.Unsubscribe();
+                                    tile.Unsubscribe();
                                 }
                                 Tools.ReplaceRange(new_items);
                             }
