@@ -441,16 +441,16 @@ namespace midafen.Views
 	            // shown.
 	            if (tool.toolkitid == Helpers.Settings.ToolkitId)
 	            {
-                    var nv = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator)
+                    var nodeViewModel = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator)
                     {
                         NodeId = toolId,
                         Title = tool.title
 
                     };
                     var pinExist = await DependencyService.Get<IDataRepositoryService>().PinExist(toolId, "");
-                    nv.Unpinned = !pinExist;
+                    nodeViewModel.Unpinned = !pinExist;
 
-                    nv.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", toolId, "Tool");
+                    nodeViewModel.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", toolId, "Tool");
 
                     var node = new NodeView()
                     {
@@ -458,7 +458,7 @@ namespace midafen.Views
                         ShowAlertButton = true,
                         ShowSearchButton = true,
                         ShowHamburgerButton = true,
-                        BindingContext = nv
+                        BindingContext = nodeViewModel
                     };
 
                     await node.loadview();
@@ -480,16 +480,16 @@ namespace midafen.Views
 
         async Task GoToToolAsync(ToolItem item)
         {
-            var nv = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator)
+            var nodeViewModel = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator)
             {
                 NodeId = item.nodeid,
                 Title = item.title
 
             };
             var pinExist = await DependencyService.Get<IDataRepositoryService>().PinExist(item.nodeid, "");
-            nv.Unpinned = !pinExist;
+            nodeViewModel.Unpinned = !pinExist;
 
-            nv.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", item.nodeid, "Tool");
+            nodeViewModel.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", item.nodeid, "Tool");
 
             var node = new NodeView()
             {
@@ -497,7 +497,7 @@ namespace midafen.Views
                 ShowAlertButton = true,
                 ShowSearchButton = true,
                 ShowHamburgerButton = true,
-                BindingContext = nv
+                BindingContext = nodeViewModel
             };
             await node.loadview();
             if (!isRunning)
