@@ -120,7 +120,7 @@ namespace midafen.Views
             if (mainlayout.Children.Count < 1)
             {
                 // Header
-                StackLayout sl1 = new StackLayout()
+                StackLayout headerLayout = new StackLayout()
                 {
                     HorizontalOptions = LayoutOptions.FillAndExpand,
                     VerticalOptions = LayoutOptions.Center,
@@ -139,10 +139,10 @@ namespace midafen.Views
                 lbl.SetBinding(Label.TextProperty, new Binding("Title"));
 
 
-                sl1.Children.Add(lbl);
-                sl1.BackgroundColor = App.SecondaryColor;
+                headerLayout.Children.Add(lbl);
+                headerLayout.BackgroundColor = App.SecondaryColor;
                 lbl.TextColor = App.BannerTextColor;
-                mainlayout.Children.Add(sl1);
+                mainlayout.Children.Add(headerLayout);
 
                 var pullToRefreshLayout = new PullToRefreshLayout()
                 {
