@@ -296,12 +296,12 @@ namespace midafen.ViewModels
         private bool ValidateInput()
         {
 
-            bool vaild = true;
+            bool valid = true;
 
             // A comment equal to the placeholder text counts as empty.
             if (string.IsNullOrEmpty(Comment) || Comment == CommentPlaceholderText)
             {
-                vaild = false;
+                valid = false;
                 CommentNotValid = true;
             }
             else
@@ -310,7 +310,7 @@ namespace midafen.ViewModels
             }
             if (string.IsNullOrEmpty(Name))
             {
-                vaild = false;
+                valid = false;
                 NameNotValid = true;
             }
             else
@@ -319,7 +319,7 @@ namespace midafen.ViewModels
             }
             if (!RegHelper.IsValidEmail(Email))
             {
-                vaild = false;
+                valid = false;
                 EmailNotValid = true;
             }
             else
@@ -327,7 +327,7 @@ namespace midafen.ViewModels
                 EmailNotValid = false;
             }
 
-            if (!vaild)
+            if (!valid)
             {
                 NotValid = true;
             }
@@ -336,7 +336,7 @@ namespace midafen.ViewModels
                 NotValid = false;
             }
 
-            return vaild;
+            return valid;
         }
     }
 }
