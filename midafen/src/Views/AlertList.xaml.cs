@@ -23,32 +23,32 @@ namespace midafen.Views
             {
                 try
                 {
-                    AlertViewModel m = e.Value as AlertViewModel;
-                    await ViewModel.DataRepositoryService.markasReadAlertAsync(m.Id);
+                    AlertViewModel alert = e.Value as AlertViewModel;
+                    await ViewModel.DataRepositoryService.markasReadAlertAsync(alert.Id);
 
                     await ViewModel.LoadDataAsync();
                     // BindingContext and HtmlString are set before loadview is called, and pin and
                     // toolbar items are hidden for notification display.
-                    NodePageViewModel nv = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator);
-                    nv.NodeId = m.Id;
-                    nv.HidePin = true;
-                    nv.HideToolbarItems = true;
-                    nv.ShowToolbar = false;
-                    nv.HtmlString = m.Html;
+                    NodePageViewModel nodeViewModel = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator);
+                    nodeViewModel.NodeId = alert.Id;
+                    nodeViewModel.HidePin = true;
+                    nodeViewModel.HideToolbarItems = true;
+                    nodeViewModel.ShowToolbar = false;
+                    nodeViewModel.HtmlString = alert.Html;
 
-                    NodeView c = new NodeView();
-                    c.IsNotificationView = true;
-                    c.BindingContext = nv;
-                    c.loadview();
-                    c.ShowCloseButton = true;
-                    c.Title = "";
+                    NodeView nodeView = new NodeView();
+                    nodeView.IsNotificationView = true;
+                    nodeView.BindingContext = nodeViewModel;
+                    nodeView.loadview();
+                    nodeView.ShowCloseButton = true;
+                    nodeView.Title = "";
 
                     // Published after marking read, so subscribers see the alert already read.
                     App.eventAggregator.GetEvent<AlertsChangedEvent>().Publish();
                    
                     // Pushes onto this page's own Navigation, which is the pop-up's navigation
                     // page when opened from ShowAlertListAction.
-                    await Navigation.PushAsync(c);
+                    await Navigation.PushAsync(nodeView);
                 }
                 catch (Exception ex)
                 {
@@ -61,13 +61,13 @@ namespace midafen.Views
             // alert id.
             listView.DeleteItem += async (sender, e) =>
             {
-                AlertViewModel m = e.Value as AlertViewModel;
+                AlertViewModel alert = e.Value as AlertViewModel;
                 //we should delete alert here using node id
-                await ViewModel.DataRepositoryService.markasReadAlertAsync(m.Id);
-                await ViewModel.DataRepositoryService.markasDeleteAlertAsync(m.Id);
+                await ViewModel.DataRepositoryService.markasReadAlertAsync(alert.Id);
+                await ViewModel.DataRepositoryService.markasDeleteAlertAsync(alert.Id);
 
                 ViewModel.Unsubscribe();
-                ViewModel.EventAggregator.GetEvent<AlertDeletedEvent>().Publish(m.Id);
+                ViewModel.EventAggregator.GetEvent<AlertDeletedEvent>().Publish(alert.Id);
 
                 App.eventAggregator.GetEvent<AlertsChangedEvent>().Publish();
                 return;
