@@ -79,7 +79,7 @@ namespace midafen.Droid
                 foreach (var key in intent.Extras.KeySet())
                 {
                     // Extras that are not strings give null here.
-                    var value = (string)intent.Extras.GetString(key);
+                    var value = intent.Extras.GetString(key);
                     if (key.ToString() == "id")
                     {
                         id = value;
@@ -112,7 +112,7 @@ namespace midafen.Droid
                 var pending = PendingIntent.GetActivity(context, 0, resultIntent, PendingIntentFlags.UpdateCurrent);
                 // Below API 26 the compat builder needs no channel; from API 26 a channel id is
                 // required, here "general".
-                if ((int)Android.OS.Build.VERSION.SdkInt < 26)
+                if (Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.O)
                 {
                     var builder = new NotificationCompat.Builder(context);
                     builder.SetAutoCancel(true);
