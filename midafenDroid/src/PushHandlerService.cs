@@ -119,7 +119,6 @@ namespace midafen.Droid
                     builder.SetContentTitle(title);
                     builder.SetContentText(body);
                     builder.SetSmallIcon(Resource.Mipmap.ic_launcher);
-                    var extra = new Bundle();
 
                     builder.SetContentIntent(pending);
                     var notification = builder.Build();
@@ -138,8 +137,6 @@ namespace midafen.Droid
                     builder.SetContentTitle(title);
                     builder.SetContentText(body);
                     builder.SetSmallIcon(Resource.Mipmap.ic_launcher);
-
-                    var extra = new Bundle();
 
                     builder.SetContentIntent(pending);
                     var notification = builder.Build();

@@ -82,8 +82,6 @@ namespace midafen.ViewModels
         {
             await base.LoadDataAsync();
 
-            int? toolkitId = App.ToolkitId;
-
             var alerts = await DataRepositoryService.GetAllAlertsAsync();
 
             // The same collection instance is cleared and refilled rather than replaced, so views

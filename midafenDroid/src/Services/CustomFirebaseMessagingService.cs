@@ -40,7 +40,6 @@ namespace midafen.Droid.Services
             
             // With no "id" key this parses the default "1"; a non-numeric id throws a
             // FormatException and the alert is never raised.
-            var notificationId = Convert.ToInt32(id);
             var notification = new Models.NotificationItem
             {
                 id = Convert.ToInt32(id),
