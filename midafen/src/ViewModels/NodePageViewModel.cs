@@ -217,7 +217,7 @@ namespace midafen.ViewModels
                     modalViewModel.HtmlString = "";
 
                     EventAggregator.GetEvent<DisplayNodeModalEvent>().Publish(modalViewModel);
-                    FileService.ConsoleWrite("EventAggregator.GetEvent<DisplayNodeModalEvent>().Publish(nv2)");
+                    FileService.ConsoleWrite("EventAggregator.GetEvent<DisplayNodeModalEvent>().Publish(modalViewModel)");
                 }
             }
 

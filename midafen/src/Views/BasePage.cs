@@ -132,21 +132,21 @@ namespace midafen.Views
                 // pop-up, then pushes onto App.ToolkitNavigation rather than inside the pop-up.
                 _sv.FindByName<ListView>("listView").ItemSelected += async (sender, e) => {
 					SearchResultItem m = e.SelectedItem as SearchResultItem;
-					NodePageViewModel nv = new NodePageViewModel ( BaseViewModel.NavigationService, BaseViewModel.EventAggregator);
-					nv.NodeId = (m).nodeid;
-					nv.Title = m.title;
+					NodePageViewModel nodeViewModel = new NodePageViewModel ( BaseViewModel.NavigationService, BaseViewModel.EventAggregator);
+					nodeViewModel.NodeId = (m).nodeid;
+					nodeViewModel.Title = m.title;
                     bool p = await DependencyService.Get<IDataRepositoryService>().PinExist(m.nodeid, "");
-					nv.Unpinned = (!p);
-					nv.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", m.nodeid, "");
+					nodeViewModel.Unpinned = (!p);
+					nodeViewModel.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", m.nodeid, "");
 					NodeView nc = new NodeView ();
 					nc.ShowHomeButton = true;
 					nc.ShowAlertButton = true;
 					nc.ShowSearchButton = true;
 					nc.ShowHamburgerButton = true;
-					nc.BindingContext = nv;
+					nc.BindingContext = nodeViewModel;
 					nc.loadview ();
 					ClosePopup ();
-					nv.AnalyticsService.LogEvent (Device.RuntimePlatform.ToString() + "_search",
+					nodeViewModel.AnalyticsService.LogEvent (Device.RuntimePlatform.ToString() + "_search",
 	                                                   "Search_Term", _searchbox.Text);
 					await App.ToolkitNavigation.PushAsync (nc);
 

@@ -683,7 +683,7 @@ namespace midafen.Views
         /// </summary>
         private async Task showpinview(MenuListItem obj)
         {
-            NodePageViewModel nv = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator)
+            NodePageViewModel nodeViewModel = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator)
             {
                 NodeId = -1
             };
@@ -692,10 +692,10 @@ namespace midafen.Views
             if (obj.nodeid > 0)
             {
                 Note note = await DependencyService.Get<IDataRepositoryService>().getNoteAsync(obj.nodeid.ToString());
-                nv.NoteText = note != null ? note.value : "";
-                nv.NodeId = obj.nodeid;
-                nv.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", obj.nodeid, "Node");
-                n.BindingContext = nv;
+                nodeViewModel.NoteText = note != null ? note.value : "";
+                nodeViewModel.NodeId = obj.nodeid;
+                nodeViewModel.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", obj.nodeid, "Node");
+                n.BindingContext = nodeViewModel;
                 n.loadview();
 
                 await App.ToolkitNavigation.PushAsync(n);
@@ -703,11 +703,11 @@ namespace midafen.Views
             else
             {
                 Note note = await DependencyService.Get<IDataRepositoryService>().getNoteAsync(obj.url);
-                nv.NoteText = note != null ? note.value : "";
-                nv.HtmlString = "";
-                nv.Url = obj.url;
-                nv.Title = obj.Name;
-                n.BindingContext = nv;
+                nodeViewModel.NoteText = note != null ? note.value : "";
+                nodeViewModel.HtmlString = "";
+                nodeViewModel.Url = obj.url;
+                nodeViewModel.Title = obj.Name;
+                n.BindingContext = nodeViewModel;
                 n.loadview();
                 ShowModalPin(n);
             }
@@ -795,19 +795,19 @@ namespace midafen.Views
             {
                 _isintoolkit = false;
                 Pin pin = await DependencyService.Get<IDataRepositoryService>().GetPinById(obj.Id);
-                NodePageViewModel nv = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator)
+                NodePageViewModel nodeViewModel = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator)
                 {
                     NodeId = -1
                 };
                 NodeView n = new NodeView() { ShowHomeButton = false, ShowAlertButton = false, ShowSearchButton = false, ShowHamburgerButton = true };
                 if (pin.nodeid > 0)
                 {
-                    nv.NodeId = pin.nodeid;
+                    nodeViewModel.NodeId = pin.nodeid;
                     Note note = await DependencyService.Get<IDataRepositoryService>().getNoteAsync(pin.nodeid.ToString());
-                    nv.NoteText = note != null ? note.value : "";
-                    nv.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", pin.nodeid, "Node");
-                    nv.Url = pin.url;
-                    n.BindingContext = nv;
+                    nodeViewModel.NoteText = note != null ? note.value : "";
+                    nodeViewModel.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", pin.nodeid, "Node");
+                    nodeViewModel.Url = pin.url;
+                    n.BindingContext = nodeViewModel;
                     n.loadview();
                     _page = n;
                     // A node pin is pushed onto the toolkit stack. A url pin is pushed as a modal
@@ -817,10 +817,10 @@ namespace midafen.Views
                 else
                 {
                     Note note = await DependencyService.Get<IDataRepositoryService>().getNoteAsync(pin.url);
-                    nv.NoteText = note != null ? note.value : "";
-                    nv.HtmlString = "";
-                    nv.Url = pin.url;
-                    n.BindingContext = nv;
+                    nodeViewModel.NoteText = note != null ? note.value : "";
+                    nodeViewModel.HtmlString = "";
+                    nodeViewModel.Url = pin.url;
+                    n.BindingContext = nodeViewModel;
                     n.loadview();
                     _page = n;
                     await App.Navigation.PushModalAsync(_page, false);
@@ -830,12 +830,12 @@ namespace midafen.Views
             {
                 _isintoolkit = false;
                 NodeView n = new NodeView() { ShowHomeButton = false, ShowAlertButton = false, ShowSearchButton = false, ShowHamburgerButton = true };
-                NodePageViewModel nv = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator);
-                nv.NodeId = obj.Id;
-                await nv.LoadDataAsync();
-                nv.HidePin = true;
-                nv.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", obj.Id, "Node");
-                n.BindingContext = nv;
+                NodePageViewModel nodeViewModel = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator);
+                nodeViewModel.NodeId = obj.Id;
+                await nodeViewModel.LoadDataAsync();
+                nodeViewModel.HidePin = true;
+                nodeViewModel.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", obj.Id, "Node");
+                n.BindingContext = nodeViewModel;
                 n.loadview();
                 _page = n;
             }
@@ -878,33 +878,33 @@ namespace midafen.Views
             }
         }
 
-        private async void onDisplayNodeModalEvent(NodePageViewModel nv) => await handleDisplayNodeModalEvent(nv);
+        private async void onDisplayNodeModalEvent(NodePageViewModel nodeViewModel) => await handleDisplayNodeModalEvent(nodeViewModel);
 
         /// <summary>
         /// Opens a node note view. A node id pushes a page. Only a url opens the modal host.
         /// _modalvisible stops a second modal from opening until the close event clears it.
         /// </summary>
-        private async Task handleDisplayNodeModalEvent(NodePageViewModel nv)
+        private async Task handleDisplayNodeModalEvent(NodePageViewModel nodeViewModel)
         {
             // The note key is the node id when it is positive, otherwise the url. The same rule is
             // used for notes throughout this page.
-            string _notekey = nv.NodeId > 0 ? nv.NodeId.ToString() : nv.Url;
+            string _notekey = nodeViewModel.NodeId > 0 ? nodeViewModel.NodeId.ToString() : nodeViewModel.Url;
             DependencyService.Get<IFileService>().ConsoleWrite($"handleDisplayNodeModalEvent notekey:{_notekey}");
             if (!_modalvisible)
             {
                 NodeView n = new NodeView() { ShowHomeButton = false, ShowAlertButton = false, ShowSearchButton = false, ShowHamburgerButton = true };
                 Note note = await DependencyService.Get<IDataRepositoryService>().getNoteAsync(_notekey);
-                nv.NoteText = note != null ? note.value : "";
-                if (nv.NodeId > 0)
+                nodeViewModel.NoteText = note != null ? note.value : "";
+                if (nodeViewModel.NodeId > 0)
                 {
-                    nv.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", nv.NodeId, "Node");
-                    n.BindingContext = nv;
+                    nodeViewModel.HtmlString = await DependencyService.Get<IDataRepositoryService>().getHtmlAsync("", nodeViewModel.NodeId, "Node");
+                    n.BindingContext = nodeViewModel;
                     n.loadview();
                     await App.ToolkitNavigation.PushAsync(n);
                 }
                 else
                 {
-                    n.BindingContext = nv;
+                    n.BindingContext = nodeViewModel;
                     await n.loadview();
                     ShowModalPin(n);
                     _modalvisible = true;
@@ -1244,17 +1244,17 @@ namespace midafen.Views
                         // turns out empty.
                         await ViewModel.DataRepositoryService.markasReadAlertAsync(nt.id);
                         App.eventAggregator.GetEvent<AlertsChangedEvent>().Publish();
-                        NodePageViewModel nv = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator);
-                        nv.NodeId = App.AlertId;
-                        nv.HidePin = true;
-                        nv.HideToolbarItems = true;
-                        nv.ShowToolbar = false;
-                        nv.HtmlString = a != null ? a.html : "";
-                        if (!String.IsNullOrEmpty(nv.HtmlString))
+                        NodePageViewModel nodeViewModel = new NodePageViewModel(ViewModel.NavigationService, ViewModel.EventAggregator);
+                        nodeViewModel.NodeId = App.AlertId;
+                        nodeViewModel.HidePin = true;
+                        nodeViewModel.HideToolbarItems = true;
+                        nodeViewModel.ShowToolbar = false;
+                        nodeViewModel.HtmlString = a != null ? a.html : "";
+                        if (!String.IsNullOrEmpty(nodeViewModel.HtmlString))
                         {
                             NodeView n = new NodeView()
                             {
-                                BindingContext = nv
+                                BindingContext = nodeViewModel
                             };
                             n.loadview();
                             n.ShowCloseButton = true;
