@@ -35,7 +35,7 @@ namespace midafen
         public static int AlertToolkitId { get; set; }
         public static int AlertId { get; set; }
         public static MailDataModel ReviewJsonData;
-        public static Html2Pdf PDFToHtml;
+        public static Html2Pdf HtmlToPdf;
         private static LocalWebServer.LocalWebServer localWebServer;
         public static int RetryLimit = 5;
         public static int Retry1 = 0;

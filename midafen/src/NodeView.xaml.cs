@@ -41,7 +41,7 @@ namespace midafen
         Entry _feedbackemailentry;
         PlaceholderEditor _feedbackcommententry;
         Controls.ImageButton _feedbackcancelbtn;
-        Html2Pdf PDFToHtml;
+        Html2Pdf HtmlToPdf;
         AndroidPdfView _pdfview;
         VideoPlayer _videoplayer;
         AndroidVideoView _androidvideoplayer;

@@ -23,7 +23,7 @@ namespace midafen.LocalWebServer
     public class DataStoreApiController : WebApiController
     {
         private static MailDataModel ReviewJsonData;
-        private static Html2Pdf PDFToHtml;
+        private static Html2Pdf HtmlToPdf;
         private static List<string> PdfsToCome = new List<string>();
 
         public DataStoreApiController()
@@ -148,10 +148,10 @@ namespace midafen.LocalWebServer
                     var HTMLBytes = Convert.FromBase64String(attachment.base64data);
                     var HTMLData = Encoding.UTF8.GetString(HTMLBytes);
 
-                    PDFToHtml = new Html2Pdf();
-                    PDFToHtml.HTMLString = HTMLData;
-                    PDFToHtml.FileName = attachment.filename.Replace(".pdf", "");
-                    PDFToHtml.GeneratePDF();
+                    HtmlToPdf = new Html2Pdf();
+                    HtmlToPdf.HTMLString = HTMLData;
+                    HtmlToPdf.FileName = attachment.filename.Replace(".pdf", "");
+                    HtmlToPdf.GeneratePDF();
                 }
             }
         }
