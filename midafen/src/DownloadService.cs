@@ -138,7 +138,7 @@ namespace midafen
         /// The url argument is replaced with the default tool image address, so every call fetches
         /// that image.
         /// </summary>
-        public async Task downLoadImage(string url, string filename = "")
+        public async Task downloadImage(string url, string filename = "")
         {
             try
             {

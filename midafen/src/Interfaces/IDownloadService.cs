@@ -10,6 +10,6 @@ namespace midafen
         Task downloadToolAsync(bool istoolkitdownload, int toolid, string filename, float prog_min, float prog_size, CancellationToken token, ProgressDelegate handleDownloadProgress);
         string GetAmzDate();
         string GetBlobUrl(string name);
-        Task downLoadImage(string url, string filename = "");
+        Task downloadImage(string url, string filename = "");
     }
 }
