@@ -498,7 +498,7 @@ namespace midafen
 
         private static void handleProgress(ProgressMessage obj)
         {
-            _welcomePage?.ViewModel.handle(obj);
+            _welcomePage?.ViewModel.handleProgress(obj);
             // Since 1 is above 0.98, this test passes only when Progress is exactly 1f. For
             // example, 0.99 forwards progress to the welcome page but does not finish the
             // auto-download.

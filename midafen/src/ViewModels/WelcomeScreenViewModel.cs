@@ -51,7 +51,7 @@ namespace midafen.ViewModels
             }
         }
 
-        public void handle(ProgressMessage obj)
+        public void handleProgress(ProgressMessage obj)
         {
             // Only progress for the configured auto-download node updates this screen.
             if (obj.Id == midafen.Helpers.Settings.AutoDownloadNodeId)
